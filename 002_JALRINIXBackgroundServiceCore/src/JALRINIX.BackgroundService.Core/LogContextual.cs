@@ -1,0 +1,12 @@
+namespace JALRINIX.BackgroundService
+{
+    public enum LogContextual
+    {
+        Default,
+        Info,
+        Active,
+        Warning,
+        Danger,
+        Success
+    }
+}

@@ -1,0 +1,11 @@
+namespace JALRINIX.BackgroundService
+{
+    public enum OccursType
+    {
+        Disabled,
+        Daily,
+        Weekly,
+        Monthly,
+        Once
+    }
+}

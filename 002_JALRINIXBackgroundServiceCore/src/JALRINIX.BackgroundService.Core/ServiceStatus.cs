@@ -1,0 +1,14 @@
+namespace JALRINIX.BackgroundService
+{
+    public enum ServiceStatus
+    {
+        Empty,
+        Waiting,
+        CreateScope,
+        Processing,
+        Succeeded,
+        Failed,
+        Omitted,
+        Scheduled
+    }
+}

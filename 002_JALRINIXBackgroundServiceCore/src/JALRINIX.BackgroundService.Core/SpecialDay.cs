@@ -1,0 +1,9 @@
+namespace JALRINIX.BackgroundService
+{
+    public enum SpecialDay
+    {
+        day,
+        weekDay,
+        weekendDay
+    }
+}

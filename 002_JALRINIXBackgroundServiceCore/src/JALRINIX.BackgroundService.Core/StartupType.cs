@@ -1,0 +1,9 @@
+namespace JALRINIX.BackgroundService
+{
+    public enum StartupType
+    {
+        Auto,
+        Delayed,
+        Manual
+    }
+}

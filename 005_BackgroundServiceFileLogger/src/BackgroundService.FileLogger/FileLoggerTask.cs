@@ -1,0 +1,213 @@
+using JALRINIX.Workflow;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace JALRINIX.BackgroundService
+{
+	public class FileLoggerTask : ExecutableTask
+	{
+		public Guid SenderId { get; set; }
+
+		private string LogDir { get; set; }
+
+		private IOptionsMonitor<FileLoggerConfigs> Configs { get; set; }
+
+		private Task _executingTask;
+
+		protected CancellationTokenSource _cts { get; set; }
+
+		public CancellationToken _ct => _cts?.Token ?? default(CancellationToken);
+
+		private ConcurrentQueue<Log> Queue = new ConcurrentQueue<Log>();
+
+		public FileLoggerTask(IOptionsMonitor<FileLoggerConfigs> configs)
+		{
+			this.Configs = configs;
+			this.LogDir = Path.Combine(Directory.GetCurrentDirectory(), this.Configs.CurrentValue.LogsDir,"General").ToStandardPath();
+		}
+
+		public void AddLog(Log log)
+		{
+			try
+			{
+				Queue.Enqueue(log);
+			}
+			catch (Exception)
+			{
+
+			}
+		}
+
+
+		public List<Log> GetLogs()
+		{
+			try
+			{
+				if (Queue.Count > 0)
+				{
+					List<Log> Logs = new List<Log>();
+					while (Queue.Count > 0)
+					{
+						//寫出後刪除
+						if (Queue.TryDequeue(out var result))
+						{
+							Logs.Add(result);
+						}
+					}
+					return Logs;
+				}
+			}
+			catch (Exception ex)
+			{
+				Console.WriteLine("[FileLoggerTask] Failed to get logs " + ex.Message);
+			}
+			
+			return null;
+		}
+		public Task StartAsync(CancellationToken cancellationToken = default)
+		{
+			_cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+
+			// Store the task we're executing
+			_executingTask = this.ExecuteAsync();
+
+			// If the task is completed then return it, this will bubble cancellation and failure to the caller
+			if (_executingTask.IsCompleted)
+			{
+				return _executingTask;
+			}
+
+			// Otherwise it's running
+			return Task.CompletedTask;
+		}
+
+		public virtual async Task StopAsync(CancellationToken cancellationToken)
+		{
+			// 沒有 TASK 可停止就先離開
+			if (_executingTask == null) return;
+
+			// 發出取消訊號
+			_cts.Cancel();
+
+			if (_executingTask.Status == TaskStatus.Running)
+			{
+				await Task.WhenAny(_executingTask, Task.Delay(20000, cancellationToken));
+			}
+
+			
+				cancellationToken.ThrowIfCancellationRequested();
+			
+		}
+
+
+
+
+		protected override async Task ExecuteAsync()
+		{
+			// 表示取消權杖未受到 cancel 要求
+			while (!_ct.IsCancellationRequested)
+			{
+				ProcessingQueue();
+				await Task.Delay(TimeSpan.FromSeconds(5), _ct);
+			}
+        }
+
+		/// <summary>
+		/// 依照Sender 寫入不同log目錄下通道的檔案中
+		/// </summary>
+		private void ProcessingQueue()
+		{
+			var Logs = this.GetLogs();
+			if (Logs != null && Logs.Count > 0)
+			{
+				try
+				{
+					var groups = Logs.GroupBy(l => l.Sender);
+					foreach (var senderGroup in groups)
+					{
+						var sender = senderGroup.Key;//寄送者
+						var channelGroups = senderGroup.ToList().GroupBy(l => l.Channel);
+						foreach (var channelGroup in channelGroups)
+						{
+							var item = channelGroup.ToList();
+
+							//一個Sender有多個通道須分開寫檔
+
+							var dir = Path.Combine(Directory.GetCurrentDirectory(), this.Configs.CurrentValue.LogsDir, sender?.Description?? sender?.GetType().Name ?? this.Description ?? "").ToStandardPath();
+
+							var channel = (string.IsNullOrEmpty(channelGroup.Key)) ? "log.txt" : channelGroup.Key + ".txt";
+
+							var now = DateTime.Now;
+							var folderName = now.ToString("yyyy_MM/yyyy_MM_dd");
+							var d = Path.Combine(dir, folderName, channel).ToStandardPath();
+
+							//建立目錄
+							var recorder = Path.Combine(dir, folderName).ToStandardPath();
+
+							if (!new DirectoryInfo(recorder).Exists)
+								new DirectoryInfo(recorder).Create();
+
+							using (StreamWriter sw = System.IO.File.AppendText(d))
+							{
+								foreach (var left in item)
+								{
+									var message = (sender != null) ? left.LogTime.ToString("yyyy-MM-dd HH:mm:ss: ") + "[" + left.Level.DisplayValue() + "] " + left.Message : left.LogTime.ToString("yyyy-MM-dd HH:mm:ss: ") + left.Message;
+									sw.WriteLine(message);
+								}
+							}
+
+							//分割日誌 ( 檔案大小超過限制 )
+							if (string.IsNullOrEmpty(channelGroup.Key))
+							{
+								FileInfo LogInfo = new FileInfo(d);
+								if (LogInfo.Length > this.Configs.CurrentValue.MaxSize)
+								{
+									var new_name = now.ToString("yyyy-MM-dd HHmmss") + ".txt";
+									var dst = Path.Combine(dir, folderName, new_name).ToStandardPath();
+									LogInfo.MoveTo(dst);
+								}
+
+							}
+
+
+						}
+
+					}
+				}
+				catch (Exception ex)
+				{
+
+					Console.WriteLine("[Error][FileLogger]" + this.Id.ToString() + ex.Message);
+				}
+				finally
+				{
+					try
+					{
+						Logs.Clear();
+					}
+					catch
+					{
+
+					}
+				}
+			}
+
+		}
+
+
+
+
+		public void Flush()
+		{
+			ProcessingQueue();
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace JALRINIX.BackgroundService.Mvc.Models
+{
+    public class BootstrapTablesData
+    {
+        public object[] data { get; set; }
+    }
+}

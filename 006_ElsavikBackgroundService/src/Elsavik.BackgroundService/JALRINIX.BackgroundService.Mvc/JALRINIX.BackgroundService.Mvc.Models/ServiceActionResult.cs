@@ -1,0 +1,7 @@
+namespace JALRINIX.BackgroundService.Mvc.Models
+{
+    public class ServiceActionResult
+    {
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Data;
+
+namespace JALRINIX.Data
+{
+    public interface IDbConnectionFactory
+    {
+        void DisableReadOnly();
+        IDbConnection CreateDbConnection();
+        IDbConnection CreateReadOnlyDbConnection();
+    }
+}

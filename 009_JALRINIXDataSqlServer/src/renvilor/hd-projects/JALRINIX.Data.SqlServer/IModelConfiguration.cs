@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+namespace JALRINIX.Data
+{
+    public interface IModelConfiguration
+    {
+        void OnModelCreating(ModelBuilder builder);
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JALRINIX.Station.Jobs
+{
+  public class JobsOptions
+  {
+    public Dictionary<string,object> ServiceJobTemplateDefaultOptions { get; set; } = new Dictionary<string, object>();
+  }
+}

@@ -1,0 +1,6 @@
+namespace JALRINIX.Workflow;
+
+public enum ExternalType : int
+{
+    Content = 0
+}

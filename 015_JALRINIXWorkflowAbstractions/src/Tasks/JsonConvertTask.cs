@@ -1,0 +1,135 @@
+using JALRINIX.Station.ComponentModel;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace JALRINIX.Workflow.Tasks
+{
+    public class JsonConvertTask : SuccessTask
+    {
+        public override TaskState StartupState => TaskState.Succeeded;
+
+        public JsonConvertTask()
+        {
+        }
+        protected override IEnumerable<Param> GetParameterDefinitionInternal()
+        {
+
+            return new List<Param>() {
+                new Param { Name="command", DefaultValue=JsonConvertCommand.Serialize , ValueType=typeof(JsonConvertCommand), InputType=FormInputType.SelectList},
+                new Param { Name="input"},
+                new Param { Name="paramPattern", DefaultValue=@"\$\((?<name>[\$\w\[\]]+)\)"},
+                new Param { Name="mapKeyPattern", DefaultValue=@"^\[(?<param>[\S]+)\]$"},
+                new Param { Name="[result]", DefaultValue="$JsonConvertResult"}
+            };
+        }
+
+        protected override async Task ExecuteAsync()
+        {
+            try
+            {
+                var command = this.GetOption("command", JsonConvertCommand.Serialize);
+
+                if (command == JsonConvertCommand.Serialize)
+                {
+                    var orginObj = this.GetMandatoryOption<object>("input");
+                    // 解析選項的值
+                    var value= JsonConvert.SerializeObject(orginObj);
+
+                    this.Result("result", value);
+                }
+                else
+                {
+                    var paramPattern = this.GetOption("paramPattern", @"\$\((?<name>[\$\w\[\]]+)\)");
+                    var msg = this.GetMandatoryOption<string>("input");
+
+                    // 溶解 $() 變數
+                    var paramMatches = Regex.Matches(msg, paramPattern);
+                    foreach (Match m in paramMatches)
+                    {
+                        // 本次使用到的變數與對應值
+                        var name = m.Groups["name"].ToString();
+                        var val = this.GetOption<string>(name);
+                        msg = msg.Replace(m.Value, this.EscapeStringValue( val));
+                        Logging($"Replace input, origin value= {m.Value}, new value= {this.EscapeStringValue(val)}");
+                    }
+                    var mapKeyPattern = this.GetOption("mapKeyPattern", @"^\[(?<param>[\S]+)\]$");
+
+                    OptionCollection orginObj = JsonConvert.DeserializeObject<OptionCollection>(msg);
+                    var newObj = new OptionCollection();
+                    foreach (var item in orginObj)
+                    {
+                        // 溶解  $變數
+                        if (item.Value != null && item.Value.ToString().StartsWith("$"))
+                        {
+                            var val = this.GetOption<object>(item.Value.ToString());
+                            newObj[item.Key] = val != null ? val : item.Value;
+                        }
+                        else
+                        {
+                            newObj[item.Key] = item.Value;
+                        }
+                        Logging($"Replace option {item.Value}, origin value= {item.Value}, new value= {newObj[item.Key]}");
+                    }
+
+                        // 輸出結果到 result變數
+                    this.Result("result", newObj);
+
+
+                    // 轉到其他選項，目前只支援一次
+                    var retMapping2 = this.GetOptions(mapKeyPattern, false).Where(o => !GetParameterDefinitionInternal().Select(p => p.Name).Contains(o.Key)).ToList();
+
+                    if (retMapping2.Count > 0)
+                    {
+                        foreach (var ele in retMapping2)
+                        {
+                            Match m = Regex.Match(ele.Key, mapKeyPattern);
+                            if (m.Success)
+                            {
+                                var key = m.Groups["param"].ToString();
+
+                                var val = newObj.GetOption<object>(key);
+
+                                this.Result(key, val);
+                            }
+                        }
+                    }
+
+                    var valid = msg.Trim().StartsWith("{");
+
+                    this.Result("isJosn", valid);
+                }
+
+                State = TaskState.Succeeded;
+
+            }
+            catch (Exception ex)
+            {
+                Logging(ex.Message, Microsoft.Extensions.Logging.LogLevel.Error, TaskState.Empty, true);
+                Logging(ex.StackTrace, Microsoft.Extensions.Logging.LogLevel.Trace, TaskState.Empty, true);
+                State = TaskState.Failed;
+                Exception = ex;
+                Message = ex.Message;
+                ;
+            }
+            finally
+            {
+                OutputMapping();
+                await StateChangedAsync();
+
+            }
+        }
+
+        private string EscapeStringValue(string value)
+        {
+            value = Regex.Replace(value, @"([^\\])(\\)([^\\])", @"$1\\$3");
+            value = Regex.Replace(value, @"([\\]*)(\"")([^\""])", @"\""$3");
+            return value;
+        }
+
+    }
+    
+}
