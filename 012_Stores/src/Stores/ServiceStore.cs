@@ -16,7 +16,7 @@ namespace JALRINIX.Station.Jobs.Stores
             _options = options.Value;
         }
 
-        public async Task<(OperationResult operation, Service service, IEnumerable<ServiceJobTemplate> jobTempates)> GetServiceAndTemplatesByIdAsync(Guid id)
+        public async Task<(OperationResult operation, Service service, IEnumerable<ServiceJobTemplate> templates)> GetServiceAndTemplatesByIdAsync(Guid id)
         {
             try
             {
@@ -34,7 +34,7 @@ namespace JALRINIX.Station.Jobs.Stores
             }
 
         }
-        public async Task<(OperationResult operation, IEnumerable<Service> jobServices)> GetServicesByTemplateAsync(Guid templateId)
+        public async Task<(OperationResult operation, IEnumerable<Service> services)> GetServicesByTemplateAsync(Guid templateId)
         {
             try
             {
@@ -52,7 +52,7 @@ namespace JALRINIX.Station.Jobs.Stores
                 return (OperationResult.Failed(ex), null);
             }
         }
-        public async Task<(OperationResult operation, IEnumerable<Service> jobServices)> GetAvailableServicesByTemplateAsync(Guid templateId)
+        public async Task<(OperationResult operation, IEnumerable<Service> services)> GetAvailableServicesByTemplateAsync(Guid templateId)
         {
             try
             {
@@ -79,7 +79,7 @@ namespace JALRINIX.Station.Jobs.Stores
         {
             try
             {
-                int rows = await DbContext.Database.ExecuteSqlCommandAsync("Update " + _options.Schema + ".[Service] set LastOnline=SYSDATETIMEOFFSET()where Id=@id", new System.Data.SqlClient.SqlParameter("@id", id));
+                int rows = await DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[Service] set LastOnline=SYSDATETIMEOFFSET()where Id=@id", new Microsoft.Data.SqlClient.SqlParameter("@id", id));
                 if (rows == 0)
                 {
                     throw new Exception($"{rows} rows affected");
@@ -144,7 +144,7 @@ namespace JALRINIX.Station.Jobs.Stores
         {
             try
             {
-                int rows = await DbContext.Database.ExecuteSqlCommandAsync("Update " + _options.Schema + ".[Service] set Disabled=@disabled where Id=@id", new System.Data.SqlClient.SqlParameter("@id", id), new System.Data.SqlClient.SqlParameter("@disabled", disabled));
+                int rows = await DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[Service] set Disabled=@disabled where Id=@id", new Microsoft.Data.SqlClient.SqlParameter("@id", id), new Microsoft.Data.SqlClient.SqlParameter("@disabled", disabled));
                 if (rows == 0)
                 {
                     throw new Exception($"{rows} rows affected");
@@ -177,7 +177,7 @@ namespace JALRINIX.Station.Jobs.Stores
 
         public Task<ServiceEventLog> ReadEventAsync(Guid id)
         {
-            return DbContext.Set<ServiceEventLog>().FindAsync(id);
+            return DbContext.Set<ServiceEventLog>().FindAsync(id).AsTask();
         }
 
 
@@ -185,7 +185,7 @@ namespace JALRINIX.Station.Jobs.Stores
         {
             try
             {
-                int rows = await DbContext.Database.ExecuteSqlCommandAsync("Update " + _options.Schema + ".[ServiceEventLog] set Data=@data where ServiceId=@id", new System.Data.SqlClient.SqlParameter("@id", id), new System.Data.SqlClient.SqlParameter("@data", data));
+                int rows = await DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[ServiceEventLog] set Data=@data where ServiceId=@id", new Microsoft.Data.SqlClient.SqlParameter("@id", id), new Microsoft.Data.SqlClient.SqlParameter("@data", data));
                 if (rows == 0)
                 {
                     throw new Exception($"{rows} rows affected");

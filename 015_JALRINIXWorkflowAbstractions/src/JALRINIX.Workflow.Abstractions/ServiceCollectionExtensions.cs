@@ -14,7 +14,7 @@ namespace Microsoft.Extensions.DependencyInjection
             services.AddTransient<ITask, ConsoleReadLineTask>();
             services.AddTransient<ITask, JsonConvertTask>();
             services.AddTransient<JsonConvertTask>();
-            services.AddTransient<ITaskFactory, TaskFactory>();
+            services.AddTransient<ITaskFactory, JALRINIX.Workflow.TaskFactory>();
 
             return services;
         }

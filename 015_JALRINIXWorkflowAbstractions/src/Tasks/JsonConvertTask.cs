@@ -19,7 +19,7 @@ namespace JALRINIX.Workflow.Tasks
         {
 
             return new List<Param>() {
-                new Param { Name="command", DefaultValue=JsonConvertCommand.Serialize , ValueType=typeof(JsonConvertCommand), InputType=FormInputType.SelectList},
+                new Param { Name="command", DefaultValue=JsonConvertCommand.Serialize , ValueType=typeof(JsonConvertCommand), InputType=FormInputType.Select},
                 new Param { Name="input"},
                 new Param { Name="paramPattern", DefaultValue=@"\$\((?<name>[\$\w\[\]]+)\)"},
                 new Param { Name="mapKeyPattern", DefaultValue=@"^\[(?<param>[\S]+)\]$"},

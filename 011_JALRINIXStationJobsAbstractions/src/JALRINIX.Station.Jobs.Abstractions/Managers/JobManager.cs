@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using JALRINIX.Station.Jobs.Extensions;
 using JALRINIX.Station.Jobs.Models;
 using JALRINIX.Station.Jobs.Stores;
 using Microsoft.Extensions.DependencyInjection;
@@ -119,7 +118,7 @@ namespace JALRINIX.Station.Jobs
             // 检查所有兄弟任务是否有未解决的Job，如果都已解决
             if (!brotherJobs.Any(j => j.JobState == JobState.Empty))
             {
-              var jobState = brotherJobs.Any(j => j.JobState == JobState.Failed) ? JobState.Failed : JobState.Success;
+              var jobState = brotherJobs.Any(j => j.JobState == JobState.Failed) ? JobState.Failed : JobState.Succeeded;
               // 修改父Job的状态
               await _jobStore.ChangeStatusAsync(new Job
               {

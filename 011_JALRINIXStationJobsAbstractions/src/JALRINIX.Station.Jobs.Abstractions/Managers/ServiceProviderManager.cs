@@ -2,7 +2,7 @@ using System;
 
 namespace JALRINIX.Station.Jobs
 {
-  public class ServiceProviderManager : ManagerBase<ServiceProvider, Guid>
+  public partial class ServiceProviderManager : ManagerBase<ServiceProvider, Guid>
   {
     public ServiceProviderManager(IServiceProvider serviceProvider) : base(serviceProvider)
     {

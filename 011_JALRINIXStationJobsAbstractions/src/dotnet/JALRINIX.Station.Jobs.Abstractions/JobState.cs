@@ -7,5 +7,7 @@ namespace JALRINIX.Station.Jobs
         Succeeded = 1,
 
         Failed = 2,
+
+        Retry = 3,
     }
 }

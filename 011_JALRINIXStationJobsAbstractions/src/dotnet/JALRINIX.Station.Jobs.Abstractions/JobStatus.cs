@@ -15,5 +15,7 @@ namespace JALRINIX.Station.Jobs
         Canceled = 8,
 
         WaitingForChild = 9,
+
+        Failed = 10,
     }
 }

@@ -9,7 +9,7 @@ using System.Net.Http;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -52,7 +52,7 @@ namespace JALRINIX.Station.Jobs.Stores
             {
                 var items = !string.IsNullOrEmpty(log) ? JsonConvert.DeserializeObject<List<JobStateItem>>(log) : new List<JobStateItem>();
                 var item = items.OrderByDescending(l => l.CreatedDate)?.FirstOrDefault();
-                if (item != null && item.JobResult != JobState.None && DateTimeOffset.Now - item.CreatedDate < TimeSpan.FromMinutes(1))
+                if (item != null && item.JobResult != JobState.Empty && DateTimeOffset.Now - item.CreatedDate < TimeSpan.FromMinutes(1))
                 {
                     item.LogId = logId;
                 }
@@ -133,10 +133,10 @@ namespace JALRINIX.Station.Jobs.Stores
                         }
                         else
                         {
-                            job.JobStatus = JobStatus.Processing;
+                            job.JobStatus = JobStatus.Registered;
                             job.ServiceId = serviceId;
                             job.StartedDate = DateTimeOffset.Now;
-                            job.StatesLog = MergeLog(job.StatesLog, new JobStateItem { JobStatus = JobStatus.Processing, Reason = "" });
+                            job.StatesLog = MergeLog(job.StatesLog, new JobStateItem { JobStatus = JobStatus.Registered, Reason = "" });
                         }
 
                         await DbContext.SaveChangesAsync();
@@ -158,7 +158,7 @@ namespace JALRINIX.Station.Jobs.Stores
 
         private async Task EnsureChangeStatusAsync(Guid id, JobStatus from, JobStatus to, bool failureCount)
         {
-            var effectedRows = await this.DbContext.Database.ExecuteSqlCommandAsync("Update " + _options.Schema + ".[Job] set JobStatus=@to, TriedCount=(case when @failureCount=1 then TriedCount+1 else TriedCount end) where Id=@id and JobStatus=@from", new SqlParameter("@id", id), new SqlParameter("@from", from), new SqlParameter("@to", to), new SqlParameter("@failureCount", failureCount));
+            var effectedRows = await this.DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[Job] set JobStatus=@to, TriedCount=(case when @failureCount=1 then TriedCount+1 else TriedCount end) where Id=@id and JobStatus=@from", new SqlParameter("@id", id), new SqlParameter("@from", from), new SqlParameter("@to", to), new SqlParameter("@failureCount", failureCount));
             if (effectedRows == 0)
             {
                 throw new Exception($"{effectedRows} rows affected");
@@ -167,7 +167,7 @@ namespace JALRINIX.Station.Jobs.Stores
 
         private async Task EnsureChangeStatusWithDelayAsync(Guid id, JobStatus from, JobStatus to, double seconds, bool failureCount)
         {
-            var effectedRows = await this.DbContext.Database.ExecuteSqlCommandAsync("Update " + _options.Schema + ".[Job] set JobStatus=@to, ProcessedDate = DATEADD(second, @seconds, SYSDATETIMEOFFSET()), TriedCount=(case when @failureCount=1 then TriedCount+1 else TriedCount end) where Id=@id and JobStatus=@from", new SqlParameter("@id", id), new SqlParameter("@from", from), new SqlParameter("@to", to), new SqlParameter("@seconds", seconds), new SqlParameter("@failureCount", failureCount));
+            var effectedRows = await this.DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[Job] set JobStatus=@to, ProcessedDate = DATEADD(second, @seconds, SYSDATETIMEOFFSET()), TriedCount=(case when @failureCount=1 then TriedCount+1 else TriedCount end) where Id=@id and JobStatus=@from", new SqlParameter("@id", id), new SqlParameter("@from", from), new SqlParameter("@to", to), new SqlParameter("@seconds", seconds), new SqlParameter("@failureCount", failureCount));
             if (effectedRows == 0)
             {
                 throw new Exception($"{effectedRows} rows affected");
@@ -194,7 +194,7 @@ namespace JALRINIX.Station.Jobs.Stores
         {
             try
             {
-                await EnsureChangeStatusAsync(id, JobStatus.None, JobStatus.Pending, false);
+                await EnsureChangeStatusAsync(id, JobStatus.New, JobStatus.Pending, false);
                 await MergeStateLogAsync(id, new JobStateItem { LogId = null, Reason = "Job dispatching" });
                 return OperationResult.Success;
             }
@@ -210,14 +210,14 @@ namespace JALRINIX.Station.Jobs.Stores
             {
                 if (delay.HasValue)
                 {
-                    await EnsureChangeStatusWithDelayAsync(id, JobStatus.Pending, JobStatus.None, delay.Value.TotalSeconds, failureCount);
+                    await EnsureChangeStatusWithDelayAsync(id, JobStatus.Pending, JobStatus.New, delay.Value.TotalSeconds, failureCount);
                 }
                 else
                 {
-                    await EnsureChangeStatusAsync(id, JobStatus.Pending, JobStatus.None, failureCount);
+                    await EnsureChangeStatusAsync(id, JobStatus.Pending, JobStatus.New, failureCount);
                 }
                 await MergeStateLogAsync(id, new JobStateItem { LogId = null, Reason = "Job could not distributed and will be restore" });
-                return (OperationResult.Success, JobStatus.None);
+                return (OperationResult.Success, JobStatus.New);
             }
             catch (Exception exp)
             {
@@ -261,14 +261,14 @@ namespace JALRINIX.Station.Jobs.Stores
                 if (processingTimeout == default) processingTimeout = TimeSpan.FromHours(1);
                 var processingTimedOut = DateTimeOffset.Now.Add(processingTimeout.Negate());
 
-                var checkTimeOutStatuses = new List<JobStatus> { JobStatus.Processing, JobStatus.Registering, JobStatus.Pending };
-                var jobIds = DbContext.Set<Job>().Where(j => (j.JobStatus == JobStatus.None && (j.ProcessedDate == null || j.ProcessedDate < time)) || (checkTimeOutStatuses.Contains(j.JobStatus) && j.TriedCount < 3 && ((j.ProcessedDate != null && j.ProcessedDate < timedOut) || (j.ProcessedDate == null && j.StartedDate != null && j.StartedDate < timedOut))) || (j.JobStatus == JobStatus.InProcess && ((j.ProcessedDate != null && j.ProcessedDate < processingTimedOut) || (j.ProcessedDate == null && j.StartedDate != null && j.StartedDate < processingTimedOut))) || (j.JobState == JobState.Retry && j.TriedCount < 3 && ((j.ProcessedDate != null && j.ProcessedDate < time) || (j.ProcessedDate == null && j.StartedDate != null && j.StartedDate < time)))).Where(j => templateIds == null || templateIds.Count() == 0 || (j.JobTemplateId.HasValue && templateIds.Contains(j.JobTemplateId.Value))).Where(j => j.Priority >= priority).OrderByDescending(j => j.Priority).ThenBy(j => j.CreatedDate).Select(j => j.Id).Take(top);
+                var checkTimeOutStatuses = new List<JobStatus> { JobStatus.Registered, JobStatus.Registering, JobStatus.Pending };
+                var jobIds = DbContext.Set<Job>().Where(j => (j.JobStatus == JobStatus.New && (j.ProcessedDate == null || j.ProcessedDate < time)) || (checkTimeOutStatuses.Contains(j.JobStatus) && j.TriedCount < 3 && ((j.ProcessedDate != null && j.ProcessedDate < timedOut) || (j.ProcessedDate == null && j.StartedDate != null && j.StartedDate < timedOut))) || (j.JobStatus == JobStatus.InProgress && ((j.ProcessedDate != null && j.ProcessedDate < processingTimedOut) || (j.ProcessedDate == null && j.StartedDate != null && j.StartedDate < processingTimedOut))) || (j.JobState == JobState.Retry && j.TriedCount < 3 && ((j.ProcessedDate != null && j.ProcessedDate < time) || (j.ProcessedDate == null && j.StartedDate != null && j.StartedDate < time)))).Where(j => templateIds == null || templateIds.Count() == 0 || (j.JobTemplateId.HasValue && templateIds.Contains(j.JobTemplateId.Value))).Where(j => j.Priority >= priority).OrderByDescending(j => j.Priority).ThenBy(j => j.CreatedDate).Select(j => j.Id).Take(top);
                 var jobs = await DbContext.Set<Job>().Where(j => jobIds.Contains(j.Id)).ToListAsync(token);
                 foreach (var job in jobs)
                 {
-                    if (job.JobStatus != JobStatus.None)
+                    if (job.JobStatus != JobStatus.New)
                     {
-                        job.JobStatus = JobStatus.None;
+                        job.JobStatus = JobStatus.New;
                         job.TriedCount++;
                     }
                     job.ProcessedDate = DateTimeOffset.Now;
@@ -319,7 +319,7 @@ namespace JALRINIX.Station.Jobs.Stores
                             query = "Update " + _options.Schema + ".[Job] set Parameters=JSON_MODIFY(Parameters, '$.\"" + key + "\"', @newValue) where Id =@id";
                         }
 
-                        await DbContext.Database.ExecuteSqlCommandAsync(query, new SqlParameter("@id", id), new SqlParameter("@newValue", newValue));
+                        await DbContext.Database.ExecuteSqlRawAsync(query, new SqlParameter("@id", id), new SqlParameter("@newValue", newValue));
                     }
                     transaction.Commit();
                     return OperationResult.Success;

@@ -1,8 +1,6 @@
-using JALRINIX.Security;
 using JALRINIX.Station.ComponentModel;
 using JALRINIX.Station.Jobs.Models;
 using JALRINIX.Station.Jobs.Stores;
-using JALRINIX.Station.Schedulers;
 using JALRINIX.Station.Security;
 using Microsoft.Extensions.Logging;
 using System;

@@ -1,4 +1,3 @@
-using JALRINIX.Security;
 using JALRINIX.Station.Jobs.Models;
 using JALRINIX.Station.Jobs.Stores;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace JALRINIX.Station.Jobs
 {
-    public class ServiceProviderManager : ManagerBase<ServiceProvider, Guid>
+    public partial class ServiceProviderManager : ManagerBase<ServiceProvider, Guid>
     {
         IJobTemplateStore _jobTemplateStore;
         IServiceProviderStore _store;

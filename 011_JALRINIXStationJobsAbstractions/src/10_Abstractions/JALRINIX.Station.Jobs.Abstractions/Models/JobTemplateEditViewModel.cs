@@ -1,6 +1,5 @@
 using JALRINIX.Station.ComponentModel;
 using JALRINIX.Station.ComponentModel.DataAnnotations;
-using JALRINIX.Station.Schedulers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -28,14 +27,14 @@ namespace JALRINIX.Station.Jobs.Models
         public virtual IEnumerable<ValueOption> JobTypes { get; set; }
 
         [Display]
-        [HtmlTag(Type = FormInputType.Boolean)]
+        [HtmlTag(Type = FormInputType.Checkbox)]
         public bool ManualEnabled { get; set; }
 
         [Display]
         public string ManualOperationRequirement { get; set; }
 
         [Display]
-        [HtmlTag(Type = FormInputType.Boolean)]
+        [HtmlTag(Type = FormInputType.Checkbox)]
         public bool Disabled { get; set; }
 
         public override JobTemplate ToModel()

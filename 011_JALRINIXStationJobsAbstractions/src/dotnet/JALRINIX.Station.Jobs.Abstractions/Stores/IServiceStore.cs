@@ -9,10 +9,10 @@ namespace JALRINIX.Station.Jobs.Stores
 {
     public interface IServiceStore : IStore<Service, Guid>
     {
-        Task<(OperationResult Result, Service Service, IEnumerable<ServiceJobTemplate> ServiceJobTemplates)> GetServiceAndTemplatesByIdAsync(Guid id);
+        Task<(OperationResult operation, Service service, IEnumerable<ServiceJobTemplate> templates)> GetServiceAndTemplatesByIdAsync(Guid id);
 
-        Task<(OperationResult Result, IEnumerable<Service> Services)> GetServicesByTemplateAsync(Guid templateId);
-        Task<(OperationResult Result, IEnumerable<Service> Services)> GetAvailableServicesByTemplateAsync(Guid templateId);
+        Task<(OperationResult operation, IEnumerable<Service> services)> GetServicesByTemplateAsync(Guid templateId);
+        Task<(OperationResult operation, IEnumerable<Service> services)> GetAvailableServicesByTemplateAsync(Guid templateId);
 
         Task<OperationResult> SaveJobTemplatesAsync(Guid id, IEnumerable<ServiceJobTemplate> serviceJobTemplates);
 

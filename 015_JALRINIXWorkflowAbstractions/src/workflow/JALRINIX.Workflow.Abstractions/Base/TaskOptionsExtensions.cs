@@ -1,4 +1,3 @@
-using JALRINIX.Station.Core;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

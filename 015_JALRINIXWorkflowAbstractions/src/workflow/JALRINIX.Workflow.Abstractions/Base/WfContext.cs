@@ -1,4 +1,3 @@
-using JALRINIX.Core;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

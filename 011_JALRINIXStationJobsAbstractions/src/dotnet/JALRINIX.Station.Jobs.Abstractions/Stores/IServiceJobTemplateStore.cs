@@ -1,0 +1,9 @@
+using JALRINIX.Data;
+using System;
+
+namespace JALRINIX.Station.Jobs.Stores
+{
+    public interface IServiceJobTemplateStore : IStore<ServiceJobTemplate, Guid>
+    {
+    }
+}
