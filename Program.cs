@@ -1,4 +1,5 @@
 // The start of the back end: builds the web program and joins its parts (see README).
+using JALRINIX.Station.Security;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,6 +12,7 @@ builder.Services.AddMemoryCache();
 builder.Services.AddHttpClient();
 
 builder.Services.AddJobsFeature(builder.Configuration.GetSection("Jobs")).UseSqlServer(builder.Configuration);
+builder.Services.AddScoped<IResourceAuthorizationService, ResourceAuthorizationService>();
 builder.Services.AddWfBaseTasks(builder.Configuration);
 
 var knownOrigins = builder.Configuration.GetSection("KnownOrigins").Get<string[]>() ?? new string[0];

@@ -43,6 +43,8 @@ namespace JALRINIX.Station.Jobs
             {
                 entity.Property(e => e.Revision).HasColumnType("timestamp").ValueGeneratedOnAddOrUpdate();
 
+                entity.Property(e => e.IsAvailable).HasComputedColumnSql("CAST(CASE WHEN [Disabled] = 0 AND [LastOnline] > DATEADD(minute, -3, SYSDATETIMEOFFSET()) THEN 1 ELSE 0 END AS bit)");
+
                 entity.ToTable("Service", _options.Schema);
             });
 
@@ -72,9 +74,9 @@ namespace JALRINIX.Station.Jobs
                 entity.Property(e => e.Id).HasDefaultValueSql("newsequentialid()");
 
                 entity.Property(e => e.StatesLog)
-                    .HasDefaultValueSql("{}");
+                    .HasDefaultValueSql("'{}'");
 
-                entity.Property(e => e.CreatedDate).HasDefaultValue(DateTimeOffset.Now);
+                entity.Property(e => e.CreatedDate).HasDefaultValueSql("SYSDATETIMEOFFSET()");
 
                 entity.ToTable("Job", _options.Schema);
             });
@@ -83,7 +85,7 @@ namespace JALRINIX.Station.Jobs
             {
                 entity.Property(e => e.Id).HasDefaultValueSql("newsequentialid()");
 
-                entity.Property(e => e.CreatedDate).HasDefaultValue(DateTimeOffset.Now);
+                entity.Property(e => e.CreatedDate).HasDefaultValueSql("SYSDATETIMEOFFSET()");
 
                 entity.ToTable("JobLog", _options.Schema);
             });
@@ -100,7 +102,7 @@ namespace JALRINIX.Station.Jobs
                 entity.Property(e => e.Id).HasDefaultValueSql("newid()");
 
                 entity.Property(e => e.DateTime)
-                    .HasDefaultValue(DateTimeOffset.Now);
+                    .HasDefaultValueSql("SYSDATETIMEOFFSET()");
 
                 entity.ToTable("ServiceEventLog", _options.Schema);
             });

@@ -19,6 +19,7 @@ namespace JALRINIX.Station.Jobs.Stores
             {
                 var checkedServiceJobTemplates = DbContext.Set<ServiceJobTemplate>().Where(m => m.ServiceId == id);
                 DbContext.RemoveRange(checkedServiceJobTemplates);
+                await DbContext.SaveChangesAsync(CancellationToken);
                 return OperationResult.Success;
             }
             catch (Exception ex)
