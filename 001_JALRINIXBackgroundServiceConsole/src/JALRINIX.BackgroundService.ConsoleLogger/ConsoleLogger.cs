@@ -34,7 +34,7 @@ namespace JALRINIX.BackgroundService
             ILogSender sender, 
             string message,
             LogLevel level = LogLevel.Information, 
-            LogContextual contextual = LogContextual.None,
+            LogContextual contextual = LogContextual.Default,
             string channel = null)
         {
             await LoggingAsync( "[" + level.DisplayValue() + "] [" + (sender?.Description ?? sender?.GetType()?.Name ?? "Unknown Sender") + "] " + message);

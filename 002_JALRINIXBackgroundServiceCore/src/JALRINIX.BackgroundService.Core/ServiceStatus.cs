@@ -9,6 +9,7 @@ namespace JALRINIX.BackgroundService
         Succeeded,
         Failed,
         Omitted,
-        Scheduled
+        Scheduled,
+        Canceled
     }
 }

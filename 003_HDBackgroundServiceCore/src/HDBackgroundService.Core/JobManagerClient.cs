@@ -1,6 +1,3 @@
-using JALRINIX.BackgroundService.Helpers;
-using JALRINIX.Station.Configurations.Repository;
-using JALRINIX.Station.GlobalFilters;
 using JALRINIX.Station.Jobs;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
@@ -12,7 +9,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using JALRINIX.BackgroundService.GlobalFilters;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Serialization;
 using Microsoft.AspNetCore.Http;

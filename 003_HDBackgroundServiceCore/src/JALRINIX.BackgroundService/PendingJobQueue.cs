@@ -1,7 +1,6 @@
 namespace JALRINIX.BackgroundService
 {
     using JALRINIX;
-    using JALRINIX.DynamicObject;
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;

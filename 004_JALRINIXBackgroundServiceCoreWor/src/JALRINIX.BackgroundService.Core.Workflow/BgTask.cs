@@ -21,7 +21,7 @@ namespace JALRINIX.Workflow
                     Name="ReportIfError",
                     DefaultValue=true,
                     ValueType=typeof(bool),
-                    InputType=FormInputType.CheckBox,
+                    InputType=FormInputType.Checkbox,
                     Description="Report Error to Invoker to stop invoke context and report job failure"
                 },
                 new Param()
@@ -29,14 +29,14 @@ namespace JALRINIX.Workflow
                     Name="ReportIfSuccess",
                     DefaultValue=false,
                     ValueType=typeof(bool),
-                    InputType=FormInputType.CheckBox,
+                    InputType=FormInputType.Checkbox,
                     Description="Report Success to Invoker to stop invoke context and report job succeeded"
                 },
                 new Param()
                 {
                     Name="FinalFailure",
                     DefaultValue=false,
-                    InputType=FormInputType.CheckBox,
+                    InputType=FormInputType.Checkbox,
                     Description="Allow Invoker continue invoke context but job will be report failure finally"
                 }
 

@@ -22,7 +22,7 @@ namespace JALRINIX.Workflow
             Invoker = invoker;
             Results = new Dictionary<string, object>();
             State = GetOption("state", StartupState);
-            if(this.State== TaskState.Running )
+            if(this.State== TaskState.Processing )
             {
                 _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 // Store the task we're executing

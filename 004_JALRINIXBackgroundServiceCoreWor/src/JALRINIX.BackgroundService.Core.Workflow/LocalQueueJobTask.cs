@@ -19,13 +19,13 @@ namespace JALRINIX.Workflow
             _serviceProvider = serviceProvider;
         }
 
-        protected override IEnumerable<Station.ComponentModel.Param> GetParameterDefinitionInternal()
+        protected override IEnumerable<Param> GetParameterDefinitionInternal()
         {
-            return new List<Station.ComponentModel.Param>()
+            return new List<Param>()
             {
-                new Station.ComponentModel.Param(){ Name="input",Value="$SyncPending"},
-                new Station.ComponentModel.Param(){ Name="forJobDispatch",DefaultValue=false,ValueType=typeof(bool),InputType=JALRINIX.Station.ComponentModel.FormInputType.CheckBox},
-                new Station.ComponentModel.Param(){ Name="[count]",  DefaultValue="$ProcessedCount"}
+                new Param(){ Name="input",Value="$SyncPending"},
+                new Param(){ Name="forJobDispatch",DefaultValue=false,ValueType=typeof(bool),InputType=JALRINIX.Station.ComponentModel.FormInputType.Checkbox},
+                new Param(){ Name="[count]",  DefaultValue="$ProcessedCount"}
             };
         }
 
@@ -60,13 +60,13 @@ namespace JALRINIX.Workflow
                     }
                 }
                 Result("count", input.Count());
-                State = TaskState.Done;
+                State = TaskState.Succeeded;
             }
             catch (Exception ex)
             {
                 Logging(ex.Message, LogLevel.Error, TaskState.Pending, true);
                 Logging(ex.StackTrace, LogLevel.Trace, TaskState.Pending, true);
-                State = TaskState.Faulted;
+                State = TaskState.Failed;
                 Exception = ex;
                 Message = ex.Message;
             }

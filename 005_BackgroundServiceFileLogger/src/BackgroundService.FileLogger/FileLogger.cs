@@ -26,7 +26,7 @@ namespace JALRINIX.BackgroundService
 		{
 			this.Configs = options;
 			this.Tasks = new List<FileLoggerTask>();
-            var l = new FileLoggerTask(Configs) { SenderId = Guid.Empty, Description = "General", Options = new Dictionary<string, object>() { { "state", TaskState.scheduelable } } };
+            var l = new FileLoggerTask(Configs) { SenderId = Guid.Empty, Description = "General", Options = new Dictionary<string, object>() { { "state", TaskState.Processing } } };
             l.StartAsync((IInvoker)null, default);
             this.Tasks.Add(l);
 		}
@@ -42,7 +42,7 @@ namespace JALRINIX.BackgroundService
 
 		}
 
-		public async Task LoggingAsync(ILogSender sender, string message, LogLevel level, LogContextual contextual = LogContextual.NULL, string channel = null)
+		public async Task LoggingAsync(ILogSender sender, string message, LogLevel level, LogContextual contextual = LogContextual.Default, string channel = null)
 		{
 			await Task.Yield();
 			if (Configs.CurrentValue.Levels.Contains(level))
@@ -50,7 +50,7 @@ namespace JALRINIX.BackgroundService
 				var task = this.Tasks.Where(t => t.SenderId == sender.Id).FirstOrDefault();
 				if (task == null)
 				{
-					task = new FileLoggerTask(this.Configs) { Description = sender.Description, Options = new Dictionary<string, object>() { { "state", TaskState.scheduelable } }, SenderId = sender.Id };
+					task = new FileLoggerTask(this.Configs) { Description = sender.Description, Options = new Dictionary<string, object>() { { "state", TaskState.Processing } }, SenderId = sender.Id };
 					await task.StartAsync((IInvoker)null, default);
 					this.Tasks.Add(task);
 				}

@@ -1,7 +1,4 @@
 using JALRINIX.BackgroundService;
-using JALRINIX.BackgroundService.Jobs;
-using JALRINIX.Blazor;
-using JALRINIX.StaticFile;
 using JALRINIX.Station.Jobs;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -186,7 +183,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                     message = localizer["Service(s) stoped"].Value;
                 else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Stopping))
                     message = localizer["Service(s) stopping"].Value;
-                else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Unexpectedly))
+                else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.StoppedUnexpectedly))
                     message = localizer["Service(s) stoped unexpectedly"].Value;
                 else
                     message = localizer["Service(s) could not stop"].Value;
@@ -196,7 +193,7 @@ namespace JALRINIX.BackgroundService.Middlewares
             else
                 await serviceManager.StopAsync(CancellationToken.None);
 
-            await WriteJsonAsync(context, new { message = serviceManager.State == ServiceState.Stopped ? localizer["Server stoped"].Value : (serviceManager.State == ServiceState.Unexpectedly ? localizer["Server stoped unexpectedly"].Value : localizer["Server could not stop"].Value) });
+            await WriteJsonAsync(context, new { message = serviceManager.State == ServiceState.Stopped ? localizer["Server stoped"].Value : (serviceManager.State == ServiceState.StoppedUnexpectedly ? localizer["Server stoped unexpectedly"].Value : localizer["Server could not stop"].Value) });
         }
         private async Task RequestStopAsync(HttpContext context, BackgroundServiceManager serviceManager, IStringLocalizer localizer)
         {
@@ -210,7 +207,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                     message = localizer["Service(s) stoped."].Value;
                 else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Stopping))
                     message = localizer["Service(s) stoped accepting new jobs, but it will actually stop after the job is done."].Value;
-                else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Unexpectedly))
+                else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.StoppedUnexpectedly))
                     message = localizer["Service(s) stoped unexpectedly"].Value;
                 else
                     message = localizer["Service(s) could not stop"].Value;
@@ -220,7 +217,7 @@ namespace JALRINIX.BackgroundService.Middlewares
             else
                 await serviceManager.RequestStopServicesAsync(CancellationToken.None, serviceIds ?? new Guid[] { });
 
-            await WriteJsonAsync(context, new { message = serviceManager.State == ServiceState.Stopping ? localizer["The server stopped accepting new jobs, but it will actually stop after the job is done."].Value : serviceManager.State == ServiceState.Unexpectedly ? localizer["Server stoped unexpectedly"].Value : (serviceManager.State == ServiceState.Stopped ? localizer["Server stoped"].Value : localizer["Server could not stop"].Value) });
+            await WriteJsonAsync(context, new { message = serviceManager.State == ServiceState.Stopping ? localizer["The server stopped accepting new jobs, but it will actually stop after the job is done."].Value : serviceManager.State == ServiceState.StoppedUnexpectedly ? localizer["Server stoped unexpectedly"].Value : (serviceManager.State == ServiceState.Stopped ? localizer["Server stoped"].Value : localizer["Server could not stop"].Value) });
         }
         private async Task StartAsync(HttpContext context, BackgroundServiceManager serviceManager, IStringLocalizer localizer)
         {
@@ -228,7 +225,7 @@ namespace JALRINIX.BackgroundService.Middlewares
             if (serviceIds != null && serviceIds.Any(id => serviceManager.Id != id))
             {
                 await serviceManager.StartServicesAsync(CancellationToken.None, serviceIds.Where(id => serviceManager.Id != id).ToArray());
-                await WriteJsonAsync(context, new { message = serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.DoRequestRestart)) ? localizer["Service(s) started"].Value : localizer["Service(s) could not start"].Value });
+                await WriteJsonAsync(context, new { message = serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)) ? localizer["Service(s) started"].Value : localizer["Service(s) could not start"].Value });
             }
             else
                 await serviceManager.StartAsync(CancellationToken.None);
@@ -243,7 +240,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                 await serviceManager.RestartServicesAsync(CancellationToken.None, serviceIds.Where(id => serviceManager.Id != id).ToArray());
                 string message = "";
 
-                if (serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.DoRequestRestart)))
+                if (serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)))
                     message = localizer["Service(s) restarted"].Value;
                 else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Restarting))
                     message = localizer["Service(s) restart pending"].Value;
@@ -265,7 +262,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                 await serviceManager.RequestRestartServicesAsync(CancellationToken.None, serviceIds.Where(id => serviceManager.Id != id).ToArray());
                 await Task.Delay(1000);
                 string message;
-                if (serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.DoRequestRestart)))
+                if (serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)))
                     message = localizer["Service(s) restarted"].Value;
                 else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Restarting))
                     message = localizer["Service(s) restart pending"].Value;
@@ -376,7 +373,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                         Id = id,
                         Name = name,
                         Description = description,
-                        JobStatus = JALRINIX.Station.Jobs.JobStatus.Queued,
+                        JobStatus = JALRINIX.Station.Jobs.JobStatus.Pending,
                         Priority = priority
                     });
 

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
-using JALRINIX.Collections.Extensions;
 using JALRINIX.Station.Jobs.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

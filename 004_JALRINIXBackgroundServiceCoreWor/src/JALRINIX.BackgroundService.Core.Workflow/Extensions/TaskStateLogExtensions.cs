@@ -13,19 +13,19 @@ namespace JALRINIX.BackgroundService
         {
             switch(state)
             {
-                case JALRINIX.Workflow.TaskState.Done:
+                case JALRINIX.Workflow.TaskState.Succeeded:
                     return LogContextual.Success;
 
-                case JALRINIX.Workflow.TaskState.Faulted:
-                    return LogContextual.Error;
+                case JALRINIX.Workflow.TaskState.Failed:
+                    return LogContextual.Danger;
 
-                case JALRINIX.Workflow.TaskState.Running:
-                    return LogContextual.Preparing;
+                case JALRINIX.Workflow.TaskState.Processing:
+                    return LogContextual.Warning;
 
-                case JALRINIX.Workflow.TaskState.Waiting:
-                    return LogContextual.Pending;
+                case JALRINIX.Workflow.TaskState.Pending:
+                    return LogContextual.Active;
             }
-            return LogContextual.Information;
+            return LogContextual.Info;
         }
 
         public static void Logging( this ILogManager log,ILogSender sender,string message,LogLevel level ,JALRINIX.Workflow.TaskState state,string channel=null)

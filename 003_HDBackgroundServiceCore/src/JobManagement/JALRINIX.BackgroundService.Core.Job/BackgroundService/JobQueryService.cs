@@ -8,8 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
-using JALRINIX.BackgroundService.Core;
-using JALRINIX.BackgroundService.Core.Client;
 using JALRINIX.Station.Jobs;
 using JALRINIX.Station.Jobs.Stores;
 
@@ -77,7 +75,7 @@ public class JobQueryService : ScheduledService
                 // 超過 2 分鐘都還在滿負荷，可能是其他叢集的工作機still lock著，此情況等待再重新確認
                 if (diff > TimeSpan.FromMinutes(2))
                 {
-                    Logging($"Queue is full, queue size: {Pending.Size}", LogLevel.Warning, LogContextual.MetricOutput);
+                    Logging($"Queue is full, queue size: {Pending.Size}", LogLevel.Warning, LogContextual.Warning);
                 }
                 else
                 {
@@ -129,7 +127,7 @@ public class JobQueryService : ScheduledService
                 }
                 catch (Exception innerex)
                 {
-                    Status = ServiceStatus.Faulted;
+                    Status = ServiceStatus.Failed;
                     _logger.LogError(innerex, $"Error occurred query jobs");
 
                     await _jobReporter.JobProgressAsync(Id, default, 0, innerex.Message);
@@ -150,7 +148,7 @@ public class JobQueryService : ScheduledService
         {
             if (!_shutdown.IsCancellationRequested)
             {
-                _logger.LogError(e, $"Error occurred create scope JobManager. CancellationRequested={_shutdown.IsCancellationRequested}, StopPending={!(State == ServiceState.StopPending)}");
+                _logger.LogError(e, $"Error occurred create scope JobManager. CancellationRequested={_shutdown.IsCancellationRequested}, StopPending={!(State == ServiceState.Stopping)}");
                 return OperationResult.Failed(e);
             }
             else

@@ -43,7 +43,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
             var job = result.Item2;
             if (operationResult.Succeeded)
             {
-                return new RegisterResult
+                return new JALRINIX.BackgroundService.RegisterResult
                 { 
                     Succeeded = operationResult.Succeeded,
                     Message = operationResult.ToString(),

@@ -49,7 +49,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
                 {
                     webret = _localizer["Service(s) stoped"];
                 }
-                else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.StoppingPending))
+                else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.Stopping))
                 {
                     webret = _localizer["Service(s) stopping"];
                 }
@@ -88,7 +88,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
                 {
                     webret = _localizer["Service(s) stoped."];
                 }
-                else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.StoppingPending))
+                else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.Stopping))
                 {
                     webret = _localizer["Service(s) stoped accepting new jobs, but it will actually stop after the job is done."];
                 }
@@ -112,7 +112,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
                 return new ServiceActionResult
                 {
                     Message =
-                (BackgroundServiceManager.State == ServiceState.StoppingPending ? _localizer["The service stopped accepting new jobs, but it will actually stop after the job is done."] :
+                (BackgroundServiceManager.State == ServiceState.Stopping ? _localizer["The service stopped accepting new jobs, but it will actually stop after the job is done."] :
                 (BackgroundServiceManager.State == ServiceState.StoppedUnexpectedly ? _localizer["Service stoped unexpectedly"] :
                 (BackgroundServiceManager.State == ServiceState.Stopped ? _localizer["Service stoped"] : _localizer["Service {0}", (BackgroundServiceManager.State).DisplayValue()])))
                 };
@@ -154,7 +154,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
                 {
                     webret = _localizer["Service(s) restarted"];
                 }
-                else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.RequestedRestart))
+                else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.Restarting))
                 {
                     webret = _localizer["Service(s) restart pending"];
                 }
@@ -175,7 +175,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
                 {
                     Message =
                 (BackgroundServiceManager.State == ServiceState.Running ? _localizer["Service restarted"] :
-                (BackgroundServiceManager.State == ServiceState.RequestedRestart ? _localizer["Service restart pending"] : _localizer["Service {0}", (BackgroundServiceManager.State).DisplayValue()]))
+                (BackgroundServiceManager.State == ServiceState.Restarting ? _localizer["Service restart pending"] : _localizer["Service {0}", (BackgroundServiceManager.State).DisplayValue()]))
                 };
             }
         }
@@ -192,7 +192,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
                 {
                     webret = _localizer["Service(s) restarted"];
                 }
-                else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.RequestedRestart))
+                else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.Restarting))
                 {
                     webret = _localizer["Service(s) restart pending"];
                 }
@@ -214,7 +214,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
                 {
                     Message =
                 (BackgroundServiceManager.State == ServiceState.Running ? _localizer["Service restarted"] :
-                (BackgroundServiceManager.State == ServiceState.RequestedRestart ? _localizer["Service restart pending"] : _localizer["Service {0}", (BackgroundServiceManager.State).DisplayValue()]))
+                (BackgroundServiceManager.State == ServiceState.Restarting ? _localizer["Service restart pending"] : _localizer["Service {0}", (BackgroundServiceManager.State).DisplayValue()]))
                 };
             }
         }
@@ -268,7 +268,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
                 {
                     return new HttpResult { Succeeded = false, Message = "Not supported yet." };
                 }
-                if (BackgroundServiceManager.GetServerInfo().Services.Count(s => s.TemplateId == templateId && s.State == ServiceState.Running && s.Status == ServiceStatus.Idle) == 0)
+                if (BackgroundServiceManager.GetServerInfo().Services.Count(s => s.TemplateId == templateId && s.State == ServiceState.Running && s.Status == ServiceStatus.Waiting) == 0)
                 {
                     _logManager.Logging(BackgroundServiceManager, $"Service is busying or not handle job template {templateId}.", Microsoft.Extensions.Logging.LogLevel.Warning);
 
@@ -294,7 +294,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
         public HttpResult Ready(Guid templateId)
         {
             var server = BackgroundServiceManager.GetServerInfo();
-            var i = server.Services.Count(s => s.TemplateId == templateId && s.State == ServiceState.Running && s.Status == ServiceStatus.Idle);
+            var i = server.Services.Count(s => s.TemplateId == templateId && s.State == ServiceState.Running && s.Status == ServiceStatus.Waiting);
             if (i == 0)
             {
                 return new HttpResult { Succeeded = false, Message = $"Service is busying or not handle job template {templateId}." };

@@ -1,0 +1,13 @@
+using System;
+
+namespace JALRINIX.BackgroundService
+{
+    /// <summary>
+    /// Who writes a log line.
+    /// </summary>
+    public interface ILogSender
+    {
+        Guid Id { get; }
+        string Description { get; }
+    }
+}
