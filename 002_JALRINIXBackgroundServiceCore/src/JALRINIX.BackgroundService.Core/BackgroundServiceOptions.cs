@@ -22,7 +22,7 @@ namespace JALRINIX.BackgroundService
         public bool GCEvenstSupported { get; set; }
         public TimeSpan HeartbeatInterval { get; set; } = TimeSpan.FromSeconds(30);
         public List<SignalRBridgeOptions> SignalRBridges { get; set; } = new List<SignalRBridgeOptions>();
-        public VersionInfo VersionInfo { get; set; } = VersionInfo.Of(Assembly.GetEntryAssembly());
+        public VersionInfo VersionInfo { get; set; } = VersionInfo.Of(typeof(BackgroundServiceOptions).Assembly);
         public Dictionary<string, object> EnvironmentOptions { get; set; } = new Dictionary<string, object>();
     }
 }

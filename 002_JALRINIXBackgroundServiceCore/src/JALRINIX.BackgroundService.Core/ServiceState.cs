@@ -48,6 +48,10 @@ namespace JALRINIX.BackgroundService
         /// <summary>
         /// The service is restarting.
         /// </summary>
-        Restarting = 10
+        Restarting = 10,
+        /// <summary>
+        /// The service (a bridge) is connected to its peer.
+        /// </summary>
+        Connected = 11
     }
 }

@@ -7,18 +7,18 @@ namespace JALRINIX.BackgroundService
     {
         public static OperationResult MoveToTop<TJob, TId>(this IJobQueue<TJob> queue, TId id)
         {
-            return queue is IPrioritizedJobQueue<TJob, Guid> ? ((IPrioritizedJobQueue<TJob, Guid>)queue).MoveToTop(id) : OperationResult.Failed(message: "Not supported yet");
+            return queue is IPrioritizedJobQueue<TJob, Guid> ? ((IPrioritizedJobQueue<TJob, Guid>)queue).MoveToTop((Guid)(object)id) : OperationResult.Failed(message: "Not supported yet");
         }
 
 
         public static OperationResult MoveUp<TJob, TId>(this IJobQueue<TJob> queue, TId id)
         {
-            return queue is IPrioritizedJobQueue<TJob, Guid> ? ((IPrioritizedJobQueue<TJob, Guid>)queue).MoveUp(id) : OperationResult.Failed(message: "Not supported yet");
+            return queue is IPrioritizedJobQueue<TJob, Guid> ? ((IPrioritizedJobQueue<TJob, Guid>)queue).MoveUp((Guid)(object)id) : OperationResult.Failed(message: "Not supported yet");
         }
 
         public static OperationResult MoveTo<TJob, TId>(this IJobQueue<TJob> queue, TId id, int index)
         {
-            return queue is IPrioritizedJobQueue<TJob, Guid> ? ((IPrioritizedJobQueue<TJob, Guid>)queue).MoveTo(id, index) : OperationResult.Failed(message: "Not supported yet");
+            return queue is IPrioritizedJobQueue<TJob, Guid> ? ((IPrioritizedJobQueue<TJob, Guid>)queue).MoveTo((Guid)(object)id, index) : OperationResult.Failed(message: "Not supported yet");
         }
     }
 }

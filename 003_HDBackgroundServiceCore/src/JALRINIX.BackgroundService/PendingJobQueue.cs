@@ -295,7 +295,7 @@ namespace JALRINIX.BackgroundService
             {
                 lock (_jobs)
                 {
-
+                    var ordered = GetJobs(); _jobs.Clear(); _jobs.AddRange(ordered);
                     var index = _jobs.IndexOf(job);
                     if (index > 0)
                     {
@@ -321,10 +321,11 @@ namespace JALRINIX.BackgroundService
         public OperationResult MoveTo(Guid id, int index)
         {
             var job = _jobs.FirstOrDefault(j => j.Id == id);
-            if (job != null)
+            if (job != null && index >= 0 && index < _jobs.Count)
             {
                 lock (_jobs)
                 {
+                    var ordered = GetJobs(); _jobs.Clear(); _jobs.AddRange(ordered);
                     if (index >= 0)
                     {
                         var upper_priority = _jobs[index].Priority;

@@ -85,17 +85,24 @@ namespace JALRINIX.BackgroundService
             _logManager.Logging(this, message, level, contextual, channel);
         }
 
-        public virtual Task StartAsync(CancellationToken cancellationToken)
+        public virtual async Task StartAsync(CancellationToken cancellationToken)
         {
             if (_executing != null && !_executing.IsCompleted)
             {
-                return Task.CompletedTask;
+                if (State != ServiceState.Stopping)
+                {
+                    return;
+                }
+                await _executing;
             }
             _shutdown = new CancellationTokenSource();
             _requested = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
             State = ServiceState.Starting;
-            _executing = Task.Run(() => RunAsync(_shutdown.Token));
-            return Task.CompletedTask;
+            var schedule = ScheduleOptions ?? new ScheduledServiceOptions();
+            NextProcessing = DateTimeOffset.Now + (schedule.StartupType == StartupType.Delayed ? schedule.StartupDelay : TimeSpan.Zero);
+            Status = ServiceStatus.Waiting;
+            State = ServiceState.Running;
+            _executing = Task.Run(() => RunAsync(schedule, _shutdown.Token));
         }
 
         public virtual async Task StopAsync(CancellationToken cancellationToken)
@@ -128,12 +135,8 @@ namespace JALRINIX.BackgroundService
             }
         }
 
-        private async Task RunAsync(CancellationToken token)
+        private async Task RunAsync(ScheduledServiceOptions schedule, CancellationToken token)
         {
-            var schedule = ScheduleOptions ?? new ScheduledServiceOptions();
-            NextProcessing = DateTimeOffset.Now + (schedule.StartupType == StartupType.Delayed ? schedule.StartupDelay : TimeSpan.Zero);
-            Status = ServiceStatus.Waiting;
-            State = ServiceState.Running;
             try
             {
                 while (!token.IsCancellationRequested)

@@ -47,7 +47,11 @@ namespace JALRINIX.BackgroundService
                 {
                     parent = parent[names[i]] as JObject ?? (JObject)(parent[names[i]] = new JObject());
                 }
-                parent[names[names.Length - 1]] = JObject.FromObject(value);
+                var section = parent[names[names.Length - 1]] as JObject ?? (JObject)(parent[names[names.Length - 1]] = new JObject());
+                foreach (var property in JObject.FromObject(value).Properties())
+                {
+                    section[property.Name] = property.Value;
+                }
                 await File.WriteAllTextAsync(_file, root.ToString(Formatting.Indented));
                 (_configuration as IConfigurationRoot)?.Reload();
                 return OperationResult.Success;

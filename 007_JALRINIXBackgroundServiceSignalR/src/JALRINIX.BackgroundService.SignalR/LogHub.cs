@@ -82,6 +82,8 @@ namespace JALRINIX.BackgroundService
 
         public Task JobDequeuedAsync(Guid id, System.Guid typeId, string jobId) => Clients.Others.JobDequeuedAsync(id, typeId, jobId);
 
+        public Task JobQueueChangedAsync(Guid id, System.Guid typeId, string jobId) => Clients.Others.JobQueueChangedAsync(id, typeId, jobId);
+
         public Task JobProgressAsync(Guid id, string jobId, int progress, string message = "")
         {
             return Clients.Others.JobProgressAsync(id, jobId, progress, message);

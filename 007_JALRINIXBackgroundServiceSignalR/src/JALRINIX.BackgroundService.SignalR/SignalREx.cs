@@ -42,6 +42,7 @@ namespace Microsoft.Extensions.DependencyInjection
                 builder.Services.AddSingleton<ServiceClient>();
                 builder.Services.AddSingleton<ISignalRHandler>(s => s.GetRequiredService<ServiceClient>());
                 builder.Services.AddSingleton<IServiceClient>(s => s.GetRequiredService<ServiceClient>());
+                builder.Services.AddSingleton<IServiceNotification>(s => s.GetRequiredService<ServiceClient>());
             }
             else
             {

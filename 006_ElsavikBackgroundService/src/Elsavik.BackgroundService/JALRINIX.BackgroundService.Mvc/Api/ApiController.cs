@@ -330,7 +330,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
         }
 
         [HttpPost]
-        public async Task<OperationResult> UpdateEnvironmentOptionsAsync(IDictionary<string, object> options)
+        public async Task<OperationResult> UpdateEnvironmentOptionsAsync([FromBody] IDictionary<string, object> options)
         {
             return await _optionAccessor.UpdateOptionsAsync(o =>
             {
