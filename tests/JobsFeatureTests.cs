@@ -8,14 +8,24 @@ using Xunit;
 
 namespace JALRINIX.Backend.Tests;
 
+/// <summary>The program without its job query and distribution, so that nothing else touches the jobs.</summary>
+public class QuietFactory : BackendFactory
+{
+    public QuietFactory()
+    {
+        Settings["BackgroundService:File:Services:0:Options:Scheduled:StartupType"] = "Manual";
+        Settings["BackgroundService:File:Services:1:Options:Scheduled:StartupType"] = "Manual";
+    }
+}
+
 /// <summary>
 /// The jobs feature managers through the real stores, on the SQL Server stand-in.
 /// </summary>
-public class JobsFeatureTests : IClassFixture<BackendFactory>
+public class JobsFeatureTests : IClassFixture<QuietFactory>
 {
-    private readonly BackendFactory _factory;
+    private readonly QuietFactory _factory;
 
-    public JobsFeatureTests(BackendFactory factory) => _factory = factory;
+    public JobsFeatureTests(QuietFactory factory) => _factory = factory;
 
     internal static async Task<JobTemplate> AddTemplateAsync(IServiceProvider services, string name, bool manual = false)
     {

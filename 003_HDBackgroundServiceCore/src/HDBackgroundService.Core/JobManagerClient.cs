@@ -87,7 +87,7 @@ namespace JALRINIX.BackgroundService
                 {
                     state = state.IntValue(),
                     status = status.IntValue(),
-                    message = log
+                    log
                 }), Encoding.UTF8, "application/json");
 
                 var response = await client.PostAsync(_optionMonitor, $"/BgService/ServerApi/{id}/PutJobState", content, (message) =>
