@@ -4,6 +4,7 @@ using JALRINIX.BackgroundService.Mvc;
 using JALRINIX.BackgroundService.SignalR;
 using JALRINIX.Station;
 using JALRINIX.Station.Security;
+using JALRINIX.Workflow;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,6 +43,7 @@ services.AddLogWriters(backgroundService.GetSection("Logging"))
     .WriteLogToSignalR();
 
 builder.Services.AddWfBaseTasks(builder.Configuration);
+builder.Services.AddTransient<ITask, LocalQueueJobTask>();
 
 var knownOrigins = builder.Configuration.GetSection("KnownOrigins").Get<string[]>() ?? new string[0];
 builder.Services.AddCors(options => options.AddPolicy("knownOrigins",

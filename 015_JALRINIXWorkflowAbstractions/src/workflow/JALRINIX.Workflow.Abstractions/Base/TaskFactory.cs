@@ -32,7 +32,7 @@ namespace JALRINIX.Workflow
         {
             var type = _cache.GetOrCreate<IEnumerable<Type>>($"{typeof(TaskFactory).FullName}.Types",
                 TypesFactory).FirstOrDefault(t => t.FullName == fullName);
-            var t1 = type != null ? GetTask(type) : _serviceProvider.GetServices<ITask>().FirstOrDefault(t => t.GetType().FullName == fullName);
+            var t1 = (type != null ? GetTask(type) : null) ?? _serviceProvider.GetServices<ITask>().FirstOrDefault(t => t.GetType().FullName == fullName);
             return t1;
         }
         public ITask GetTask(Type type)
