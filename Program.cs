@@ -48,9 +48,14 @@ builder.Services.AddTransient<ITask, LocalQueueJobTask>();
 var knownOrigins = builder.Configuration.GetSection("KnownOrigins").Get<string[]>() ?? new string[0];
 builder.Services.AddCors(options => options.AddPolicy("knownOrigins",
     policy => policy.WithOrigins(knownOrigins).AllowAnyHeader().AllowAnyMethod().AllowCredentials()));
-builder.Services.AddControllers(options => options.Conventions.Add(new AsyncActionNameConvention())).AddNewtonsoftJson();
+var mvc = builder.Services.AddControllersWithViews(options => options.Conventions.Add(new AsyncActionNameConvention())).AddNewtonsoftJson();
 builder.Services.AddSignalR().AddNewtonsoftJsonProtocol();
 builder.Services.AddHealthChecks().AddCheck<BridgeHealthCheck>("bridges");
+
+// The Station2 module, after the features it depends on (HDStation2_Data, HDStation2_SqlServer).
+builder.Services.AddHDStation2Data(builder.Configuration).AddHDStation2SqlServer(builder.Configuration);
+var station2 = new JALRINIX.Station2.Api.Features.Startup();
+station2.ConfigureServices(builder.Services, mvc, builder.Configuration);
 
 var app = builder.Build();
 
@@ -60,6 +65,7 @@ app.MapHub<LogHub>(ServiceClient1.HubPath);
 app.MapHealthChecks("/health");
 app.MapControllerRoute("areaById", "{area:exists}/{controller}/{id:guid}/{action}");
 app.MapControllerRoute("area", "{area:exists}/{controller}/{action}/{id?}");
+station2.Configure(app, app, app.Environment);
 app.UseEndpoints(endpoints => { });
 app.UseBgserviceApiMiddleware();
 app.AddBackgroundServiceEventHandlers();

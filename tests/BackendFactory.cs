@@ -29,6 +29,7 @@ public class BackendFactory : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:Jobs", $"Database={Path.Combine(Folder, "jobs")}");
+        builder.UseSetting("ConnectionStrings:Station2", $"Database={Path.Combine(Folder, "station2")}");
         builder.UseSetting("SettingsFile", Path.Combine(Folder, "settings.json"));
         builder.UseSetting("BackgroundService:ServiceId", ServerId.ToString());
         builder.UseSetting("BackgroundService:SelfEndpoint", Url);

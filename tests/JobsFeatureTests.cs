@@ -27,12 +27,12 @@ public class JobsFeatureTests : IClassFixture<QuietFactory>
 
     public JobsFeatureTests(QuietFactory factory) => _factory = factory;
 
-    internal static async Task<JobTemplate> AddTemplateAsync(IServiceProvider services, string name, bool manual = false)
+    internal static async Task<JobTemplate> AddTemplateAsync(IServiceProvider services, string name, bool manual = false, Guid id = default)
     {
         var (typeResult, type) = await services.GetRequiredService<IJobTypeStore>().AddAsync(new JobType { Name = "Workflow" });
         typeResult.ThrowIfNotSuccess();
         var (result, template) = await services.GetRequiredService<JobTemplateManager>()
-            .AddAsync(new JobTemplate { Name = name, Description = name, JobTypeId = type.Id, ManualEnabled = manual, SerializedData = "{}" });
+            .AddAsync(new JobTemplate { Id = id, Name = name, Description = name, JobTypeId = type.Id, ManualEnabled = manual, SerializedData = "{}" });
         result.ThrowIfNotSuccess();
         return template;
     }

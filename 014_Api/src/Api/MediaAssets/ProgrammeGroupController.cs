@@ -1,6 +1,5 @@
 using HDStation2.Data;
 using HDStation2.Models;
-using HDStation2.Enums;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;

@@ -1,4 +1,3 @@
-using JALRINIX.Core.Extensions;
 using JALRINIX.Data;
 using JALRINIX.Station.Jobs;
 using JALRINIX.Station.Jobs.Stores;
@@ -179,7 +178,7 @@ namespace JALRINIX.Station2.Features.Sync
                         Description = syncType,
                         JobTemplateId = _options.SyncJobTemplates[syncType]
                     };
-                });
+                }).ToList();
 
                 foreach(var s in syncDatas)
                 {

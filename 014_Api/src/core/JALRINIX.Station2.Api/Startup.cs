@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Configuration;
 using JALRINIX.Station.Modularity.Cms;
 using Microsoft.AspNetCore.Authorization;
-using JALRINIX.Station.Routing.ConstraintTypes;
 using Microsoft.AspNetCore.Routing.Constraints;
 using JALRINIX.Station.Mvc.Modularity;
 using JALRINIX.Station.Sync.Api;

@@ -72,7 +72,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
     }
 
 
-    [HttpPost( "[action]" )]
+    [HttpPost( "[area]/[controller]/[action]" )]
     public async Task<IActionResult> UpdateOrCreateAsync( [FromBody] MasterClip model )
     {
       if (_readOnly)

@@ -70,7 +70,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
     }
 
 
-    [HttpPost( "[action]" )]
+    [HttpPost( "[area]/[controller]/[action]" )]
     public async Task<IActionResult> UpdateOrCreateAsync( [FromBody] Sector model )
     {
       if (ReadOnly)

@@ -2,9 +2,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using JALRINIX;
 using JALRINIX.Data;
-using JALRINIX.Station.Mvc;
-using JALRINIX.Station.Space.Abstractions;
-using JALRINIX.Station.Sync.Abstractions;
 using JALRINIX.Station.Sync.Api;
 using HDStation2.Data;
 using Kendo.Mvc.Extensions;
@@ -141,7 +138,7 @@ namespace HDStation2.Services.Api
         /// Updates or create the infortape
         /// </summary>
         /// <param name="model">The Infortape values to insert or update</param>
-        [HttpPost("[action]")]
+        [HttpPost("[area]/[controller]/[action]")]
         public async Task<IActionResult> UpdateOrCreateAsync([FromBody] Infortape model)
         {
             // return failed result while in readonly mode

@@ -1,0 +1,11 @@
+namespace JALRINIX.Station.Contents
+{
+    public enum ActivityState
+    {
+        Unknown,
+        Waiting,
+        Doing,
+        Done,
+        Error
+    }
+}

@@ -1,0 +1,8 @@
+namespace JALRINIX.Station.Contents
+{
+    public enum MediaStatus
+    {
+        Missing,
+        Ready
+    }
+}

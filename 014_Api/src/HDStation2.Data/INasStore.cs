@@ -1,0 +1,8 @@
+using JALRINIX.Data;
+
+namespace HDStation2.Data
+{
+    public interface INasStore : IStore<Nas, int>
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace JALRINIX.Station.MediaAssets
+{
+    public enum AccessType
+    {
+        Http,
+        Tcp
+    }
+}
