@@ -14,7 +14,13 @@ namespace SqlServer.StandIn
             sql = Regex.Replace(sql, @"(?<![\w\]\.""])\w+\.\[(\w+)\]", "[$1]");
             sql = Regex.Replace(sql, @"\bDATEADD\(\s*(\w+)\s*,", "DATEADD('$1',", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bJSON_MODIFY\(", "json_set(", RegexOptions.IgnoreCase);
-            return Regex.Replace(sql, @"\bJSON_QUERY\(", "json(", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bJSON_QUERY\(", "json(", RegexOptions.IgnoreCase);
+            // TOP n is asked of scalar subqueries here, which give their first row anyway.
+            sql = Regex.Replace(sql, @"\bselect\s+top\s*\(?\s*\d+\s*\)?\s", "select ", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bconvert\(\s*n?(var)?char\(\w+\)\s*,", "CONVERT_TEXT(", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bisnull\(", "ifnull(", RegexOptions.IgnoreCase);
+            // String concatenation: + next to a string literal.
+            return Regex.Replace(sql, @"'\s*\+|\+\s*'", m => m.Value.StartsWith("'") ? "'||" : "||'");
         }
 
         public static object Value(object value)

@@ -20,6 +20,7 @@ namespace SqlServer.StandIn
             sqlite.CreateFunction<string, double, long, long>("DATEADD", TSql.DateAdd, isDeterministic: true);
             sqlite.CreateFunction("newid", () => Guid.NewGuid().ToString().ToUpperInvariant());
             sqlite.CreateFunction("newsequentialid", () => Guid.NewGuid().ToString().ToUpperInvariant());
+            sqlite.CreateFunction<object, string>("CONVERT_TEXT", value => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), isDeterministic: true);
 
             var key = connection.ConnectionString + "|" + eventData.Context?.GetType().FullName;
             if (eventData.Context != null && Created.TryAdd(key, true))

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using JALRINIX.Data;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 
 namespace HDStation2.Data
@@ -25,7 +24,8 @@ namespace HDStation2.Data
 
         public Task<string> GetExtendedPropertiesAsSerialized(long id, string queryString)
         {
-            return DbContext.Database.SqlQueryRaw<string>("select (" + queryString + ") as [Value]", new SqlParameter("@id", id))
+            var sql = "select (" + queryString.Replace("{", "{{").Replace("}", "}}").Replace("@id", "{0}") + ") as [Value]";
+            return DbContext.Database.SqlQueryRaw<string>(sql, id)
                 .FirstOrDefaultAsync(CancellationToken);
         }
 
