@@ -18,6 +18,7 @@ public class MediaFactory : QuietFactory
         Settings["JALRINIX:Station2:Data:ThumbnailDataPath"] = "th";
         Settings["ExtendedColumns:0"] = "Code";
         Settings["ExtendedColumns:1"] = "Comment";
+        Settings["JALRINIX:Station2:Data:LowresFileTypes:0"] = "4";
     }
 
     public Task<Infortape> ClipAsync() => _seeded ??= SeedAsync();
@@ -28,7 +29,7 @@ public class MediaFactory : QuietFactory
         var db = scope.ServiceProvider.GetRequiredService<Station2DbContext>();
         db.AddRange(new Nas { NasId = 1, Name = "nas1", HomeDir = "http://nas1/media", UncHome = "//nas1/media", LowresDir = "low", HighresDir = "high" },
             new Nas { NasId = 2, Name = "nas2", HomeDir = "http://nas2/media", UncHome = "//nas2/media", LowresDir = "low", HighresDir = "high" },
-            new InfortapeFileType { Id = 1, Name = "highres", DataPath = "hi" }, new InfortapeFileType { Id = 3, Name = "preview", DataPath = "lo" },
+            new InfortapeFileType { Id = 1, Name = "highres", DataPath = "hi" }, new InfortapeFileType { Id = 3, Name = "preview", DataPath = "lo" }, new InfortapeFileType { Id = 4, Name = "proxy", DataPath = "px" },
             new InfortapeFileType { Id = 5, Name = "xml", DataPath = "xml" }, new InfortapeFileType { Id = 6, Name = "thumbnail", DataPath = "th" });
         var sector = new Sector { ExternalCode = "VTV1", Name = "Channel one" };
         var type = new ClipType { ShortName = "NEWS", Description = "News" };
@@ -41,7 +42,7 @@ public class MediaFactory : QuietFactory
         db.AddRange(clip, new Infortape { Code = "C001", Name = "Clip again", CreateDate = new DateTime(2026, 1, 2) }, new Infortape { Code = "C003", Name = "Clip three", CreateDate = new DateTime(2026, 1, 3) });
         await db.SaveChangesAsync();
         var work = new NodeWork { NodeKey = "sx", NodeWorkName = "Censor SX", ConditionsWait = 0, ConditionsDone = 2 };
-        db.AddRange(new InfortapeFile { IdClip = clip.IdClip, FileType = 3, FileName = "c001-low.mp4", NasId = 3 },
+        db.AddRange(new InfortapeFile { IdClip = clip.IdClip, FileType = 4, FileName = "c001-low.mp4", NasId = 3 },
             new Story { Title = "Story one", Content = "text", MediaId = clip.IdClip },
             new NodeWorkCheck { PostId = clip.IdClip, NodeWork = work, CheckStatus = 2, Comment = "ok", Checker = new Checker { UserName = "alice" } });
         await db.SaveChangesAsync();
@@ -91,6 +92,8 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
 
         await _client.PostJsonAsync("/MediaAssets/Programme/UpdateOrCreate", new { Id = (Guid)created["id"], Code = "L-N/1", Name = "Late news" });
         Assert.Equal("L_N_1", (string)(await _client.GetJsonAsync($"/MediaAssets/Programme/ReadBySyncId/{created["id"]}"))["code"]);
+        var noChannel = (await _client.PostJsonAsync("/MediaAssets/Programme/UpdateOrCreate", new { Code = "NOCH", Name = "No channel" }))["data"];
+        Assert.Equal(JTokenType.Null, (await _client.GetJsonAsync($"/MediaAssets/Programme/ReadBySyncId/{noChannel["id"]}"))["channel"].Type);
     }
 
     [Fact]
@@ -101,6 +104,7 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         var page = await _client.GetJsonAsync("/MediaAssets/Content/Read?page=2&pageSize=2&sort=Name-desc");
         Assert.True((int)page["total"] >= 3);
         Assert.Equal("Clip again", (string)(await _client.GetJsonAsync("/MediaAssets/Content/Read?page=1&pageSize=1&sort=Name-asc&filter=Code~eq~'C001'"))["data"][0]["name"]);
+        Assert.Equal(2, (int)(await _client.GetJsonAsync("/MediaAssets/Content/Read?filter=Name~startswith~'Clip'~and~(Code~eq~'C003'~or~Name~eq~'Clip one')"))["total"]);
         Assert.Equal(new[] { "Clip three", "Clip again", "Clip one" }, (await _client.GetJsonAsync("/MediaAssets/Content/Read?filter=Code~startswith~'C00'&sort=Code-desc~Name-asc"))["data"].Select(c => (string)c["name"]));
 
         var read = (await _client.GetJsonAsync($"/MediaAssets/Content/ReadBySyncId/{clip.SyncId}"))["data"];
@@ -128,11 +132,12 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
     public async Task Assets_split_lowres_and_highres_by_file_type_fall_back_to_the_clip_and_take_the_duration_of_the_timecodes()
     {
         var clip = await _factory.ClipAsync();
-        var assets = (await _client.GetJsonAsync($"/MediaAssets/Asset/GetAssetsBySyncId?id={clip.SyncId}&types=1&types=3&types=6"))["data"];
+        var assets = (await _client.GetJsonAsync($"/MediaAssets/Asset/GetAssetsBySyncId?id={clip.SyncId}&types=1&types=3&types=6&types=4"))["data"];
         var highres = assets.Single(a => (int)a["fileType"] == 1);
         Assert.Equal(("c001.mxf", 2, 1000L, 60040.0), ((string)highres["fileName"], (int)highres["assetType"], (long)highres["fileSize"], (double)highres["duration"]));
         Assert.Equal(new[] { "http://nas1/media/high", "//nas1/media/high" }, highres["locationEndPoints"].Select(e => (string)e["path"]));
-        var lowres = assets.Single(a => (int)a["fileType"] == 3);
+        Assert.Equal(2, (int)assets.Single(a => (int)a["fileType"] == 3)["assetType"]);
+        var lowres = assets.Single(a => (int)a["fileType"] == 4);
         Assert.Equal(("c001-low.mp4", 1, 0.0), ((string)lowres["fileName"], (int)lowres["assetType"], (double)lowres["duration"]));
         Assert.Equal(4, lowres["locationEndPoints"].Count());
         Assert.Equal("http://nas1/media/th", (string)assets.Single(a => (int)a["fileType"] == 6)["locationEndPoints"][0]["path"]);

@@ -1,6 +1,7 @@
 // Stand-in for Kendo UI for ASP.NET Core: reads page, pageSize, sort ("Name-asc~Code-desc") and filter
-// ("Name~contains~'ab'~and~Id~gt~3") from the query or the form.
+// ("Name~contains~'ab'~and~(Id~gt~3~or~Id~lt~1)") from the query or the form.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
@@ -29,23 +30,43 @@ namespace Kendo.Mvc.UI
                     SortDirection = parts.Length > 1 && parts[1] == "desc" ? ListSortDirection.Descending : ListSortDirection.Ascending
                 });
             }
-            foreach (var filter in Regex.Split(Value("filter") ?? "", "~and~").Where(f => f.Length > 0))
+            var filter = Group(new Queue<string>(Regex.Matches(Value("filter") ?? "", @"'(?:[^']|'')*'|[()]|[^~()']+").Select(t => t.Value)));
+            if (filter.FilterDescriptors.Count > 0)
             {
-                var m = Regex.Match(filter.Trim('(', ')'), @"^(?<member>[\w.]+)~(?<op>\w+)~(?<value>.*)$");
-                if (m.Success)
+                request.Filters.Add(filter);
+            }
+            bindingContext.Result = ModelBindingResult.Success(request);
+            return Task.CompletedTask;
+        }
+
+        // Conditions ("Member~operator~value") joined by "and" or "or", a group in parentheses as one condition.
+        private static FilterDescriptor Group(Queue<string> tokens)
+        {
+            var group = new FilterDescriptor { LogicalOperator = "and", FilterDescriptors = new List<FilterDescriptor>() };
+            while (tokens.TryDequeue(out var token) && token != ")")
+            {
+                if (token == "(")
                 {
-                    var text = m.Groups["value"].Value;
-                    request.Filters.Add(new FilterDescriptor
+                    group.FilterDescriptors.Add(Group(tokens));
+                }
+                else if (token == "and" || token == "or")
+                {
+                    group.LogicalOperator = token;
+                }
+                else if (tokens.Count >= 2)
+                {
+                    var op = tokens.Dequeue();
+                    var text = tokens.Dequeue();
+                    group.FilterDescriptors.Add(new FilterDescriptor
                     {
-                        Member = m.Groups["member"].Value,
-                        Operator = m.Groups["op"].Value,
+                        Member = token,
+                        Operator = op,
                         Value = text.StartsWith("'") ? text.Trim('\'').Replace("''", "'")
                             : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : text
                     });
                 }
             }
-            bindingContext.Result = ModelBindingResult.Success(request);
-            return Task.CompletedTask;
+            return group;
         }
     }
 }

@@ -46,13 +46,23 @@ namespace Kendo.Mvc.Extensions
         private static Expression<Func<T, bool>> Filter<T>(FilterDescriptor filter)
         {
             var parameter = Expression.Parameter(typeof(T));
+            return Expression.Lambda<Func<T, bool>>(Condition(parameter, filter), parameter);
+        }
+
+        private static Expression Condition(Expression parameter, FilterDescriptor filter)
+        {
+            if (filter.FilterDescriptors != null)
+            {
+                Func<Expression, Expression, Expression> join = filter.LogicalOperator == "or" ? Expression.OrElse : Expression.AndAlso;
+                return filter.FilterDescriptors.Select(f => Condition(parameter, f)).Aggregate(join);
+            }
             var member = Member(parameter, filter.Member);
             var type = Nullable.GetUnderlyingType(member.Type) ?? member.Type;
             var value = Expression.Constant(filter.Value == null ? null
                 : type.IsEnum ? Enum.Parse(type, filter.Value.ToString(), true)
                 : type == typeof(Guid) ? Guid.Parse(filter.Value.ToString())
                 : Convert.ChangeType(filter.Value, type, System.Globalization.CultureInfo.InvariantCulture), member.Type);
-            Expression body = filter.Operator switch
+            return filter.Operator switch
             {
                 "eq" => Expression.Equal(member, value),
                 "neq" => Expression.NotEqual(member, value),
@@ -64,7 +74,6 @@ namespace Kendo.Mvc.Extensions
                     filter.Operator == "contains" ? "Contains" : filter.Operator == "startswith" ? "StartsWith" : "EndsWith", null, value),
                 _ => throw new NotSupportedException("Filter operator " + filter.Operator)
             };
-            return Expression.Lambda<Func<T, bool>>(body, parameter);
         }
     }
 }

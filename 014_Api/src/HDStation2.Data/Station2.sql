@@ -20,7 +20,7 @@ CREATE TABLE [MasterClip] (
     [ShortName] nvarchar(max) NULL,
     [Name] nvarchar(max) NULL,
     [ExternalCode] nvarchar(max) NULL,
-    [SectorId] int NOT NULL REFERENCES [Sector] ([Id]),
+    [SectorId] int NULL REFERENCES [Sector] ([Id]),
     [TypeId] int NOT NULL REFERENCES [ClipType] ([Id])
 );
 

@@ -12,7 +12,7 @@ namespace HDStation2.Data
         public int PreviewFileType { get; set; } = 3;
         public int XmlFileType { get; set; } = 5;
         public int ThumbnailFileType { get; set; } = 6;
-        public int[] LowresFileTypes { get; set; } = new[] { 3 };
+        public int[] LowresFileTypes { get; set; } = new int[0];
         public int ThumbnailDefaultNasId { get; set; }
         public string ThumbnailDataPath { get; set; } = "";
 

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using Newtonsoft.Json;
 
 namespace HDStation2
 {
@@ -15,8 +16,12 @@ namespace HDStation2
         public string ShortName { get; set; }
         public string Name { get; set; }
         public string ExternalCode { get; set; }
-        public int SectorId { get; set; }
-        [ForeignKey(nameof(SectorId))]
+        /// <summary>The channel's id, 0 for a programme without a channel (<see cref="ChannelId"/> is then null).</summary>
+        [NotMapped]
+        public int SectorId { get => ChannelId ?? 0; set => ChannelId = value > 0 ? value : null; }
+        [Column(nameof(SectorId)), JsonIgnore]
+        public int? ChannelId { get; set; }
+        [ForeignKey(nameof(ChannelId))]
         public virtual Sector Sector { get; set; }
         public int TypeId { get; set; }
         [ForeignKey(nameof(TypeId))]
