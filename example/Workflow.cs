@@ -1,7 +1,6 @@
 // The README's example: a small workflow run by a minimal invoker (the workflow engine that hands the tasks an
 // invoker is not in this code). Run it in this folder: dotnet run Workflow.cs
 #:project ../JALRINIX.Backend.csproj
-#:property SqlServer=stub
 #:property Nullable=disable
 #:property PublishAot=false
 using JALRINIX.Workflow;

@@ -132,6 +132,7 @@ public class HostTests : IClassFixture<HostFactory>
         Assert.True((bool)updated["succeeded"], (string)updated["message"]);
         var saved = JObject.Parse(File.ReadAllText(Path.Combine(_factory.Folder, "settings.json")));
         Assert.Equal("north", (string)saved["BackgroundService"]["EnvironmentOptions"]["Region"]);
+        Assert.Null(saved["BackgroundService"]["VersionInfo"]);
         await Http.WaitForAsync(async () =>
             _factory.Services.GetRequiredService<Microsoft.Extensions.Options.IOptionsMonitor<BackgroundServiceOptions>>().CurrentValue.EnvironmentOptions.GetOption<string>("Region") == "north");
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Newtonsoft.Json;
 
 namespace JALRINIX.BackgroundService
 {
@@ -22,6 +23,8 @@ namespace JALRINIX.BackgroundService
         public bool GCEvenstSupported { get; set; }
         public TimeSpan HeartbeatInterval { get; set; } = TimeSpan.FromSeconds(30);
         public List<SignalRBridgeOptions> SignalRBridges { get; set; } = new List<SignalRBridgeOptions>();
+        /// <summary>The running build's, never read from nor written to the settings file.</summary>
+        [JsonIgnore]
         public VersionInfo VersionInfo { get; set; } = VersionInfo.Of(typeof(BackgroundServiceOptions).Assembly);
         public Dictionary<string, object> EnvironmentOptions { get; set; } = new Dictionary<string, object>();
     }

@@ -69,10 +69,11 @@ namespace JALRINIX.BackgroundService
             {
                 return;
             }
-            State = ServiceState.Starting;
             try
             {
+                // Registers the host (UseDbAccess) before its Starting event is reported.
                 _services ??= await BuildServicesAsync();
+                State = ServiceState.Starting;
                 foreach (var service in _services.Where(s => (s as ScheduledService)?.ScheduleOptions?.StartupType != StartupType.Manual))
                 {
                     await service.StartAsync(cancellationToken);
