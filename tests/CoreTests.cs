@@ -37,6 +37,9 @@ public class CoreTests
         var byNumber = new SuccessTask { Options = new Dictionary<string, object> { ["state"] = 2L } };
         await byNumber.StartAsync(null);
         Assert.Equal(TaskState.Processing, byNumber.State);
+
+        var referenced = new Dictionary<string, object> { ["Dir"] = "/media/$(Name)", ["Name"] = "a" };
+        Assert.Equal("in /media/a", byNumber.GetReplacedOption("in #{Dir}", referenced, @"#\{(?<name>\w+)\}"));
     }
 
     [Fact]

@@ -58,6 +58,9 @@ public class HostTests : IClassFixture<HostFactory>
         Assert.Equal("Service(s) restarted", (string)(await _client.PostJsonAsync($"/BgService/Api/RequestRestart?serviceIds={query}"))["message"]);
         Assert.Equal("Service(s) stoped", (string)(await _client.PostJsonAsync($"/BgService/Api/Stop?serviceIds={query}"))["message"]);
         Assert.Equal("Service(s) restarted", (string)(await _client.PostJsonAsync($"/BgService/Api/Restart?serviceIds={query}"))["message"]);
+        var middleware = $"/bgservice/api/{_factory.ServerId}/{_factory.ServerId}";
+        Assert.Equal("Service(s) stoped", (string)(await _client.GetJsonAsync($"{middleware}/stop?serviceIds={query}"))["message"]);
+        Assert.Equal("Server started", (string)(await _client.GetJsonAsync($"{middleware}/start"))["message"]);
 
         Assert.Equal("Service Stopped", (string)(await _client.PostJsonAsync("/BgService/Api/Stop"))["message"]);
         Assert.All((await _client.GetJsonAsync("/BgService/Api/ServerServices"))["services"], s => Assert.Equal((int)ServiceState.Stopped, (int)s["state"]));
@@ -91,8 +94,12 @@ public class HostTests : IClassFixture<HostFactory>
         Assert.Equal(ids[0], Queued()[0]);
         Assert.True((bool)(await _client.PostJsonAsync($"/BgService/Api/MoveJobTo?id={ids[2]}&index=1&typeId={_factory.TemplateId}"))["succeeded"]);
         Assert.Equal(new[] { ids[0], ids[2], ids[1] }, Queued());
+        var low = Guid.NewGuid();
+        Assert.True((bool)(await _client.PostJsonAsync($"/BgService/Api/{low}/PutJob?templateId={_factory.TemplateId}&name=low&priority=Default"))["succeeded"]);
+        Assert.True((bool)(await _client.PostJsonAsync($"/BgService/Api/MoveJobTo?id={ids[0]}&index=3&typeId={_factory.TemplateId}"))["succeeded"]);
+        Assert.Equal(new[] { ids[2], ids[1], low, ids[0] }, Queued());
         Assert.False((bool)(await _client.PostJsonAsync($"/BgService/Api/MoveJobUp?id={Guid.NewGuid()}&typeId={_factory.TemplateId}"))["succeeded"]);
-        Assert.False((bool)(await _client.PostJsonAsync($"/BgService/Api/MoveJobTo?id={ids[1]}&index=3&typeId={_factory.TemplateId}"))["succeeded"]);
+        Assert.False((bool)(await _client.PostJsonAsync($"/BgService/Api/MoveJobTo?id={ids[1]}&index=4&typeId={_factory.TemplateId}"))["succeeded"]);
     }
 
     [Fact]
@@ -167,5 +174,10 @@ public class HostTests : IClassFixture<HostFactory>
         await _factory.Services.GetRequiredService<FileLogger>().FlushAsync();
         var file = Path.Combine(_factory.Folder, "logs", "Back end", DateTime.Now.ToString("yyyy_MM"), DateTime.Now.ToString("yyyy_MM_dd"), "log.txt");
         await Http.WaitForAsync(() => Task.FromResult(File.Exists(file) && File.ReadAllText(file).Contains("[Warning] a line for the files")));
+
+        var fileLogger = _factory.Services.GetRequiredService<FileLogger>();
+        await fileLogger.LoggingAsync(_factory.Services.GetRequiredService<BackgroundServiceManager>(), "a line at shutdown", Microsoft.Extensions.Logging.LogLevel.Warning);
+        fileLogger.Dispose();
+        Assert.Contains("[Warning] a line at shutdown", File.ReadAllText(file));
     }
 }

@@ -70,10 +70,11 @@ public class JobsFeatureTests : IClassFixture<QuietFactory>
         Assert.Contains("\"Reason\":\"Job dispatching\"", view.StatesLog);
         Assert.True(view.IsProcessed);
 
-        (await jobs.UpdateParametersAsync(children[1].Id, new Dictionary<string, object> { ["x"] = 2, ["target"] = new { path = "/a" } })).ThrowIfNotSuccess();
+        (await jobs.UpdateParametersAsync(children[1].Id, new Dictionary<string, object> { ["x"] = 2, ["target"] = new { path = "/a" }, ["tags"] = new[] { "a", "b" } })).ThrowIfNotSuccess();
         var parameters = Newtonsoft.Json.Linq.JObject.Parse((await Get<IJobStore>(scope).ReadByIdAsync(children[1].Id)).Parameters);
         Assert.Equal(2, (int)parameters["x"]);
         Assert.Equal("/a", (string)parameters["target"]["path"]);
+        Assert.Equal(new[] { "a", "b" }, parameters["tags"].Select(t => (string)t));
         Assert.False((await jobs.UpdateParametersAsync(Guid.NewGuid(), new Dictionary<string, object> { ["x"] = 1 })).Succeeded);
 
         Assert.Contains(await jobs.GetTopJobsAsync(), j => j.Id == parent.Id);
@@ -199,6 +200,11 @@ public class JobsFeatureTests : IClassFixture<QuietFactory>
         Assert.Empty((await services.GetServicesByTemplateAsync(template.Id)).services);
         Assert.Empty(await (await services.QueryAsync("worker", available: true)).ToListAsync());
         (await services.EnabledAsync(id)).ThrowIfNotSuccess();
+        var store = Get<IServiceStore>(scope);
+        var events = new[] { new ServiceEventLog { Id = Guid.NewGuid(), ServiceId = id, EventName = "a" }, new ServiceEventLog { Id = Guid.NewGuid(), ServiceId = id, EventName = "b" } };
+        (await store.AddEventsAsync(events)).ThrowIfNotSuccess();
+        (await store.UpdateEventDataAsync(events[0].Id, "data of a")).ThrowIfNotSuccess();
+        Assert.Equal(new[] { "data of a", null }, await store.QueryEvents(id).OrderBy(e => e.EventName).Select(e => e.Data).ToArrayAsync());
         Assert.False((await services.ReportOnlineAsync(Guid.NewGuid())).Succeeded);
 
         var other = await AddTemplateAsync(scope.ServiceProvider, "other");

@@ -28,9 +28,9 @@ public class MediaFactory : QuietFactory
         using var scope = Scope();
         var db = scope.ServiceProvider.GetRequiredService<Station2DbContext>();
         db.AddRange(new Nas { NasId = 1, Name = "nas1", HomeDir = "http://nas1/media", UncHome = "//nas1/media", LowresDir = "low", HighresDir = "high" },
-            new Nas { NasId = 2, Name = "nas2", HomeDir = "http://nas2/media", UncHome = "//nas2/media", LowresDir = "low", HighresDir = "high" },
+            new Nas { NasId = 2, Name = "nas2", HomeDir = "http://nas2/media", UncHome = "//nas2/media", LowresDir = "/low", HighresDir = "high" },
             new InfortapeFileType { Id = 1, Name = "highres", DataPath = "hi" }, new InfortapeFileType { Id = 3, Name = "preview", DataPath = "lo" }, new InfortapeFileType { Id = 4, Name = "proxy", DataPath = "px" },
-            new InfortapeFileType { Id = 5, Name = "xml", DataPath = "xml" }, new InfortapeFileType { Id = 6, Name = "thumbnail", DataPath = "th" });
+            new InfortapeFileType { Id = 5, Name = "xml", DataPath = "/xml" }, new InfortapeFileType { Id = 6, Name = "thumbnail", DataPath = "th" });
         var sector = new Sector { ExternalCode = "VTV1", Name = "Channel one" };
         var type = new ClipType { ShortName = "NEWS", Description = "News" };
         var programme = new MasterClip { ShortName = "EVE NEWS", Name = "Evening news", ExternalCode = "EVE", Sector = sector, ClipType = type };
@@ -70,6 +70,9 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         Assert.Equal("Second", (string)(await _client.PostJsonAsync("/MediaAssets/Channel/UpdateOrCreate", new { Id = id, Code = "CH2", Name = "Second" }))["data"]["name"]);
         Assert.Equal("Second", (string)(await _client.GetJsonAsync($"/MediaAssets/Channel/ReadBySyncId/{id}"))["name"]);
         Assert.Equal(id, (Guid)(await _client.GetJsonAsync("/MediaAssets/Channel/ReadByCode?code=CH2"))["id"]);
+        var syncId = Guid.NewGuid();
+        Assert.Equal(syncId, (Guid)(await _client.PostJsonAsync("/MediaAssets/Channel/UpdateOrCreate", new { Id = syncId, Code = "CH3", Name = "Three" }))["data"]["id"]);
+        Assert.Equal(syncId, (Guid)(await _client.PostJsonAsync("/MediaAssets/ProgrammeGroup/UpdateOrCreate", new { Id = syncId, Name = "Music" }))["data"]["id"]);
 
         var group = (await _client.PostJsonAsync("/MediaAssets/ProgrammeGroup/UpdateOrCreate", new { Name = "Sport", Description = "SPT" }))["data"];
         await _client.PostJsonAsync("/MediaAssets/ProgrammeGroup/UpdateOrCreate", new { Id = (Guid)group["id"], Name = "Sports", Description = "SPT" });
@@ -94,6 +97,11 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         Assert.Equal("L_N_1", (string)(await _client.GetJsonAsync($"/MediaAssets/Programme/ReadBySyncId/{created["id"]}"))["code"]);
         var noChannel = (await _client.PostJsonAsync("/MediaAssets/Programme/UpdateOrCreate", new { Code = "NOCH", Name = "No channel" }))["data"];
         Assert.Equal(JTokenType.Null, (await _client.GetJsonAsync($"/MediaAssets/Programme/ReadBySyncId/{noChannel["id"]}"))["channel"].Type);
+        var noCode = (await _client.PostJsonAsync("/MediaAssets/Programme/UpdateOrCreate", new { Name = "No code" }))["data"];
+        Assert.Equal("No code", (string)(await _client.GetJsonAsync($"/MediaAssets/Programme/ReadById?id={noCode["masterClipId"]}"))["name"]);
+        var syncId = Guid.NewGuid();
+        await _client.PostJsonAsync("/MediaAssets/Programme/UpdateOrCreate", new { Id = syncId, Code = "SYNCED", Name = "Synced" });
+        Assert.Equal(syncId, (Guid)(await _client.GetJsonAsync("/MediaAssets/Programme/ReadByCode?code=SYNCED"))["id"]);
     }
 
     [Fact]
@@ -106,6 +114,9 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         Assert.Equal("Clip again", (string)(await _client.GetJsonAsync("/MediaAssets/Content/Read?page=1&pageSize=1&sort=Name-asc&filter=Code~eq~'C001'"))["data"][0]["name"]);
         Assert.Equal(2, (int)(await _client.GetJsonAsync("/MediaAssets/Content/Read?filter=Name~startswith~'Clip'~and~(Code~eq~'C003'~or~Name~eq~'Clip one')"))["total"]);
         Assert.Equal(new[] { "Clip three", "Clip again", "Clip one" }, (await _client.GetJsonAsync("/MediaAssets/Content/Read?filter=Code~startswith~'C00'&sort=Code-desc~Name-asc"))["data"].Select(c => (string)c["name"]));
+        Assert.Equal("Clip three", (string)(await _client.GetJsonAsync("/MediaAssets/Content/Read?filterText=three"))["data"].Single()["name"]);
+        var failing = await _client.GetAsync("/MediaAssets/Content/Read?sort=Unknown-asc");
+        Assert.Equal((System.Net.HttpStatusCode.InternalServerError, null), (failing.StatusCode, JToken.Parse(await failing.Content.ReadAsStringAsync())["stackTrace"]));
 
         var read = (await _client.GetJsonAsync($"/MediaAssets/Content/ReadBySyncId/{clip.SyncId}"))["data"];
         Assert.Equal($"C001_{clip.IdClip}", (string)read["code"]);
@@ -121,8 +132,9 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         Assert.Equal("sx", (string)(await _client.GetJsonAsync($"/MediaAssets/Content/GetCensoredNodeKeyInfo?id={clip.IdClip}"))["data"].Single()["key"]);
 
         var programmeId = (Guid)(await _client.GetJsonAsync($"/MediaAssets/Programme/ReadById?id={clip.MasterClipId}"))["id"];
-        var created = await _client.PostJsonAsync("/MediaAssets/Content/UpdateOrCreate", new { Code = "C010", Name = "New clip", ProgrammeId = programmeId, CreatedDate = DateTimeOffset.Now });
-        Assert.Equal("00:00:00.00", (string)created["data"]["tcIn"]);
+        var contentId = Guid.NewGuid();
+        var created = await _client.PostJsonAsync("/MediaAssets/Content/UpdateOrCreate", new { Id = contentId, Code = "C010", Name = "New clip", ProgrammeId = programmeId, CreatedDate = DateTimeOffset.Now });
+        Assert.Equal(("00:00:00.00", contentId), ((string)created["data"]["tcIn"], (Guid)created["data"]["id"]));
         await _client.PostJsonAsync("/MediaAssets/Content/UpdateOrCreate", new { Id = (Guid)created["data"]["id"], Code = "C010", Name = "Renamed" });
         Assert.Equal("Renamed", (string)(await _client.GetJsonAsync("/MediaAssets/Content/ReadByCode?code=C010"))["data"]["name"]);
         Assert.Equal("Programme couldnot be found", (string)(await _client.PostJsonAsync("/MediaAssets/Content/UpdateOrCreate", new { Code = "C011", Name = "x" }))["message"]);
@@ -210,9 +222,10 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         await using var factory = new BackendFactory();
         factory.Settings["JALRINIX:Station2:ApiOptions:Readonly"] = "true";
         var client = factory.Client();
-        foreach (var url in new[] { "/MediaAssets/Channel", "/MediaAssets/ProgrammeGroup", "/MediaAssets/Programme", "/MediaAssets/Content", "/MediaAssets/Asset", "/Station2/MasterClip", "/Station2/Sector", "/Station2/Infortape" })
+        foreach (var url in new[] { "/MediaAssets/Channel", "/MediaAssets/ProgrammeGroup", "/MediaAssets/Programme", "/MediaAssets/Content", "/MediaAssets/Asset", "/Station2/MasterClip", "/Station2/Sector", "/Station2/Infortape" }
+            .Select(c => c + "/UpdateOrCreate").Append("/MediaAssets/Asset/UpdateEvidence").Append("/Station2/Infortape/UpdateFiles"))
         {
-            var refused = await client.PostJsonAsync(url + "/UpdateOrCreate", new { Name = "x" });
+            var refused = await client.PostJsonAsync(url, new { Name = "x" });
             Assert.False((bool)refused["succeeded"]);
             Assert.Equal("Api Readonly enabled", (string)refused["message"] ?? (string)refused["viewMessage"]);
         }

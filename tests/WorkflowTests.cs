@@ -88,13 +88,13 @@ public class WorkflowTests : IClassFixture<QuietFactory>
         var failed = new PendingTask { Description = "failed" };
         var context = Context(serialize, deserialize, done, failed);
         context.Links = new List<WfLink> { new(serialize, deserialize), new(deserialize, done), new(deserialize, failed) { State = TaskState.Failed } };
-        context.Options = new Dictionary<string, object> { ["$Order"] = new { Id = 7 }, ["$Customer"] = "ACME", ["$Count"] = 3L };
+        context.Options = new Dictionary<string, object> { ["$Order"] = new { Id = 7 }, ["$Customer"] = "\"ACME\" \\\\nas\\a\\", ["$Count"] = 3L };
 
         await new TestInvoker().RunAsync(context);
 
         Assert.Same(serialize, context.Start);
         Assert.Equal("{\"Id\":7}", context.Options["$OrderJson"]);
-        Assert.Equal("ACME", context.Options["$CustomerName"]);
+        Assert.Equal("\"ACME\" \\\\nas\\a\\", context.Options["$CustomerName"]);
         Assert.Equal(3L, ((OptionCollection)context.Options["$JsonConvertResult"])["count"]);
         Assert.Equal((TaskState.Succeeded, TaskState.Empty), (done.State, failed.State));
         Assert.Equal(new[] { failed }, await context.GetNextTasksAsync(new PendingTask { Id = deserialize.Id, State = TaskState.Failed }));

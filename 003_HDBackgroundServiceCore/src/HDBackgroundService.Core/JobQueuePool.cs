@@ -52,8 +52,7 @@ namespace JALRINIX.BackgroundService
 
                 }
 
-                _objects[typeId] = q;
-                return q;
+                return _objects.GetOrAdd(typeId, q);
             }
             throw new Exception($"TypeId {typeId} already registered with queue type {_objects[typeId].GetType().Name}");
         }

@@ -161,15 +161,15 @@ namespace JALRINIX.BackgroundService
         {
             await _signal.WaitAsync(cancellationToken);
 
-            var job = this.GetJobs().FirstOrDefault();
-
+            TJob job;
+            lock (_jobs)
+            {
+                job = this.GetJobs().FirstOrDefault();
+                _jobs.Remove(job);
+            }
 
             if (job != null)
             {
-                lock (_jobs)
-                {
-                    _jobs.Remove(job);
-                }
                 TriggerDequeued(job);
                 return job;
             }
@@ -194,7 +194,10 @@ namespace JALRINIX.BackgroundService
                 {
                     throw new System.Exception($"Queue required Priority {this.Priority.DisplayValue()} or higher");
                 }
-                this._jobs.Add(job);
+                lock (_jobs)
+                {
+                    this._jobs.Add(job);
+                }
                 TriggerQueued(job);
                 _signal.Release();
             }
@@ -280,7 +283,10 @@ namespace JALRINIX.BackgroundService
 
         public IEnumerable<TJob> GetJobs()
         {
-            return _jobs.OrderByDescending(j => j.Priority).ThenBy(j => j.CreatedDate).ToArray();
+            lock (_jobs)
+            {
+                return _jobs.OrderByDescending(j => j.Priority).ThenBy(j => j.CreatedDate).ToArray();
+            }
         }
 
         public OperationResult MoveToTop(Guid id)
@@ -290,7 +296,7 @@ namespace JALRINIX.BackgroundService
 
         public OperationResult MoveUp(Guid id)
         {
-            var job = _jobs.FirstOrDefault(j => j.Id == id);
+            var job = GetJobs().FirstOrDefault(j => j.Id == id);
             if (job != null)
             {
                 lock (_jobs)
@@ -320,7 +326,7 @@ namespace JALRINIX.BackgroundService
 
         public OperationResult MoveTo(Guid id, int index)
         {
-            var job = _jobs.FirstOrDefault(j => j.Id == id);
+            var job = GetJobs().FirstOrDefault(j => j.Id == id);
             if (job != null && index >= 0 && index < _jobs.Count)
             {
                 lock (_jobs)
@@ -328,13 +334,14 @@ namespace JALRINIX.BackgroundService
                     var ordered = GetJobs(); _jobs.Clear(); _jobs.AddRange(ordered);
                     if (index >= 0)
                     {
+                        var down = _jobs.IndexOf(job) < index;
                         var upper_priority = _jobs[index].Priority;
                         var upper_created = _jobs[index].CreatedDate;
                         _jobs.Remove(job);
-                        job.Priority = upper_priority > job.Priority ? upper_priority : job.Priority;
+                        job.Priority = upper_priority > job.Priority || down ? upper_priority : job.Priority;
                         if (upper_created > DateTimeOffset.Now.AddDays(-15))
                         {
-                            job.CreatedDate = upper_created.AddTicks(-1);
+                            job.CreatedDate = upper_created.AddTicks(down ? 1 : -1);
                         }
                         _jobs.Insert(index, job);
                         TriggerChanged(job);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,7 +15,8 @@ namespace JALRINIX.BackgroundService
     /// </summary>
     public class WritableOptions<T> : IWritableOptions<T> where T : class, new()
     {
-        private static readonly SemaphoreSlim FileLock = new SemaphoreSlim(1, 1);
+        // One lock for all option types, which write the same settings file.
+        private static SemaphoreSlim FileLock => WritableOptionsExtensions.SettingsFileLock;
         private readonly IOptionsMonitor<T> _options;
         private readonly IConfiguration _configuration;
         private readonly string _section;

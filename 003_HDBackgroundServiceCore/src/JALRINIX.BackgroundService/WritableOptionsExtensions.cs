@@ -10,6 +10,8 @@ namespace Microsoft.Extensions.DependencyInjection
 {
     public static class WritableOptionsExtensions
     {
+        internal static readonly System.Threading.SemaphoreSlim SettingsFileLock = new System.Threading.SemaphoreSlim(1, 1);
+
         /// <summary>
         /// Binds the options to the section, and lets <see cref="IWritableOptions{T}"/> write them back to the settings
         /// file (the setting "SettingsFile", else appsettings.json, in the current folder). The section is read as JSON,

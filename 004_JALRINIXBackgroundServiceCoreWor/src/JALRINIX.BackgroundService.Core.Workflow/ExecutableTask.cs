@@ -60,7 +60,7 @@ namespace JALRINIX.Workflow
 
             // Signal cancellation to the executing method
             _cts.Cancel();
-            if (_executingTask.Status == TaskStatus.Running)
+            if (!_executingTask.IsCompleted)
             {
                 // Wait until the task completes or the stop token triggers
                 await Task.WhenAny(_executingTask, Task.Delay(20000, cancellationToken));

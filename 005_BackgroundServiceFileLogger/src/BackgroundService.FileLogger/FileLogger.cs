@@ -34,7 +34,11 @@ namespace JALRINIX.BackgroundService
 		public async Task LoggingAsync(string message, LogLevel level = LogLevel.Information)
 		{
 			await Task.Yield();
-			var l = this.Tasks.Where(t => t.SenderId == Guid.Empty).FirstOrDefault();
+			FileLoggerTask l;
+			lock (this.Tasks)
+			{
+				l = this.Tasks.Where(t => t.SenderId == Guid.Empty).FirstOrDefault();
+			}
 			if (l != null)
 			{
 				l.AddLog(new Log() { Message = message, LogTime = DateTime.Now });
@@ -47,21 +51,28 @@ namespace JALRINIX.BackgroundService
 			await Task.Yield();
 			if (Configs.CurrentValue.Levels.Contains(level))
 			{
-				var task = this.Tasks.Where(t => t.SenderId == sender.Id).FirstOrDefault();
-				if (task == null)
+				FileLoggerTask task;
+				lock (this.Tasks)
 				{
-					task = new FileLoggerTask(this.Configs) { Description = sender.Description, Options = new Dictionary<string, object>() { { "state", TaskState.Processing } }, SenderId = sender.Id };
-					await task.StartAsync((IInvoker)null, default);
-					this.Tasks.Add(task);
+					task = this.Tasks.Where(t => t.SenderId == sender.Id).FirstOrDefault();
+					if (task == null)
+					{
+						task = new FileLoggerTask(this.Configs) { Description = sender.Description, Options = new Dictionary<string, object>() { { "state", TaskState.Processing } }, SenderId = sender.Id };
+						task.StartAsync((IInvoker)null, default);
+						this.Tasks.Add(task);
+					}
 				}
 				task.AddLog(new Log() { Message = message, LogTime = DateTime.Now, Level = level, Sender = sender, Channel = channel });
 			}
 		}
 		public Task FlushAsync()
 		{
-			foreach (var task in this.Tasks)
+			lock (this.Tasks)
 			{
-				task.Flush();
+				foreach (var task in this.Tasks)
+				{
+					task.Flush();
+				}
 			}
 			return Task.CompletedTask;
 		}
@@ -71,6 +82,18 @@ namespace JALRINIX.BackgroundService
 		{
 			if (!disposedValue)
 			{
+				if (disposing)
+				{
+					// 停止各 TASK 的迴圈，再寫出尚未寫出的 log
+					lock (this.Tasks)
+					{
+						foreach (var task in this.Tasks)
+						{
+							((IExecutableTask)task).StopAsync(default).Wait();
+							task.Flush();
+						}
+					}
+				}
 				disposedValue = true;
 			}
 		}

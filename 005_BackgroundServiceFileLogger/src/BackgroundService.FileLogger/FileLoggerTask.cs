@@ -22,7 +22,7 @@ namespace JALRINIX.BackgroundService
 
 		private Task _executingTask;
 
-		protected CancellationTokenSource _cts { get; set; }
+		protected CancellationTokenSource _cts { get => base._cts; set => base._cts = value; }
 
 		public CancellationToken _ct => _cts?.Token ?? default(CancellationToken);
 
@@ -97,7 +97,7 @@ namespace JALRINIX.BackgroundService
 			// 發出取消訊號
 			_cts.Cancel();
 
-			if (_executingTask.Status == TaskStatus.Running)
+			if (!_executingTask.IsCompleted)
 			{
 				await Task.WhenAny(_executingTask, Task.Delay(20000, cancellationToken));
 			}

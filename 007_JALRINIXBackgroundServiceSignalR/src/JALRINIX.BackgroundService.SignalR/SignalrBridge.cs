@@ -72,7 +72,15 @@ namespace JALRINIX.BackgroundService
             Relay<Guid, string>(nameof(IBridgeableClient.ServiceDisconnectedAsync), local.ServiceDisconnectedAsync);
             _connection.Reconnecting += error => Changed(ServiceState.Starting, error?.Message);
             _connection.Reconnected += id => ConnectedAsync();
-            _connection.Closed += error => Changed(ServiceState.Stopped, error?.Message);
+            _connection.Closed += async error =>
+            {
+                await Changed(ServiceState.Stopped, error?.Message);
+                // The automatic reconnect has given up: connect again as at the start, until the bridge stops.
+                if (!_stopping.IsCancellationRequested)
+                {
+                    _ = Task.Run(ConnectAsync);
+                }
+            };
             _ = Task.Run(ConnectAsync);
             return Task.CompletedTask;
         }

@@ -26,7 +26,7 @@ namespace JALRINIX
 
         public static string GetOptionAsString(this IDictionary<string, object> options, string option, string replacementParamPattern)
         {
-            return GetOptionAsString(options, option, null, replacementParamPattern, null);
+            return GetOptionAsString(options, option, options, replacementParamPattern, null);
         }
 
         public static string GetOptionAsString(this IDictionary<string, object> options, string option,

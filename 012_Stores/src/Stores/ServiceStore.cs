@@ -185,7 +185,7 @@ namespace JALRINIX.Station.Jobs.Stores
         {
             try
             {
-                int rows = await DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[ServiceEventLog] set Data=@data where ServiceId=@id", new Microsoft.Data.SqlClient.SqlParameter("@id", id), new Microsoft.Data.SqlClient.SqlParameter("@data", data));
+                int rows = await DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[ServiceEventLog] set Data=@data where Id=@id", new Microsoft.Data.SqlClient.SqlParameter("@id", id), new Microsoft.Data.SqlClient.SqlParameter("@data", data));
                 if (rows == 0)
                 {
                     throw new Exception($"{rows} rows affected");

@@ -11,7 +11,7 @@ namespace HDStation2.Models
         public LocationEndPointViewModel() { }
 
         public LocationEndPointViewModel(Nas nas, AccessType accessType, bool lowres)
-            : this(nas, accessType, n => System.IO.Path.Combine((accessType == AccessType.Http ? n.HomeDir : n.UncHome) ?? "", (lowres ? n.LowresDir : n.HighresDir) ?? ""))
+            : this(nas, accessType, n => accessType == AccessType.Http ? UrlCombine(n.HomeDir, lowres ? n.LowresDir : n.HighresDir) : System.IO.Path.Join(n.UncHome, lowres ? n.LowresDir : n.HighresDir))
         {
             Lowres = lowres;
         }
@@ -23,6 +23,10 @@ namespace HDStation2.Models
             AccessType = accessType;
             Path = path(nas);
         }
+
+        /// <summary>A folder under an HTTP home, joined with "/" (a folder that starts with "/" stays under the home).</summary>
+        public static string UrlCombine(string home, string folder) =>
+            string.IsNullOrEmpty(folder) ? home ?? "" : $"{home?.TrimEnd('/')}/{folder.TrimStart('/')}";
 
         public int NasId { get; set; }
         public string Name { get; set; }

@@ -125,8 +125,8 @@ namespace JALRINIX.Workflow.Tasks
 
         private string EscapeStringValue(string value)
         {
-            value = Regex.Replace(value, @"([^\\])(\\)([^\\])", @"$1\\$3");
-            value = Regex.Replace(value, @"([\\]*)(\"")([^\""])", @"\""$3");
+            value = value.Replace(@"\", @"\\");
+            value = value.Replace(@"""", @"\""");
             return value;
         }
 

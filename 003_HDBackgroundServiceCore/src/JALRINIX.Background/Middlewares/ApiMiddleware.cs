@@ -179,7 +179,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                 await serviceManager.StopServicesAsync(CancellationToken.None, serviceIds.Where(id => serviceManager.Id != id).ToArray());
                 string message = "";
 
-                if (serviceManager.Services.All(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Stopped))
+                if (serviceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => s.State == ServiceState.Stopped))
                     message = localizer["Service(s) stoped"].Value;
                 else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Stopping))
                     message = localizer["Service(s) stopping"].Value;
@@ -189,6 +189,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                     message = localizer["Service(s) could not stop"].Value;
 
                 await WriteJsonAsync(context, new { message = message });
+                return;
             }
             else
                 await serviceManager.StopAsync(CancellationToken.None);
@@ -203,7 +204,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                 await serviceManager.RequestStopServicesAsync(CancellationToken.None, serviceIds.Where(id => serviceManager.Id != id).ToArray());
                 string message = "";
 
-                if (serviceManager.Services.All(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Stopped))
+                if (serviceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => s.State == ServiceState.Stopped))
                     message = localizer["Service(s) stoped."].Value;
                 else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Stopping))
                     message = localizer["Service(s) stoped accepting new jobs, but it will actually stop after the job is done."].Value;
@@ -213,6 +214,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                     message = localizer["Service(s) could not stop"].Value;
 
                 await WriteJsonAsync(context, new { message = message });
+                return;
             }
             else
                 await serviceManager.RequestStopServicesAsync(CancellationToken.None, serviceIds ?? new Guid[] { });
@@ -225,7 +227,8 @@ namespace JALRINIX.BackgroundService.Middlewares
             if (serviceIds != null && serviceIds.Any(id => serviceManager.Id != id))
             {
                 await serviceManager.StartServicesAsync(CancellationToken.None, serviceIds.Where(id => serviceManager.Id != id).ToArray());
-                await WriteJsonAsync(context, new { message = serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)) ? localizer["Service(s) started"].Value : localizer["Service(s) could not start"].Value });
+                await WriteJsonAsync(context, new { message = serviceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)) ? localizer["Service(s) started"].Value : localizer["Service(s) could not start"].Value });
+                return;
             }
             else
                 await serviceManager.StartAsync(CancellationToken.None);
@@ -240,7 +243,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                 await serviceManager.RestartServicesAsync(CancellationToken.None, serviceIds.Where(id => serviceManager.Id != id).ToArray());
                 string message = "";
 
-                if (serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)))
+                if (serviceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)))
                     message = localizer["Service(s) restarted"].Value;
                 else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Restarting))
                     message = localizer["Service(s) restart pending"].Value;
@@ -248,6 +251,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                     message = localizer["Service(s) could not start"].Value;
 
                 await WriteJsonAsync(context, new { message = message });
+                return;
             }
             else
                 await serviceManager.RestartAsync(CancellationToken.None);
@@ -262,7 +266,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                 await serviceManager.RequestRestartServicesAsync(CancellationToken.None, serviceIds.Where(id => serviceManager.Id != id).ToArray());
                 await Task.Delay(1000);
                 string message;
-                if (serviceManager.Services.All(s => serviceIds.Contains(s.Id) && (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)))
+                if (serviceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => (s.State == ServiceState.Running || s.State == ServiceState.RestartPending)))
                     message = localizer["Service(s) restarted"].Value;
                 else if (serviceManager.Services.Any(s => serviceIds.Contains(s.Id) && s.State == ServiceState.Restarting))
                     message = localizer["Service(s) restart pending"].Value;
@@ -273,6 +277,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                 }
 
                 await WriteJsonAsync(context, new { message = message });
+                return;
             }
             else
                 await serviceManager.RequestRestartAsync(CancellationToken.None);
@@ -393,7 +398,7 @@ namespace JALRINIX.BackgroundService.Middlewares
             if (context.Request.Query.ContainsKey(name) && context.Request.Query[name].Count == 1)
                 return Guid.TryParse(context.Request.Query[name][0], out guid);
 
-            else if (context.Request.Form.ContainsKey(name) && context.Request.Form[name].Count == 1)
+            else if (context.Request.HasFormContentType && context.Request.Form.ContainsKey(name) && context.Request.Form[name].Count == 1)
                 return Guid.TryParse(context.Request.Form[name][0], out guid);
 
             return false;
@@ -404,7 +409,7 @@ namespace JALRINIX.BackgroundService.Middlewares
             if (context.Request.Query.ContainsKey(name))
                 return context.Request.Query[name].Select(s => Guid.TryParse(s, out Guid id) ? id : Guid.Empty).Where(id => id != Guid.Empty).ToArray();
 
-            else if (context.Request.Form.ContainsKey(name))
+            else if (context.Request.HasFormContentType && context.Request.Form.ContainsKey(name))
                 return context.Request.Form[name].Select(s => Guid.TryParse(s, out Guid id) ? id : Guid.Empty).Where(id => id != Guid.Empty).ToArray();
 
             return new Guid[] { };
@@ -415,7 +420,7 @@ namespace JALRINIX.BackgroundService.Middlewares
             if (context.Request.Query.ContainsKey(name) && context.Request.Query[name].Count == 1)
                 return int.TryParse(context.Request.Query[name][0], out intValue);
 
-            else if (context.Request.Form.ContainsKey(name) && context.Request.Form[name].Count == 1)
+            else if (context.Request.HasFormContentType && context.Request.Form.ContainsKey(name) && context.Request.Form[name].Count == 1)
                 return int.TryParse(context.Request.Form[name][0], out intValue);
 
             return false;
@@ -434,7 +439,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                 }
             }
 
-            if (context.Request.Form.ContainsKey(name) && context.Request.Form[name].Count == 1)
+            if (context.Request.HasFormContentType && context.Request.Form.ContainsKey(name) && context.Request.Form[name].Count == 1)
             {
                 if (Enum.TryParse(context.Request.Form[name][0], out T value))
                 {

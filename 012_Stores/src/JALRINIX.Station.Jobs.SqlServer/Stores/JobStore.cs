@@ -310,7 +310,7 @@ namespace JALRINIX.Station.Jobs.Stores
                         var key = item.Key.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "''");
                         try
                         {
-                            newValue = JObject.FromObject(item.Value)?.ToString(Formatting.None);
+                            newValue = ((JContainer)JToken.FromObject(item.Value))?.ToString(Formatting.None);
                             query = "Update " + _options.Schema + ".[Job] set Parameters=JSON_MODIFY(Parameters, '$.\"" + key + "\"', JSON_QUERY(@newValue)) where Id =@id";
                         }
                         catch (Exception)
@@ -319,7 +319,7 @@ namespace JALRINIX.Station.Jobs.Stores
                             query = "Update " + _options.Schema + ".[Job] set Parameters=JSON_MODIFY(Parameters, '$.\"" + key + "\"', @newValue) where Id =@id";
                         }
 
-                        await DbContext.Database.ExecuteSqlRawAsync(query, new SqlParameter("@id", id), new SqlParameter("@newValue", newValue));
+                        await DbContext.Database.ExecuteSqlRawAsync(query, new SqlParameter("@id", id), new SqlParameter("@newValue", (object)newValue ?? DBNull.Value));
                     }
                     transaction.Commit();
                     return OperationResult.Success;

@@ -41,7 +41,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
             }
             catch (Exception ex)
             {
-                return Json(new { Message = ex.Message, ex.StackTrace });
+                return StatusCode(500, OperationResult.Failed(ex).ToJsonSafetyResult());
             }
         }
         [HttpGet("[action]")]
@@ -58,7 +58,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
             }
             catch (Exception ex)
             {
-                return Json(new { Message = ex.Message, ex.StackTrace });
+                return StatusCode(500, OperationResult.Failed(ex).ToJsonSafetyResult());
             }
         }
 
@@ -76,7 +76,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
             }
             catch (Exception ex)
             {
-                return Json(new { Message = ex.Message, ex.StackTrace });
+                return StatusCode(500, OperationResult.Failed(ex).ToJsonSafetyResult());
             }
         }
 
@@ -104,6 +104,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
                 {
                     var (state, data) = await _store.AddAsync(new Sector
                     {
+                        SyncId = model.Id == Guid.Empty ? Guid.NewGuid() : model.Id,
                         ExternalCode = model.Code,
                         Name = model.Name
                     });

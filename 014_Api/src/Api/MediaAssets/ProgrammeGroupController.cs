@@ -41,7 +41,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
             }
             catch (Exception ex)
             {
-                return Json(new { Message = ex.Message, ex.StackTrace });
+                return StatusCode(500, OperationResult.Failed(ex).ToJsonSafetyResult());
             }
         }
         [HttpGet("[action]")]
@@ -58,7 +58,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
             }
             catch (Exception ex)
             {
-                return Json(new { Message = ex.Message, ex.StackTrace });
+                return StatusCode(500, OperationResult.Failed(ex).ToJsonSafetyResult());
             }
         }
 
@@ -86,6 +86,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
                 {
                     var (state, data) = await _store.AddAsync(new ClipType
                     {
+                        SyncId = model.Id == Guid.Empty ? Guid.NewGuid() : model.Id,
                         Description = model.Name,
                         ShortName = model.Description,
                     });

@@ -83,8 +83,8 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                 var nass = await _nasStore.FindAllAsync(n => ((n.NasId & id) > 0));
                 var assetType = await _fileStore.FindTypeAsync(assetTypeId);
                 var endpoints = nass.SelectMany(n => new List<LocationEndPointViewModel>() {
-                    new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, nas => Path.Combine(nas.HomeDir, assetType?.DataPath ?? "")),
-                    new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, nas => Path.Combine(nas.UncHome, assetType?.DataPath ?? ""))
+                    new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, nas => LocationEndPointViewModel.UrlCombine(nas.HomeDir, assetType?.DataPath)),
+                    new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, nas => Path.Join(nas.UncHome, assetType?.DataPath ?? ""))
                 });
                 var ok = new OperationResult
                 {
@@ -204,8 +204,8 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                                 re.LocationEndPoints = f.Nass.SelectMany(n =>
                                 {
                                     var c = new List<LocationEndPointViewModel>();
-                                    c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, nas => Path.Combine(nas.HomeDir, _options.ThumbnailDataPath)));
-                                    c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, nas => Path.Combine(nas.UncHome, _options.ThumbnailDataPath)));
+                                    c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, nas => LocationEndPointViewModel.UrlCombine(nas.HomeDir, _options.ThumbnailDataPath)));
+                                    c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, nas => Path.Join(nas.UncHome, _options.ThumbnailDataPath)));
                                     return c;
                                 });
                             }
@@ -275,7 +275,8 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     {
                         file.NasId = model.NasId;
                         file.FileName = model.FileName;
-                        await _fileStore.UpdateAsync(file);
+                        var updateState = await _fileStore.UpdateAsync(file);
+                        updateState.ThrowIfNotSuccess();
                     }
                     else
                     {
@@ -331,6 +332,11 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
         [HttpPost("[action]")]
         public async Task<IActionResult> UpdateEvidenceAsync([FromBody] EvidenceAssetModel model)
         {
+            if (ReadOnly)
+            {
+                return new ObjectResult(OperationResult.Failed(null, "Api Readonly enabled"));
+            }
+
             if (ModelState.IsValid)
             {
                 try

@@ -46,7 +46,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
         }
 
         [HttpGet("[action]")]
-        public virtual async Task<IActionResult> ReadAsync([DataSourceRequest] DataSourceRequest request, [FromForm]string filterText,[FromForm] bool includeDisabled)
+        public virtual async Task<IActionResult> ReadAsync([DataSourceRequest] DataSourceRequest request, string filterText, bool includeDisabled)
         {
             try
             {
@@ -89,11 +89,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
             }
             catch (Exception ex)
             {
-                return Json(new
-                {
-                    ex.Message,
-                    ex.StackTrace
-                });
+                return StatusCode(500, OperationResult.Failed(ex).ToJsonSafetyResult());
             }
         }
 
@@ -259,6 +255,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
 
                 var (state, data) = await _store.AddAsync(new Infortape()
                 {
+                    SyncId = model.Id == Guid.Empty ? Guid.NewGuid() : model.Id,
                     Name = model.Name,
                     Code = model.Code,
                     DateToBroadcast = model.BroadcastDate?.Date,

@@ -116,6 +116,10 @@ namespace HDStation2.Services.Api
         [HttpPost]
         public async Task<IActionResult> UpdateFilesAsync([FromBody] InfortapeFile[] files)
         {
+            if (ReadOnly)
+            {
+                return new ObjectResult(OperationResult.Failed(null, "Api Readonly enabled"));
+            }
             try
             {
                 await _fileStore.UpdateRangeAsync(files);

@@ -28,7 +28,7 @@ namespace JALRINIX.Workflow
             string newValue = value.ToString();
             if (referencedOptions == null)
                 return newValue;
-            if (newValue.IsReplaceable(ReplacementPattern))
+            if (newValue.IsReplaceable(replacementParamPattern))
             {
                 var matches = Regex.Matches(newValue, replacementParamPattern);
                 foreach (Match m in matches)

@@ -68,7 +68,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
                             ? content.ClipType?.ShortName.Trim() + content.MasterClipId.ToString()
                             : !string.IsNullOrEmpty(content.Channel?.Code)
                                 ? content.Channel?.Code.Trim() + "_" + content.MasterClipId.ToString()
-                                : Regex.Replace(content.Channel.Name, @"[\s]+", "_") + "_" + content.MasterClipId.ToString();
+                                : Regex.Replace(content.Channel?.Name ?? "", @"[\s]+", "_") + "_" + content.MasterClipId.ToString();
                     }
                     content.Code = ReplaceSpecialChars(content.Code);
                 }
@@ -76,7 +76,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
             }
             catch (Exception e)
             {
-                return Json(new { e.Message, e.StackTrace });
+                return StatusCode(500, OperationResult.Failed(e).ToJsonSafetyResult());
             }
         }
 
@@ -108,14 +108,14 @@ namespace JALRINIX.Station2.Features.MediaAssets
                     {
                         content.Code = !string.IsNullOrEmpty(content.Channel?.Code)
                             ? content.Channel?.Code.Trim() + "_" + content.MasterClipId.ToString()
-                            : Regex.Replace(content.Channel.Name, @"[\s]+", "_") + "_" + content.MasterClipId.ToString();
+                            : Regex.Replace(content.Channel?.Name ?? "", @"[\s]+", "_") + "_" + content.MasterClipId.ToString();
                     }
                 }
                     return Json(content);
             }
             catch (Exception e)
             {
-                return Json(new { e.Message, e.StackTrace });
+                return StatusCode(500, OperationResult.Failed(e).ToJsonSafetyResult());
             }
         }
 
@@ -129,7 +129,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
             }
             catch (Exception e)
             {
-                return Json(new { e.Message, e.StackTrace });
+                return StatusCode(500, OperationResult.Failed(e).ToJsonSafetyResult());
             }
         }
 
@@ -183,7 +183,9 @@ namespace JALRINIX.Station2.Features.MediaAssets
                 {
                     var (state, data) = await _store.AddAsync(new HDStation2.MasterClip
                     {
+                        SyncId = viewModel.Id == Guid.Empty ? Guid.NewGuid() : viewModel.Id,
                         ShortName = viewModel.Code,
+                        ExternalCode = viewModel.Code,
                         Name = viewModel.Name,
                         SectorId = sectorId,
                         TypeId = type.Id,
