@@ -67,7 +67,7 @@ namespace JALRINIX.BackgroundService
                 {
                     var serviceManager = scope.ServiceProvider.GetRequiredService<ServiceManager>();
 
-                    var _reg = new ServiceRegisteringModel
+                    var registering = new ServiceRegisteringModel
                     {
                         Id = _options.ServiceId,
                         Name = _options.ServiceName,
@@ -87,7 +87,7 @@ namespace JALRINIX.BackgroundService
                         })?.Where(s => s.TemplateId != Guid.Empty)?.ToArray() ?? new TemplateModel[] { }
                     };
 
-                    if (!(_reg.Templates?.Any() ?? false))
+                    if (!(registering.Templates?.Any() ?? false))
                     {
                         if (_storeOptions.RegV2Templates)
                         {
@@ -100,25 +100,25 @@ namespace JALRINIX.BackgroundService
                     }
                     else
                     {
-                        this._logger.LogInformation($"[BackgroundServiceDBStore][Reg] Templates count: {_reg.Templates.Count()}");
+                        this._logger.LogInformation($"[BackgroundServiceDBStore][Reg] Templates count: {registering.Templates.Count()}");
                     }
 
 
-                    var (result, service, templates) = await serviceManager.StatupRegisteringAsync(_reg);
+                    var (result, service, templates) = await serviceManager.StatupRegisteringAsync(registering);
                     
-                    var tmpSource = _storeOptions.RegV2Templates ?
+                    var templateSource = _storeOptions.RegV2Templates ?
                         templates?.Select(s =>
                     {
                         try
                         {
-                            var chOpt = !string.IsNullOrEmpty(s.Options) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(s.Options) : null;
+                            var templateOptions = !string.IsNullOrEmpty(s.Options) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(s.Options) : null;
 
                             return new ServiceModel
                             {
                                 Name = s.JobTemplate.Name,
-                                TypeFullName = chOpt?.GetOption<string>("TypeFullName") ?? "JALRINIX.BackgroundService.Workflow.WorkflowBackgroundService",
+                                TypeFullName = templateOptions?.GetOption<string>("TypeFullName") ?? "JALRINIX.BackgroundService.Workflow.WorkflowBackgroundService",
                                 TemplateId = s.JobTemplateId,
-                                Options = chOpt
+                                Options = templateOptions
                             };
                         }
                         catch (Exception)
@@ -127,7 +127,7 @@ namespace JALRINIX.BackgroundService
                         }
                     })?.Where(s => s != null) : _storeOptions.Services;
 
-                    var tmp =(tmpSource?.Any() ?? false) ? tmpSource : _storeOptions.Services;
+                    var services =(templateSource?.Any() ?? false) ? templateSource : _storeOptions.Services;
                     
 
                     if (!string.IsNullOrEmpty(service?.Name) && service.Name != this._options.ServiceName)
@@ -138,9 +138,9 @@ namespace JALRINIX.BackgroundService
                         });
                     }
 
-                    this._logger.LogInformation($"[BackgroundServiceDBStore][Reg] Return Templates count: {tmp?.Count()??0}");
+                    this._logger.LogInformation($"[BackgroundServiceDBStore][Reg] Return Templates count: {services?.Count()??0}");
 
-                    return (result, service?.Name, tmp);
+                    return (result, service?.Name, services);
                 }
             }
             catch (Exception ex)
@@ -167,7 +167,7 @@ namespace JALRINIX.BackgroundService
             using (var scope = _serviceProvider.CreateScope())
             {
                 var serviceStore = scope.ServiceProvider.GetRequiredService<IServiceStore>();
-                var _notification = scope.ServiceProvider.GetService<IServiceNotification>();
+                var notification = scope.ServiceProvider.GetService<IServiceNotification>();
                 if (_options.ServiceId != Guid.Empty)
                 {
                     if (!string.IsNullOrEmpty(serviceEvent?.EventName))
@@ -181,15 +181,15 @@ namespace JALRINIX.BackgroundService
                             Data = serviceEvent.Data
                         };
 
-                        var rs = await serviceStore.AddEventsAsync(new ServiceEventLog[] { serviceEventLog });
-                        logging?.Invoke("[Report] " + rs);
+                        var result = await serviceStore.AddEventsAsync(new ServiceEventLog[] { serviceEventLog });
+                        logging?.Invoke("[Report] " + result);
 
-                        if (_notification != null)
+                        if (notification != null)
                         {
-                            await _notification.NoticeAsync(serviceEventLog);
+                            await notification.NoticeAsync(serviceEventLog);
                         }
 
-                        return rs;
+                        return result;
                     }
 
                     return OperationResult.Failed(null, "EventName is null");

@@ -44,12 +44,12 @@ namespace JALRINIX.BackgroundService
                 client.DefaultRequestHeaders.Add("User-Agent", ".NET Background service");
                 client.Timeout = TimeSpan.FromSeconds(30);
 
-                var formcontent = new FormUrlEncodedContent(new[]
+                var formContent = new FormUrlEncodedContent(new[]
                 {
                     new KeyValuePair<string,string>("serviceId", serviceId.ToString())
                 });
 
-                var response = await client.PostAsync(_optionMonitor, $"/BgService/ServerApi/{job.Id}/Register", formcontent, (message) =>
+                var response = await client.PostAsync(_optionMonitor, $"/BgService/ServerApi/{job.Id}/Register", formContent, (message) =>
                 {
                     _logManager.Logging(this, message);
                 });

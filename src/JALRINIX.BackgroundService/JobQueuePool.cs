@@ -9,7 +9,7 @@ namespace JALRINIX.BackgroundService
     public class JobQueuePool<TQueue, TJob> where TQueue : IJobQueue<TJob>
     {
         private readonly IServiceProvider _serviceProvider;
-        private ConcurrentDictionary<Guid, TQueue> _objects = new ConcurrentDictionary<Guid, TQueue>();
+        private ConcurrentDictionary<Guid, TQueue> _queues = new ConcurrentDictionary<Guid, TQueue>();
 
         public JobQueuePool(IServiceProvider serviceProvider)
         {
@@ -18,64 +18,64 @@ namespace JALRINIX.BackgroundService
 
         public TQueue GetOrCreate(Guid typeId, string name)
         {
-            if (_objects.ContainsKey(typeId))
+            if (_queues.ContainsKey(typeId))
             {
-                TQueue obj = _objects[typeId];
-                if (obj != null)
+                TQueue queue = _queues[typeId];
+                if (queue != null)
                 {
-                    return obj;
+                    return queue;
                 }
             }
-            if (!_objects.ContainsKey(typeId))
+            if (!_queues.ContainsKey(typeId))
             {
-                var q = _serviceProvider.GetRequiredService<TQueue>();
-                q.Name = name;
-                q.JobTypeId = typeId;
+                var queue = _serviceProvider.GetRequiredService<TQueue>();
+                queue.Name = name;
+                queue.JobTypeId = typeId;
 
-                var sc = _serviceProvider.GetService<IServiceClient>();
-                var svc = _serviceProvider.GetService<BackgroundServiceManager>();
-                q.OnQueued += (object sender, JobQueueEventArgs e) =>
+                var serviceClient = _serviceProvider.GetService<IServiceClient>();
+                var manager = _serviceProvider.GetService<BackgroundServiceManager>();
+                queue.OnQueued += (object sender, JobQueueEventArgs e) =>
                 {
-                    sc.JobQueuedAsync(svc.Id, typeId, name, e.JobId, e.JobDescription ?? e.JobName, e.Priority);
+                    serviceClient.JobQueuedAsync(manager.Id, typeId, name, e.JobId, e.JobDescription ?? e.JobName, e.Priority);
                 };
-                q.OnDequeued += (object sender, JobQueueEventArgs e) =>
+                queue.OnDequeued += (object sender, JobQueueEventArgs e) =>
                 {
-                    sc.JobDequeuedAsync(svc.Id, typeId, e.JobId);
+                    serviceClient.JobDequeuedAsync(manager.Id, typeId, e.JobId);
                 };
 
-                if (q is IPrioritizedJobQueue<TJob, Guid> pQueue)
+                if (queue is IPrioritizedJobQueue<TJob, Guid> prioritizedQueue)
                 {
-                    pQueue.OnChanged += (object sender, JobQueueEventArgs e) =>
+                    prioritizedQueue.OnChanged += (object sender, JobQueueEventArgs e) =>
                     {
-                        sc.JobQueueChangedAsync(svc.Id, typeId, e.JobId);
+                        serviceClient.JobQueueChangedAsync(manager.Id, typeId, e.JobId);
                     };
 
                 }
 
-                return _objects.GetOrAdd(typeId, q);
+                return _queues.GetOrAdd(typeId, queue);
             }
-            throw new Exception($"TypeId {typeId} already registered with queue type {_objects[typeId].GetType().Name}");
+            throw new Exception($"TypeId {typeId} already registered with queue type {_queues[typeId].GetType().Name}");
         }
 
         public ICollection<TQueue> GetQueues()
         {
-            return _objects.Values;
+            return _queues.Values;
         }
 
         public TQueue Get(Guid typeId)
         {
-            if (!_objects.ContainsKey(typeId))
+            if (!_queues.ContainsKey(typeId))
             {
                 return default;
             }
-            return _objects[typeId];
+            return _queues[typeId];
         }
 
         public void UpdateName(Guid typeId, string name)
         {
-            if (_objects.ContainsKey(typeId))
+            if (_queues.ContainsKey(typeId))
             {
-                var queue = _objects[typeId];
+                var queue = _queues[typeId];
                 queue.Name = name;
             }
         }

@@ -305,13 +305,13 @@ namespace JALRINIX.BackgroundService
                     var index = _jobs.IndexOf(job);
                     if (index > 0)
                     {
-                        var upper_priority = _jobs[index - 1].Priority;
-                        var upper_created = _jobs[index - 1].CreatedDate;
+                        var upperPriority = _jobs[index - 1].Priority;
+                        var upperCreated = _jobs[index - 1].CreatedDate;
                         _jobs.Remove(job);
-                        job.Priority = upper_priority > job.Priority ? upper_priority : job.Priority;
-                        if (upper_created > DateTimeOffset.Now.AddDays(-15))
+                        job.Priority = upperPriority > job.Priority ? upperPriority : job.Priority;
+                        if (upperCreated > DateTimeOffset.Now.AddDays(-15))
                         {
-                            job.CreatedDate = upper_created.AddTicks(-1);
+                            job.CreatedDate = upperCreated.AddTicks(-1);
                         }
                         _jobs.Insert(index - 1, job);
                         TriggerChanged(job);
@@ -335,13 +335,13 @@ namespace JALRINIX.BackgroundService
                     if (index >= 0)
                     {
                         var down = _jobs.IndexOf(job) < index;
-                        var upper_priority = _jobs[index].Priority;
-                        var upper_created = _jobs[index].CreatedDate;
+                        var upperPriority = _jobs[index].Priority;
+                        var upperCreated = _jobs[index].CreatedDate;
                         _jobs.Remove(job);
-                        job.Priority = upper_priority > job.Priority || down ? upper_priority : job.Priority;
-                        if (upper_created > DateTimeOffset.Now.AddDays(-15))
+                        job.Priority = upperPriority > job.Priority || down ? upperPriority : job.Priority;
+                        if (upperCreated > DateTimeOffset.Now.AddDays(-15))
                         {
-                            job.CreatedDate = upper_created.AddTicks(down ? 1 : -1);
+                            job.CreatedDate = upperCreated.AddTicks(down ? 1 : -1);
                         }
                         _jobs.Insert(index, job);
                         TriggerChanged(job);

@@ -125,12 +125,12 @@ public class JobQueryService : ScheduledService
 
                     await _jobReporter.JobProgressAsync(Id, default, 0, "Canceled");
                 }
-                catch (Exception innerex)
+                catch (Exception innerException)
                 {
                     Status = ServiceStatus.Failed;
-                    _logger.LogError(innerex, $"Error occurred query jobs");
+                    _logger.LogError(innerException, $"Error occurred query jobs");
 
-                    await _jobReporter.JobProgressAsync(Id, default, 0, innerex.Message);
+                    await _jobReporter.JobProgressAsync(Id, default, 0, innerException.Message);
                 }
 
                 Data = "Taken " + TimeHelper.ToHumanDuration(DateTimeOffset.Now - start, true);
@@ -165,7 +165,7 @@ public class JobQueryService : ScheduledService
     {
         using var scope = _serviceScopeFactory.CreateScope();
 
-        var jobManager = scope.ServiceProvider.GetRequiredService<IJobStore>();
+        var jobStore = scope.ServiceProvider.GetRequiredService<IJobStore>();
 
         var templateIds = this._options.TemplateIds;
         var delay = this._options.Delay;
@@ -176,7 +176,7 @@ public class JobQueryService : ScheduledService
 
         Logging($"Query top {takeCount} records of jobs form {priority} priority.");
 
-        return await jobManager.GetNewJobsAsync(_shutdown.Token, templateIds, takeCount, delay, timeout, processingTimeout, priority);
+        return await jobStore.GetNewJobsAsync(_shutdown.Token, templateIds, takeCount, delay, timeout, processingTimeout, priority);
     }
 
     /// <inheritdoc/>

@@ -78,7 +78,7 @@ namespace JALRINIX.BackgroundService.Middlewares
                                 case "requestrestart":
                                     {
                                         var serviceManager = context.RequestServices.GetService<BackgroundServiceManager>();
-                                        await RequestRestartAsync(context, serviceManager, localizer); ;
+                                        await RequestRestartAsync(context, serviceManager, localizer);
                                         break;
                                     }
                                 case "serverstate":

@@ -1,6 +1,5 @@
 namespace JALRINIX.BackgroundService
 {
-    using JALRINIX.BackgroundService;
     using JALRINIX.Station.Jobs;
 
     /// <summary>
