@@ -95,10 +95,10 @@ namespace JALRINIX.Workflow
             var input = this.GetOptionAsString(name, null, "\\$\\((?<name>[\\$\\w\\[\\]]+)\\)");
             if (!string.IsNullOrEmpty(input))
             {
-                var ss = input.Split(',',';');
-                return ss.Select(s1 =>
+                var items = input.Split(',',';');
+                return items.Select(item =>
                 {
-                    return JsonConvert.DeserializeObject<T>(s1);
+                    return JsonConvert.DeserializeObject<T>(item);
                 });
             }
             else
@@ -110,11 +110,11 @@ namespace JALRINIX.Workflow
 
         public void Result(string key, object value)
         {
-            var m1 = Regex.Match(key, @"^[\[|\(](?<param>[\S]+)[\]|\)]$");
-            if (m1.Success)
+            var match = Regex.Match(key, @"^[\[|\(](?<param>[\S]+)[\]|\)]$");
+            if (match.Success)
             {
-                var k2 = m1.Groups["param"].ToString();
-                base.Result(k2, value);
+                var param = match.Groups["param"].ToString();
+                base.Result(param, value);
             }
             else
             {

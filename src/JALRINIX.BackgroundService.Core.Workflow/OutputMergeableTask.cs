@@ -20,40 +20,40 @@ namespace JALRINIX.Workflow
                 {
                     foreach (var output in outputs)
                     {
-                        var m1 = Regex.Match(output.Key, keyPattern);
-                        if (m1.Success)
+                        var match = Regex.Match(output.Key, keyPattern);
+                        if (match.Success)
                         {
-                            var k2 = m1.Groups["param"].ToString();
+                            var resultKey = match.Groups["param"].ToString();
                             mapped.Add(output.Key);
-                            var v2 = Results.GetValueOrDefault(k2);
-                            var v1 = output.Value?.ToString();
-                            if (string.IsNullOrEmpty(v1))
+                            var resultValue = Results.GetValueOrDefault(resultKey);
+                            var targetKey = output.Value?.ToString();
+                            if (string.IsNullOrEmpty(targetKey))
                             {
                                 Logging("Not merge " + output.Key, Microsoft.Extensions.Logging.LogLevel.Debug, TaskState.Pending, true);
                             }
                             else
                             {
-                                MergeOutput(v1, v2);
+                                MergeOutput(targetKey, resultValue);
                             }
                         }
                     }
                 }
-                var mapped1 = parameters.Where(p2 => !mapped.Contains(p2.Name)).ToList();
-                foreach (var item in mapped1)
+                var unmapped = parameters.Where(p => !mapped.Contains(p.Name)).ToList();
+                foreach (var item in unmapped)
                 {
-                    var m1 = Regex.Match(item.Name, keyPattern);
-                    if (m1.Success)
+                    var match = Regex.Match(item.Name, keyPattern);
+                    if (match.Success)
                     {
-                        var k2 = m1.Groups["param"].ToString();
-                        var v2 = Results.GetValueOrDefault(k2);
-                        var v1 = item.DefaultValue.ToString();
-                        if (string.IsNullOrEmpty(v1))
+                        var resultKey = match.Groups["param"].ToString();
+                        var resultValue = Results.GetValueOrDefault(resultKey);
+                        var targetKey = item.DefaultValue.ToString();
+                        if (string.IsNullOrEmpty(targetKey))
                         {
                             Logging("Not merge " + item.Name, Microsoft.Extensions.Logging.LogLevel.Debug, TaskState.Pending, true);
                         }
                         else
                         {
-                            MergeOutput(v1, v2);
+                            MergeOutput(targetKey, resultValue);
                         }
                     }
                 }
