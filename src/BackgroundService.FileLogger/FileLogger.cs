@@ -26,22 +26,22 @@ namespace JALRINIX.BackgroundService
 		{
 			this.Configs = options;
 			this.Tasks = new List<FileLoggerTask>();
-            var l = new FileLoggerTask(Configs) { SenderId = Guid.Empty, Description = "General", Options = new Dictionary<string, object>() { { "state", TaskState.Processing } } };
-            l.StartAsync((IInvoker)null, default);
-            this.Tasks.Add(l);
+            var generalTask = new FileLoggerTask(Configs) { SenderId = Guid.Empty, Description = "General", Options = new Dictionary<string, object>() { { "state", TaskState.Processing } } };
+            generalTask.StartAsync(null, default);
+            this.Tasks.Add(generalTask);
 		}
 
 		public async Task LoggingAsync(string message, LogLevel level = LogLevel.Information)
 		{
 			await Task.Yield();
-			FileLoggerTask l;
+			FileLoggerTask generalTask;
 			lock (this.Tasks)
 			{
-				l = this.Tasks.Where(t => t.SenderId == Guid.Empty).FirstOrDefault();
+				generalTask = this.Tasks.Where(t => t.SenderId == Guid.Empty).FirstOrDefault();
 			}
-			if (l != null)
+			if (generalTask != null)
 			{
-				l.AddLog(new Log() { Message = message, LogTime = DateTime.Now });
+				generalTask.AddLog(new Log() { Message = message, LogTime = DateTime.Now });
 			}
 
 		}
@@ -58,7 +58,7 @@ namespace JALRINIX.BackgroundService
 					if (task == null)
 					{
 						task = new FileLoggerTask(this.Configs) { Description = sender.Description, Options = new Dictionary<string, object>() { { "state", TaskState.Processing } }, SenderId = sender.Id };
-						task.StartAsync((IInvoker)null, default);
+						task.StartAsync(null, default);
 						this.Tasks.Add(task);
 					}
 				}

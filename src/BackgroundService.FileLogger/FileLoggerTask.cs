@@ -53,16 +53,16 @@ namespace JALRINIX.BackgroundService
 			{
 				if (Queue.Count > 0)
 				{
-					List<Log> Logs = new List<Log>();
+					List<Log> logs = new List<Log>();
 					while (Queue.Count > 0)
 					{
 						//寫出後刪除
 						if (Queue.TryDequeue(out var result))
 						{
-							Logs.Add(result);
+							logs.Add(result);
 						}
 					}
-					return Logs;
+					return logs;
 				}
 			}
 			catch (Exception ex)
@@ -125,41 +125,41 @@ namespace JALRINIX.BackgroundService
 		/// </summary>
 		private void ProcessingQueue()
 		{
-			var Logs = this.GetLogs();
-			if (Logs != null && Logs.Count > 0)
+			var logs = this.GetLogs();
+			if (logs != null && logs.Count > 0)
 			{
 				try
 				{
-					var groups = Logs.GroupBy(l => l.Sender);
+					var groups = logs.GroupBy(l => l.Sender);
 					foreach (var senderGroup in groups)
 					{
 						var sender = senderGroup.Key;//寄送者
 						var channelGroups = senderGroup.ToList().GroupBy(l => l.Channel);
 						foreach (var channelGroup in channelGroups)
 						{
-							var item = channelGroup.ToList();
+							var channelLogs = channelGroup.ToList();
 
 							//一個Sender有多個通道須分開寫檔
 
 							var dir = Path.Combine(Directory.GetCurrentDirectory(), this.Configs.CurrentValue.LogsDir, sender?.Description?? sender?.GetType().Name ?? this.Description ?? "").ToStandardPath();
 
-							var channel = (string.IsNullOrEmpty(channelGroup.Key)) ? "log.txt" : channelGroup.Key + ".txt";
+							var fileName = (string.IsNullOrEmpty(channelGroup.Key)) ? "log.txt" : channelGroup.Key + ".txt";
 
 							var now = DateTime.Now;
 							var folderName = now.ToString("yyyy_MM/yyyy_MM_dd");
-							var d = Path.Combine(dir, folderName, channel).ToStandardPath();
+							var filePath = Path.Combine(dir, folderName, fileName).ToStandardPath();
 
 							//建立目錄
-							var recorder = Path.Combine(dir, folderName).ToStandardPath();
+							var folder = Path.Combine(dir, folderName).ToStandardPath();
 
-							if (!new DirectoryInfo(recorder).Exists)
-								new DirectoryInfo(recorder).Create();
+							if (!new DirectoryInfo(folder).Exists)
+								new DirectoryInfo(folder).Create();
 
-							using (StreamWriter sw = System.IO.File.AppendText(d))
+							using (StreamWriter sw = System.IO.File.AppendText(filePath))
 							{
-								foreach (var left in item)
+								foreach (var log in channelLogs)
 								{
-									var message = (sender != null) ? left.LogTime.ToString("yyyy-MM-dd HH:mm:ss: ") + "[" + left.Level.DisplayValue() + "] " + left.Message : left.LogTime.ToString("yyyy-MM-dd HH:mm:ss: ") + left.Message;
+									var message = (sender != null) ? log.LogTime.ToString("yyyy-MM-dd HH:mm:ss: ") + "[" + log.Level.DisplayValue() + "] " + log.Message : log.LogTime.ToString("yyyy-MM-dd HH:mm:ss: ") + log.Message;
 									sw.WriteLine(message);
 								}
 							}
@@ -167,12 +167,12 @@ namespace JALRINIX.BackgroundService
 							//分割日誌 ( 檔案大小超過限制 )
 							if (string.IsNullOrEmpty(channelGroup.Key))
 							{
-								FileInfo LogInfo = new FileInfo(d);
-								if (LogInfo.Length > this.Configs.CurrentValue.MaxSize)
+								FileInfo logInfo = new FileInfo(filePath);
+								if (logInfo.Length > this.Configs.CurrentValue.MaxSize)
 								{
-									var new_name = now.ToString("yyyy-MM-dd HHmmss") + ".txt";
-									var dst = Path.Combine(dir, folderName, new_name).ToStandardPath();
-									LogInfo.MoveTo(dst);
+									var newName = now.ToString("yyyy-MM-dd HHmmss") + ".txt";
+									var destination = Path.Combine(dir, folderName, newName).ToStandardPath();
+									logInfo.MoveTo(destination);
 								}
 
 							}
@@ -191,7 +191,7 @@ namespace JALRINIX.BackgroundService
 				{
 					try
 					{
-						Logs.Clear();
+						logs.Clear();
 					}
 					catch
 					{
