@@ -44,26 +44,26 @@ namespace JALRINIX.BackgroundService.Mvc.Api
             if (serviceIds != null && serviceIds.Any(id => BackgroundServiceManager.Id != id))
             {
                 await BackgroundServiceManager.StopServicesAsync(default, serviceIds.Where(id => BackgroundServiceManager.Id != id).ToArray());
-                var webret = "";
+                var message = "";
                 if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => s.State == ServiceState.Stopped))
                 {
-                    webret = _localizer["Service(s) stoped"];
+                    message = _localizer["Service(s) stoped"];
                 }
                 else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.Stopping))
                 {
-                    webret = _localizer["Service(s) stopping"];
+                    message = _localizer["Service(s) stopping"];
                 }
                 else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.StoppedUnexpectedly))
                 {
-                    webret = _localizer["Service(s) stoped unexpectedly"];
+                    message = _localizer["Service(s) stoped unexpectedly"];
                 }
                 else
                 {
-                    webret = _localizer["Service(s) could not stop"];
+                    message = _localizer["Service(s) could not stop"];
                 }
                 return new ServiceActionResult
                 {
-                    Message = webret
+                    Message = message
                 };
             }
             else
@@ -83,26 +83,26 @@ namespace JALRINIX.BackgroundService.Mvc.Api
             {
                 await BackgroundServiceManager.RequestStopServicesAsync(default, serviceIds.Where(id => BackgroundServiceManager.Id != id).ToArray());
 
-                var webret = "";
+                var message = "";
                 if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => s.State == ServiceState.Stopped))
                 {
-                    webret = _localizer["Service(s) stoped."];
+                    message = _localizer["Service(s) stoped."];
                 }
                 else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.Stopping))
                 {
-                    webret = _localizer["Service(s) stoped accepting new jobs, but it will actually stop after the job is done."];
+                    message = _localizer["Service(s) stoped accepting new jobs, but it will actually stop after the job is done."];
                 }
                 else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.StoppedUnexpectedly))
                 {
-                    webret = _localizer["Service(s) stoped unexpectedly"];
+                    message = _localizer["Service(s) stoped unexpectedly"];
                 }
                 else
                 {
-                    webret = _localizer["Service(s) could not stop"];
+                    message = _localizer["Service(s) could not stop"];
                 }
                 return new ServiceActionResult
                 {
-                    Message = webret
+                    Message = message
                 };
             }
             else
@@ -149,22 +149,22 @@ namespace JALRINIX.BackgroundService.Mvc.Api
             {
                 await BackgroundServiceManager.RestartServicesAsync(default, serviceIds.Where(id => BackgroundServiceManager.Id != id).ToArray());
 
-                var webret = "";
+                var message = "";
                 if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => s.State == ServiceState.Running || s.State == ServiceState.RestartPending))
                 {
-                    webret = _localizer["Service(s) restarted"];
+                    message = _localizer["Service(s) restarted"];
                 }
                 else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.Restarting))
                 {
-                    webret = _localizer["Service(s) restart pending"];
+                    message = _localizer["Service(s) restart pending"];
                 }
                 else
                 {
-                    webret = _localizer["Service(s) could not start"];
+                    message = _localizer["Service(s) could not start"];
                 }
                 return new ServiceActionResult
                 {
-                    Message = webret
+                    Message = message
                 };
             }
             else
@@ -187,23 +187,23 @@ namespace JALRINIX.BackgroundService.Mvc.Api
             {
                 await BackgroundServiceManager.RequestRestartServicesAsync(default, serviceIds.Where(id => BackgroundServiceManager.Id != id).ToArray());
                 await Task.Delay(1000);
-                var webret = "";
+                var message = "";
                 if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).All(s => s.State == ServiceState.Running || s.State == ServiceState.RestartPending))
                 {
-                    webret = _localizer["Service(s) restarted"];
+                    message = _localizer["Service(s) restarted"];
                 }
                 else if (BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Any(s => s.State == ServiceState.Restarting))
                 {
-                    webret = _localizer["Service(s) restart pending"];
+                    message = _localizer["Service(s) restart pending"];
                 }
                 else
                 {
-                    var li = BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Select(s => $"Service {s.Description} {s.State.DisplayValue()}");
-                    webret = _localizer["Service(s) could not start"] + " " + string.Join("; ", li);
+                    var states = BackgroundServiceManager.Services.Where(s => serviceIds.Contains(s.Id)).Select(s => $"Service {s.Description} {s.State.DisplayValue()}");
+                    message = _localizer["Service(s) could not start"] + " " + string.Join("; ", states);
                 }
                 return new ServiceActionResult
                 {
-                    Message = webret
+                    Message = message
                 };
             }
             else
@@ -263,8 +263,8 @@ namespace JALRINIX.BackgroundService.Mvc.Api
         {
             try
             {
-                var q = pool.Get(templateId);
-                if (q == null)
+                var queue = pool.Get(templateId);
+                if (queue == null)
                 {
                     return new HttpResult { Succeeded = false, Message = "Not supported yet." };
                 }
@@ -274,7 +274,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
 
                     return new HttpResult { Succeeded = false, Message = $"Service is busying or not handle job template {templateId}." };
                 }
-                q.Queue(new Job()
+                queue.Queue(new Job()
                 {
                     Id = id,
                     Name = name,
@@ -294,12 +294,12 @@ namespace JALRINIX.BackgroundService.Mvc.Api
         public HttpResult Ready(Guid templateId)
         {
             var server = BackgroundServiceManager.GetServerInfo();
-            var i = server.Services.Count(s => s.TemplateId == templateId && s.State == ServiceState.Running && s.Status == ServiceStatus.Waiting);
-            if (i == 0)
+            var waitingCount = server.Services.Count(s => s.TemplateId == templateId && s.State == ServiceState.Running && s.Status == ServiceStatus.Waiting);
+            if (waitingCount == 0)
             {
                 return new HttpResult { Succeeded = false, Message = $"Service is busying or not handle job template {templateId}." };
             }
-            var rate = i * 100d / server.Services.Count(s => s.TemplateId == templateId);
+            var rate = waitingCount * 100d / server.Services.Count(s => s.TemplateId == templateId);
             return new HttpResult<double> { Succeeded = true, Data = rate };
         }
 
