@@ -61,7 +61,7 @@ var app = builder.Build();
 
 app.UseRouting();
 app.UseCors();
-app.MapHub<LogHub>(ServiceClient1.HubPath);
+app.MapHub<LogHub>(LogHubClient.HubPath);
 app.MapHealthChecks("/health");
 app.MapControllerRoute("areaById", "{area:exists}/{controller}/{id:guid}/{action}");
 app.MapControllerRoute("area", "{area:exists}/{controller}/{action}/{id?}");

@@ -39,7 +39,7 @@ namespace JALRINIX.BackgroundService
         public DateTimeOffset LastActive { get; private set; }
         public string LastFailureMessage { get; private set; }
 
-        public void SetClienId(Guid id)
+        public void SetClientId(Guid id)
         {
             _bridge = _options.CurrentValue.SignalRBridges.FirstOrDefault(b => b.Id == id);
         }
@@ -51,7 +51,7 @@ namespace JALRINIX.BackgroundService
                 return Task.CompletedTask;
             }
             _connection = new HubConnectionBuilder()
-                .WithUrl(_bridge.Endpoint.TrimEnd('/') + ServiceClient1.HubPath)
+                .WithUrl(_bridge.Endpoint.TrimEnd('/') + LogHubClient.HubPath)
                 .AddNewtonsoftJsonProtocol()
                 .WithAutomaticReconnect()
                 .Build();

@@ -14,7 +14,7 @@ namespace JALRINIX.BackgroundService.SignalR
     /// The client side: connects to the log hub of the server (ServerEndpoint) and sends this host's logs, server,
     /// service, job and system-usage events there.
     /// </summary>
-    public class ServiceClient1 : ISignalRHandler, IHostedService
+    public class LogHubClient : ISignalRHandler, IHostedService
     {
         public const string HubPath = "/logHub";
         private readonly IOptionsMonitor<BackgroundServiceOptions> _options;
@@ -24,8 +24,8 @@ namespace JALRINIX.BackgroundService.SignalR
         private readonly CancellationTokenSource _stopping = new CancellationTokenSource();
         private HubConnection _connection;
 
-        public ServiceClient1(IOptionsMonitor<BackgroundServiceOptions> options, IOptionsMonitor<SignalRLoggerConfigs> configs,
-            IServiceProvider serviceProvider, ILogger<ServiceClient1> logger)
+        public LogHubClient(IOptionsMonitor<BackgroundServiceOptions> options, IOptionsMonitor<SignalRLoggerConfigs> configs,
+            IServiceProvider serviceProvider, ILogger<LogHubClient> logger)
         {
             _options = options;
             _configs = configs;

@@ -22,11 +22,11 @@ namespace Microsoft.Extensions.DependencyInjection
             if (!builder.Services.Any(d => d.ServiceType == typeof(ISignalRHandler)))
             {
 
-                builder.Services.AddSingleton<ServiceClient1>();
+                builder.Services.AddSingleton<LogHubClient>();
 
-                builder.Services.AddSingleton<IHostedService>(s => s.GetRequiredService<ServiceClient1>());
-                builder.Services.AddSingleton<ISignalRHandler>(s => s.GetRequiredService<ServiceClient1>());
-                builder.Services.AddSingleton<IServiceClient>(s => s.GetRequiredService<ServiceClient1>());
+                builder.Services.AddSingleton<IHostedService>(s => s.GetRequiredService<LogHubClient>());
+                builder.Services.AddSingleton<ISignalRHandler>(s => s.GetRequiredService<LogHubClient>());
+                builder.Services.AddSingleton<IServiceClient>(s => s.GetRequiredService<LogHubClient>());
             }else
             {
                 throw new Exception("UseSignalRClient cannot be use with UseSignalRHub together");
@@ -61,26 +61,26 @@ namespace Microsoft.Extensions.DependencyInjection
             return builder;
         }
 
-        public static IBackgroundServiceBuilder AddSignalRBridges(this IBackgroundServiceBuilder services)
+        public static IBackgroundServiceBuilder AddSignalRBridges(this IBackgroundServiceBuilder builder)
         {
             var option = new BackgroundServiceOptions();
-            services.Configuration.Bind(option);
+            builder.Configuration.Bind(option);
 
             if (option?.SignalRBridges?.Any() == true)
             {
-                services.Services.AddTransient<SignalrBridge>();
-                foreach (var option1 in option.SignalRBridges)
+                builder.Services.AddTransient<SignalrBridge>();
+                foreach (var bridge in option.SignalRBridges)
                 {
-                    services.Services
-                     .AddSingleton<IHostedService, SignalrBridge>((buider) =>
+                    builder.Services
+                     .AddSingleton<IHostedService, SignalrBridge>((provider) =>
                      {
-                         var b = buider.GetRequiredService<SignalrBridge>();
-                         b.SetClienId(option1.Id);
-                         return b;
+                         var signalrBridge = provider.GetRequiredService<SignalrBridge>();
+                         signalrBridge.SetClientId(bridge.Id);
+                         return signalrBridge;
                      });
                 }
             }
-            return services;
+            return builder;
         }
 
         public static IBackgroundServiceBuilder SendSystemUsageToSignalR(this IBackgroundServiceBuilder builder)
@@ -97,42 +97,42 @@ namespace Microsoft.Extensions.DependencyInjection
 
         public static Microsoft.AspNetCore.Builder.IApplicationBuilder AddBackgroundServiceEventHandlers(this Microsoft.AspNetCore.Builder.IApplicationBuilder app)
         {
-            var _logger = app.ApplicationServices.GetService<ILogger<BackgroundServiceManager>>();
-            if (_logger != null)
+            var logger = app.ApplicationServices.GetService<ILogger<BackgroundServiceManager>>();
+            if (logger != null)
             {
-                _logger.LogInformation("Registering service event handlers");
+                logger.LogInformation("Registering service event handlers");
             }
             try
             {
 
-                var svc = app.ApplicationServices.GetRequiredService<BackgroundServiceManager>();
-                var sc = app.ApplicationServices.GetRequiredService<IServiceClient>();
-                svc.OnChanged += (sender, e) =>
+                var manager = app.ApplicationServices.GetRequiredService<BackgroundServiceManager>();
+                var serviceClient = app.ApplicationServices.GetRequiredService<IServiceClient>();
+                manager.OnChanged += (sender, e) =>
                 {
-                    sc.ServerChangedAsync(svc.Id, svc.GetServerInfo());
+                    serviceClient.ServerChangedAsync(manager.Id, manager.GetServerInfo());
                 };
 
-                svc.OnStarted += (sender, e) =>
+                manager.OnStarted += (sender, e) =>
                 {
-                    sc.ServerStartedAsync(svc.Id, svc.GetServerInfo());
+                    serviceClient.ServerStartedAsync(manager.Id, manager.GetServerInfo());
                 };
 
 
-                svc.OnServiceChanged += (sender, e) =>
+                manager.OnServiceChanged += (sender, e) =>
                 {
-                    sc.ServiceChangedAsync(svc.Id, e);
+                    serviceClient.ServiceChangedAsync(manager.Id, e);
                 };
 
-                svc.OnHeartbeat += (sender, e) =>
+                manager.OnHeartbeat += (sender, e) =>
                 {
-                    sc.HeartbeatAsync(svc.Id, svc.State, DateTimeOffset.Now);
+                    serviceClient.HeartbeatAsync(manager.Id, manager.State, DateTimeOffset.Now);
                 };
 
-                sc.ServerChangedAsync(svc.Id, svc.GetServerInfo());
+                serviceClient.ServerChangedAsync(manager.Id, manager.GetServerInfo());
             }
             catch (Exception e)
             {
-                _logger?.LogError("Failed to register service event handlers. " + e.Message);
+                logger?.LogError("Failed to register service event handlers. " + e.Message);
             }
             return app;
         }
