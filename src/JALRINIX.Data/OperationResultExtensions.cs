@@ -6,17 +6,17 @@ namespace JALRINIX
     {
         public static Guid GetGuid(this OperationResult result)
         {
-            if (result?.Data != null && result.Data is Guid)
+            if (result?.Data is Guid guid)
             {
-                return (Guid)result.Data;
+                return guid;
             }
             return Guid.Empty;
         }
         public static int GetInt(this OperationResult result)
         {
-            if (result?.Data != null && result.Data is int)
+            if (result?.Data is int number)
             {
-                return (int)result.Data;
+                return number;
             }
             return default;
         }
