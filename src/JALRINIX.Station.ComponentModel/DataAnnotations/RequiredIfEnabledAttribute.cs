@@ -24,11 +24,11 @@ namespace JALRINIX.Station.ComponentModel.DataAnnotations
             var localizerFactory = (IStringLocalizerFactory)validationContext.GetService(typeof(IStringLocalizerFactory));
             if (localizerFactory != null)
                 _localizer = localizerFactory.Create(typeof(RequiredIfEnabledAttribute));
-            var p = instance.GetType().GetProperty(this.Field);
-            if (p != null)
+            var property = instance.GetType().GetProperty(this.Field);
+            if (property != null)
             {
-                var ovalue = (bool)p.GetValue(instance);
-                if (this.Value == ovalue)
+                var fieldValue = (bool)property.GetValue(instance);
+                if (this.Value == fieldValue)
                     if (value == null || value.ToString() == "")
                         return new ValidationResult(this.FormatErrorMessage(validationContext.DisplayName, null));
                 return null;
@@ -47,8 +47,8 @@ namespace JALRINIX.Station.ComponentModel.DataAnnotations
 
         public string FormatErrorMessage(string name, IStringLocalizer localizer=null)
         {
-            var s = this.ErrorMessage ?? "The {0} field is required when the {1} field's value equal {2}.";
-            return localizer == null ? string.Format(s, name, this.Field, this.Value.ToString().ToLower()) : localizer[s, name, this.Field, this.Value.ToString().ToLower()];
+            var format = this.ErrorMessage ?? "The {0} field is required when the {1} field's value equal {2}.";
+            return localizer == null ? string.Format(format, name, this.Field, this.Value.ToString().ToLower()) : localizer[format, name, this.Field, this.Value.ToString().ToLower()];
         }
 
 
