@@ -184,17 +184,17 @@ public class JobsFeatureTests : IClassFixture<QuietFactory>
             Id = id, Name = "worker", Endpoint = "http://127.0.0.1:5001",
             Templates = new[] { new TemplateModel { TemplateId = template.Id, Options = new Dictionary<string, object> { ["QueueSize"] = 3 } } }
         };
-        var (result, service, serviceTemplates) = await services.StatupRegisteringAsync(registering);
+        var (result, service, serviceTemplates) = await services.StartupRegisteringAsync(registering);
         Assert.True(result.Succeeded, result.ToString());
         Assert.Equal("worker", service.Name);
         Assert.Contains("\"QueueSize\":3", serviceTemplates.Single().Options);
-        Assert.Equal(id, (await services.StatupRegisteringAsync(registering)).service.Id);
+        Assert.Equal(id, (await services.StartupRegisteringAsync(registering)).service.Id);
 
         Assert.Equal(id, (await services.GetServicesByTemplateAsync(template.Id)).services.Single().Id);
-        Assert.Equal("http://127.0.0.1:5001", (await services.GetServicesByTemplate_V2Async(template.Id)).modelServices.Single().EndPoint);
-        Assert.Empty((await services.GetServicesByTemplate_V3Async(template.Id)).modelServices);
+        Assert.Equal("http://127.0.0.1:5001", (await services.GetServicesByTemplateV2Async(template.Id)).modelServices.Single().EndPoint);
+        Assert.Empty((await services.GetServicesByTemplateV3Async(template.Id)).modelServices);
         (await services.ReportOnlineAsync(id)).ThrowIfNotSuccess();
-        Assert.Single((await services.GetServicesByTemplate_V3Async(template.Id)).modelServices);
+        Assert.Single((await services.GetServicesByTemplateV3Async(template.Id)).modelServices);
 
         (await services.DisabledAsync(id)).ThrowIfNotSuccess();
         Assert.Empty((await services.GetServicesByTemplateAsync(template.Id)).services);

@@ -134,7 +134,7 @@ public class ServerApiTests : IClassFixture<BackendFactory>
         using (var scope = _factory.Scope())
         {
             var services = scope.ServiceProvider.GetRequiredService<ServiceManager>();
-            await Http.WaitForAsync(async () => (await services.GetServicesByTemplate_V3Async(templateId)).modelServices?.Any() == true);
+            await Http.WaitForAsync(async () => (await services.GetServicesByTemplateV3Async(templateId)).modelServices?.Any() == true);
         }
 
         var job = await AddJobAsync(templateId);

@@ -104,7 +104,7 @@ namespace JALRINIX.BackgroundService
                     }
 
 
-                    var (result, service, templates) = await serviceManager.StatupRegisteringAsync(registering);
+                    var (result, service, templates) = await serviceManager.StartupRegisteringAsync(registering);
                     
                     var templateSource = _storeOptions.RegV2Templates ?
                         templates?.Select(s =>

@@ -54,7 +54,7 @@ namespace JALRINIX.BackgroundService.Server
             progress?.Report(new JobProgress { Progress = 30, Text = "Pending" });
 
             var (found, workers) = job.JobTemplateId.HasValue
-                ? await _serviceManager.GetServicesByTemplate_V3Async(job.JobTemplateId.Value)
+                ? await _serviceManager.GetServicesByTemplateV3Async(job.JobTemplateId.Value)
                 : (OperationResult.Failed(null, "Job has no template"), null);
             foreach (var worker in workers?.Where(w => !w.Disabled && !string.IsNullOrEmpty(w.EndPoint)) ?? Enumerable.Empty<Station.Jobs.Models.ServiceTemplateModel>())
             {

@@ -140,7 +140,7 @@ namespace JALRINIX.BackgroundService.Mvc.Api
         [HttpPost]
         public async Task<ServiceModelResult> ServiceRegisteringAsync([FromBody]ServiceRegisteringModel model)
         {
-            var result = await _serviceManager.StatupRegisteringAsync(model);
+            var result = await _serviceManager.StartupRegisteringAsync(model);
 
             if (result.Item1.Succeeded)
             {

@@ -114,11 +114,11 @@ namespace JALRINIX.Station.Jobs
           // 如果有ParentId
           if (dbJob != null && dbJob.ParentId != null)
           {
-            var brotherJobs = await _jobStore.FindAllAsync(j => j.ParentId == dbJob.ParentId);
+            var siblingJobs = await _jobStore.FindAllAsync(j => j.ParentId == dbJob.ParentId);
             // 检查所有兄弟任务是否有未解决的Job，如果都已解决
-            if (!brotherJobs.Any(j => j.JobState == JobState.Empty))
+            if (!siblingJobs.Any(j => j.JobState == JobState.Empty))
             {
-              var jobState = brotherJobs.Any(j => j.JobState == JobState.Failed) ? JobState.Failed : JobState.Succeeded;
+              var jobState = siblingJobs.Any(j => j.JobState == JobState.Failed) ? JobState.Failed : JobState.Succeeded;
               // 修改父Job的状态
               await _jobStore.ChangeStatusAsync(new Job
               {
@@ -156,7 +156,7 @@ namespace JALRINIX.Station.Jobs
       {
         log.Job = null;
       }
-      var o = new JobViewModel
+      var viewModel = new JobViewModel
       {
         Id = job.Id,
         Description = job.Description,
@@ -183,15 +183,15 @@ namespace JALRINIX.Station.Jobs
         },
         TriedCount = job.TriedCount
       };
-      return o;
+      return viewModel;
     }
 
     public async Task<IEnumerable<Job>> GetTopJobsAsync()
     {
       try
       {
-        var q = _jobStore.Query().Where(j=> j.CreatedDate > DateTimeOffset.Now.AddDays(-7)).OrderByDescending(j => j.CreatedDate).ThenByDescending(j=>j.ProcessedDate).ThenByDescending(j=>j.StartedDate).ThenByDescending(j=>j.Priority).Take(100);
-        var jobs = await _jobStore.GetResultAsync(q);
+        var query = _jobStore.Query().Where(j=> j.CreatedDate > DateTimeOffset.Now.AddDays(-7)).OrderByDescending(j => j.CreatedDate).ThenByDescending(j=>j.ProcessedDate).ThenByDescending(j=>j.StartedDate).ThenByDescending(j=>j.Priority).Take(100);
+        var jobs = await _jobStore.GetResultAsync(query);
         return jobs;
       }
       catch (TaskCanceledException ex)

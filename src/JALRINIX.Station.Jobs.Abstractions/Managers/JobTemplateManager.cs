@@ -118,7 +118,7 @@ namespace JALRINIX.Station.Jobs
                     return (auth, null);
                 }
 
-                var temp = new JobTemplate
+                var clone = new JobTemplate
                 {
                     Name = !string.IsNullOrEmpty(name) ? name : model.Name,
                     Description = !string.IsNullOrEmpty(description) ? description : model.Description,
@@ -126,7 +126,7 @@ namespace JALRINIX.Station.Jobs
                     Parameters = model.Parameters,
                     SerializedData = model.SerializedData
                 };
-                return await AddAsync(temp);
+                return await AddAsync(clone);
             }
             catch (Exception ex)
             {

@@ -50,7 +50,7 @@ namespace JALRINIX.Station.Jobs
             }));
         }
 
-        public async Task<(OperationResult operation, IEnumerable<ServiceTemplateModel> modelServices)> GetServicesByTemplate_V2Async(Guid templateId)
+        public async Task<(OperationResult operation, IEnumerable<ServiceTemplateModel> modelServices)> GetServicesByTemplateV2Async(Guid templateId)
         {
             var result = await _store.GetServicesByTemplateAsync(templateId);
             if (!result.operation.Succeeded)
@@ -66,7 +66,7 @@ namespace JALRINIX.Station.Jobs
             return (result.operation, listModels.ToArray());
         }
 
-        public async Task<(OperationResult operation, IEnumerable<ServiceTemplateModel> modelServices)> GetServicesByTemplate_V3Async(Guid templateId)
+        public async Task<(OperationResult operation, IEnumerable<ServiceTemplateModel> modelServices)> GetServicesByTemplateV3Async(Guid templateId)
         {
             var result = await _store.GetAvailableServicesByTemplateAsync(templateId);
             if (!result.operation.Succeeded)
@@ -93,15 +93,15 @@ namespace JALRINIX.Station.Jobs
                 || t.Description.Contains(filterText)));
         }
 
-        public async Task<(OperationResult operation, Service service, IEnumerable<ServiceJobTemplate> templates)> StatupRegisteringAsync(ServiceRegisteringModel model)
+        public async Task<(OperationResult operation, Service service, IEnumerable<ServiceJobTemplate> templates)> StartupRegisteringAsync(ServiceRegisteringModel model)
         {
             try
             {
-                _logger.LogInformation($"[StatupRegistering] Finding service with id {model.Id}");
+                _logger.LogInformation($"[StartupRegistering] Finding service with id {model.Id}");
                 var service = await _store.ReadByIdAsync(model.Id);
                 if (service != null)
                 {
-                    _logger.LogInformation($"[StatupRegistering] Service with id {model.Id} is already exists.");
+                    _logger.LogInformation($"[StartupRegistering] Service with id {model.Id} is already exists.");
                     return await GetServiceAndTemplatesByIdAsync(model.Id);
                 }
 
@@ -110,10 +110,10 @@ namespace JALRINIX.Station.Jobs
                 var templates = _jobTemplateStore.QueryAsNoTracking()
                     .Where(t => templateIds != null && templateIds.Contains(t.Id))
                     .ToArray();
-                _logger.LogInformation($"[StatupRegistering] Service with id {model.Id} will be registering with {templates.Count()} templates. " +
+                _logger.LogInformation($"[StartupRegistering] Service with id {model.Id} will be registering with {templates.Count()} templates. " +
                     $"{Newtonsoft.Json.JsonConvert.SerializeObject(templates.Select(t => t.Name))}");
 
-                var reuslt = await _store.AddAsync(new Service
+                var result = await _store.AddAsync(new Service
                 {
                     Id = model.Id,
                     EndPoint = model.Endpoint,
@@ -133,7 +133,7 @@ namespace JALRINIX.Station.Jobs
                         };
                     }).ToList()
                 });
-                var (operation, _) = reuslt;
+                var (operation, _) = result;
                 _logger.LogInformation($"Service registered? {operation.Succeeded} {operation.ToString()}");
 
                 return await GetServiceAndTemplatesByIdAsync(model.Id);

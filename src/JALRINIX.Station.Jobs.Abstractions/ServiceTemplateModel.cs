@@ -7,15 +7,15 @@ namespace JALRINIX.Station.Jobs.Models
     {
         public ServiceTemplateModel(Service service, Guid templateId)
         {
-            var s = service.ServiceJobTemplates.FirstOrDefault(st => st.JobTemplateId == templateId);
+            var serviceTemplate = service.ServiceJobTemplates.FirstOrDefault(st => st.JobTemplateId == templateId);
             Id = service.Id;
             Name = service.Name;
             Description = service.Description;
             EndPoint = service.EndPoint;
-            Disabled = service.Disabled || (s?.Disabled ?? true);
+            Disabled = service.Disabled || (serviceTemplate?.Disabled ?? true);
             Powerful = service.Powerful;
             JobTemplateId = templateId;
-            Options = s?.Options;
+            Options = serviceTemplate?.Options;
         }
 
         public Guid Id { get; set; }
