@@ -22,7 +22,7 @@ namespace Microsoft.Extensions.DependencyInjection
 
             builder
                  .Services
-                 .AddScoped<IJobTemplateStore, JobTempateStore>()
+                 .AddScoped<IJobTemplateStore, JobTemplateStore>()
                  .AddScoped<IJobStore, JobStore>()
                  .AddScoped<IServiceStore, ServiceStore>()
                  .AddScoped<IJobTypeStore, JobTypeStore>()

@@ -77,11 +77,11 @@ namespace JALRINIX.Station.Jobs.Stores
 
                 if (job.ServiceId != null && job.ServiceId != Guid.Empty)
                 {
-                    var srv = await DbContext.Set<Service>().FirstOrDefaultAsync(s => s.Id == job.ServiceId);
-                    if (srv != null)
+                    var service = await DbContext.Set<Service>().FirstOrDefaultAsync(s => s.Id == job.ServiceId);
+                    if (service != null)
                     {
                         dbJob.ServiceId = job.ServiceId;
-                        reason = srv.Name;
+                        reason = service.Name;
                     }
                 }
                 dbJob.StatesLog = MergeLog(dbJob.StatesLog, new JobStateItem { JobStatus = job.JobStatus, JobResult = job.JobState, LogId = logId != Guid.Empty ? logId : null, Reason = reason });
@@ -158,19 +158,19 @@ namespace JALRINIX.Station.Jobs.Stores
 
         private async Task EnsureChangeStatusAsync(Guid id, JobStatus from, JobStatus to, bool failureCount)
         {
-            var effectedRows = await this.DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[Job] set JobStatus=@to, TriedCount=(case when @failureCount=1 then TriedCount+1 else TriedCount end) where Id=@id and JobStatus=@from", new SqlParameter("@id", id), new SqlParameter("@from", from), new SqlParameter("@to", to), new SqlParameter("@failureCount", failureCount));
-            if (effectedRows == 0)
+            var affectedRows = await this.DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[Job] set JobStatus=@to, TriedCount=(case when @failureCount=1 then TriedCount+1 else TriedCount end) where Id=@id and JobStatus=@from", new SqlParameter("@id", id), new SqlParameter("@from", from), new SqlParameter("@to", to), new SqlParameter("@failureCount", failureCount));
+            if (affectedRows == 0)
             {
-                throw new Exception($"{effectedRows} rows affected");
+                throw new Exception($"{affectedRows} rows affected");
             }
         }
 
         private async Task EnsureChangeStatusWithDelayAsync(Guid id, JobStatus from, JobStatus to, double seconds, bool failureCount)
         {
-            var effectedRows = await this.DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[Job] set JobStatus=@to, ProcessedDate = DATEADD(second, @seconds, SYSDATETIMEOFFSET()), TriedCount=(case when @failureCount=1 then TriedCount+1 else TriedCount end) where Id=@id and JobStatus=@from", new SqlParameter("@id", id), new SqlParameter("@from", from), new SqlParameter("@to", to), new SqlParameter("@seconds", seconds), new SqlParameter("@failureCount", failureCount));
-            if (effectedRows == 0)
+            var affectedRows = await this.DbContext.Database.ExecuteSqlRawAsync("Update " + _options.Schema + ".[Job] set JobStatus=@to, ProcessedDate = DATEADD(second, @seconds, SYSDATETIMEOFFSET()), TriedCount=(case when @failureCount=1 then TriedCount+1 else TriedCount end) where Id=@id and JobStatus=@from", new SqlParameter("@id", id), new SqlParameter("@from", from), new SqlParameter("@to", to), new SqlParameter("@seconds", seconds), new SqlParameter("@failureCount", failureCount));
+            if (affectedRows == 0)
             {
-                throw new Exception($"{effectedRows} rows affected");
+                throw new Exception($"{affectedRows} rows affected");
             }
         }
 
@@ -299,8 +299,8 @@ namespace JALRINIX.Station.Jobs.Stores
             try
             {
                 if (parameters == null) throw new ArgumentNullException("parameters");
-                var exp = DbContext.Set<Job>().Any(j => j.Id == id);
-                if (exp)
+                var exists = DbContext.Set<Job>().Any(j => j.Id == id);
+                if (exists)
                 {
                     var transaction = DbContext.Database.BeginTransaction();
                     foreach (var item in parameters)

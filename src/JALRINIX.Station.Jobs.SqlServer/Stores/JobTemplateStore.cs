@@ -6,9 +6,9 @@ using System.Threading.Tasks;
 
 namespace JALRINIX.Station.Jobs.Stores
 {
-    public class JobTempateStore : StoreBase<JobTemplate, Guid>, IJobTemplateStore
+    public class JobTemplateStore : StoreBase<JobTemplate, Guid>, IJobTemplateStore
     {
-        public JobTempateStore(BackgroundServiceDbContext dbContext, IServiceProvider serviceProvider) : base(dbContext, serviceProvider)
+        public JobTemplateStore(BackgroundServiceDbContext dbContext, IServiceProvider serviceProvider) : base(dbContext, serviceProvider)
         {
         }
 

@@ -25,8 +25,8 @@ namespace JALRINIX.Station.Jobs.Stores
                 {
                     throw new Exception("Service not found");
                 }
-                var serviceJobTempates = await DbContext.Set<ServiceJobTemplate>().Include(t => t.Service).Include(t => t.JobTemplate).Where(t => t.ServiceId == id).ToListAsync();
-                return (OperationResult.Success, service, serviceJobTempates);
+                var serviceJobTemplates = await DbContext.Set<ServiceJobTemplate>().Include(t => t.Service).Include(t => t.JobTemplate).Where(t => t.ServiceId == id).ToListAsync();
+                return (OperationResult.Success, service, serviceJobTemplates);
             }
             catch (Exception ex)
             {

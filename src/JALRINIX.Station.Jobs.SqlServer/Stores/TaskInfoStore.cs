@@ -15,12 +15,12 @@ namespace JALRINIX.Station.Jobs.Stores
         public async Task AddRangeAsync(IEnumerable<TaskInfo> taskInfos)
         {
 
-            using (var tran = DbContext.Database.BeginTransaction())
+            using (var transaction = DbContext.Database.BeginTransaction())
             {
                 string[] tasks = taskInfos.Select(t => t.FullName).ToArray();
-                DbContext.AddRange(taskInfos.Where(t => !DbContext.Set<TaskInfo>().Where(t1 => tasks.Contains(t1.FullName)).Select(t1 => t1.FullName).Contains(t.FullName)));
+                DbContext.AddRange(taskInfos.Where(t => !DbContext.Set<TaskInfo>().Where(stored => tasks.Contains(stored.FullName)).Select(stored => stored.FullName).Contains(t.FullName)));
                 await DbContext.SaveChangesAsync(CancellationToken);
-                tran.Commit();
+                transaction.Commit();
             }
 
         }
