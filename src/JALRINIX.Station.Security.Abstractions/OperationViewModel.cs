@@ -2,14 +2,14 @@ namespace JALRINIX.Station.Security
 {
     public class OperationViewModel
     {
-        private string _description;
+        private string _label;
 
         public string Name { get; set; }
 
         public string Label
         {
-            get { return _description ?? Name; }
-            set { _description = value; }
+            get { return _label ?? Name; }
+            set { _label = value; }
         }
 
         public string Description { get; set; }

@@ -8,7 +8,7 @@ namespace JALRINIX.Station.Security
 	public static class ResourceAuthorizationHandlerExtensions
 	{
 		public static Task<string> GetClaimTypeAsync(this IResourceAuthorizationHandler handler, 
-			params OperationAuthorizationRequirement[] requirement) => Task.FromResult(handler is null ? (string)null : $"{handler.ClaimPrefix}#{string.Join("#", requirement.Select(r => r.Name).ToList())}".ToLower());
+			params OperationAuthorizationRequirement[] requirement) => Task.FromResult(handler is null ? null : $"{handler.ClaimPrefix}#{string.Join("#", requirement.Select(r => r.Name).ToList())}".ToLower());
 		
 	}
 }
