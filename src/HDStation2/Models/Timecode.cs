@@ -18,19 +18,19 @@ namespace HDStation2.Models
         public long Frames { get; }
         public Rational Rate { get; }
 
-        public double TotalMiliseconds => Frames * 1000.0 * Rate.Denominator / Rate.Numerator;
+        public double TotalMilliseconds => Frames * 1000.0 * Rate.Denominator / Rate.Numerator;
 
         public static bool TryParse(string text, out Timecode timecode)
         {
             timecode = default;
-            var m = Regex.Match(text ?? "", @"^\s*(\d+):(\d{1,2}):(\d{1,2})[:;.](\d{1,3})\s*$");
-            if (!m.Success)
+            var match = Regex.Match(text ?? "", @"^\s*(\d+):(\d{1,2}):(\d{1,2})[:;.](\d{1,3})\s*$");
+            if (!match.Success)
             {
                 return false;
             }
             var fps = DefaultRate.Numerator / DefaultRate.Denominator;
-            var seconds = (long.Parse(m.Groups[1].Value) * 60 + long.Parse(m.Groups[2].Value)) * 60 + long.Parse(m.Groups[3].Value);
-            timecode = new Timecode(seconds * fps + long.Parse(m.Groups[4].Value), DefaultRate);
+            var seconds = (long.Parse(match.Groups[1].Value) * 60 + long.Parse(match.Groups[2].Value)) * 60 + long.Parse(match.Groups[3].Value);
+            timecode = new Timecode(seconds * fps + long.Parse(match.Groups[4].Value), DefaultRate);
             return true;
         }
 

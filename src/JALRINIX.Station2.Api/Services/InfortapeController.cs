@@ -65,8 +65,8 @@ namespace HDStation2.Services.Api
         [HttpGet("[area]/[controller]/{id:long}/[action]")]
         public async Task<IActionResult> GetInfortapeAsync(long id)
         {
-            var rs = await _infortapeStore.FindAsync(i => i.IdClip == id);
-            return new ObjectResult(rs);
+            var infortape = await _infortapeStore.FindAsync(i => i.IdClip == id);
+            return new ObjectResult(infortape);
         }
 
 
@@ -102,15 +102,13 @@ namespace HDStation2.Services.Api
         public async Task<IActionResult> GetInfortapeFileAsync(long fileId)
         {
             var file = await _fileStore.FindAsync(i => i.Id == fileId);
-            var rs = file;
-            if (rs != null)
+            if (file != null)
             {
-                var f = rs;
-                var nass = await _nasStore.FindAllAsync(n => (n.NasId & rs.NasId) > 0);
-                f.Nass = nass.ToArray();
+                var nass = await _nasStore.FindAllAsync(n => (n.NasId & file.NasId) > 0);
+                file.Nass = nass.ToArray();
             }
 
-            return new ObjectResult(rs);
+            return new ObjectResult(file);
         }
 
         [HttpPost]
@@ -134,8 +132,8 @@ namespace HDStation2.Services.Api
         [HttpGet]
         public async Task<IActionResult> GetNasAsync(long nasId)
         {
-            var rs = await _nasStore.FindAsync(i => (i.NasId & nasId) > 0);
-            return new ObjectResult(rs);
+            var nas = await _nasStore.FindAsync(i => (i.NasId & nasId) > 0);
+            return new ObjectResult(nas);
         }
 
         /// <summary>

@@ -51,8 +51,8 @@ namespace JALRINIX.Station2.Features.Sync
                     throw new Exception("Sync data not found");
                 }
                 var options = _options.GetQueryOptions(syncData.Table, syncData.SyncTarget);
-                var q = await _syncDataStore.HandleRegisteringAsync(new[] { new SyncData() { Id = id } }, options.TimeOutMinutes, options.TimeWaitSeconds);
-                if (!(q?.Any() ?? false))
+                var registered = await _syncDataStore.HandleRegisteringAsync(new[] { new SyncData() { Id = id } }, options.TimeOutMinutes, options.TimeWaitSeconds);
+                if (!(registered?.Any() ?? false))
                 {
                     throw new Exception($"Cannot registering for handle sync {id}");
                 }

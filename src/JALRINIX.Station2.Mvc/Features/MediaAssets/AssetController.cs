@@ -49,25 +49,25 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
             {
                 var nass = await _nasStore.FindAllAsync(n => ((n.NasId & id) > 0));
                 var endpoints = nass.SelectMany(n => {
-                    var c = new List<LocationEndPointViewModel>();
+                    var nasEndpoints = new List<LocationEndPointViewModel>();
                     if (((int)assetType & (int)HDStation2.Models.SyncFileType.Lowres) > 0)
                     {
-                        c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, true));
-                        c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, true));
+                        nasEndpoints.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, true));
+                        nasEndpoints.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, true));
                     }
                         
                     if (((int)assetType & (int)HDStation2.Models.SyncFileType.Highres) > 0)
                     {
-                        c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, false));
-                        c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, false));
+                        nasEndpoints.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, false));
+                        nasEndpoints.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, false));
                     }
-                    return c;
+                    return nasEndpoints;
                 });
-                var ok = new OperationResult
+                var result = new OperationResult
                 {
                     Data = endpoints
                 }.OperationSucceeded();
-                return new ObjectResult(ok);
+                return new ObjectResult(result);
             }
             catch (Exception ex)
             {
@@ -86,11 +86,11 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, nas => LocationEndPointViewModel.UrlCombine(nas.HomeDir, assetType?.DataPath)),
                     new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, nas => Path.Join(nas.UncHome, assetType?.DataPath ?? ""))
                 });
-                var ok = new OperationResult
+                var result = new OperationResult
                 {
                     Data = endpoints
                 }.OperationSucceeded();
-                return new ObjectResult(ok);
+                return new ObjectResult(result);
             }
             catch (Exception ex)
             {
@@ -181,46 +181,45 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                 double duration = 0;
                 if (Timecode.TryParse(infortape.TcIn, out Timecode tsIn) && Timecode.TryParse(infortape.TcOut, out Timecode tsOut))
                 {
-                    duration = tsOut > tsIn ? (tsOut - tsIn + new Timecode(1, new Rational(25,1))).TotalMiliseconds : 0;
+                    duration = tsOut > tsIn ? (tsOut - tsIn + new Timecode(1, new Rational(25,1))).TotalMilliseconds : 0;
                 }
                 
-                var ok = new OperationResult
+                var result = new OperationResult
                 {
                     Data = files.Select(
                         f =>
                         {
-                            var re = _options.UseHomeDirWithAssetTypePath ? new Asset(f) : new Asset(f,
+                            var asset = _options.UseHomeDirWithAssetTypePath ? new Asset(f) : new Asset(f,
                             _options.LowresFileTypes.Contains(f.FileType ?? 0) ? HDStation2.Models.SyncFileType.Lowres : HDStation2.Models.SyncFileType.Highres);
 
                             if (!_options.LowresFileTypes.Contains(f.FileType ?? 0))
                             {
-                                re.FileSize = fileSize;
-                                re.Duration = duration;
+                                asset.FileSize = fileSize;
+                                asset.Duration = duration;
                             }
                             
 
-                            if (re.FileType == _options.ThumbnailFileType)
+                            if (asset.FileType == _options.ThumbnailFileType)
                             {
-                                re.LocationEndPoints = f.Nass.SelectMany(n =>
+                                asset.LocationEndPoints = f.Nass.SelectMany(n =>
                                 {
-                                    var c = new List<LocationEndPointViewModel>();
-                                    c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, nas => LocationEndPointViewModel.UrlCombine(nas.HomeDir, _options.ThumbnailDataPath)));
-                                    c.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, nas => Path.Join(nas.UncHome, _options.ThumbnailDataPath)));
-                                    return c;
+                                    var nasEndpoints = new List<LocationEndPointViewModel>();
+                                    nasEndpoints.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Http, nas => LocationEndPointViewModel.UrlCombine(nas.HomeDir, _options.ThumbnailDataPath)));
+                                    nasEndpoints.Add(new LocationEndPointViewModel(n, Station.MediaAssets.AccessType.Tcp, nas => Path.Join(nas.UncHome, _options.ThumbnailDataPath)));
+                                    return nasEndpoints;
                                 });
                             }
-                            return re;
+                            return asset;
                         }
                         )
 
                 }.OperationSucceeded();
-                var ret = ok.ToJsonSafetyResult();
-                return new ObjectResult(ret);
+                return new ObjectResult(result.ToJsonSafetyResult());
             }
             catch (Exception ex)
             {
-                var reoperation = OperationResult.Failed(ex);
-                return new ObjectResult(reoperation.ToJsonSafetyResult());
+                var failure = OperationResult.Failed(ex);
+                return new ObjectResult(failure.ToJsonSafetyResult());
             }
         }
 
@@ -228,8 +227,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
         public async Task<IActionResult> GetStoryByMediaAsync(long idClip, [FromServices] IStoryStore store)
         {
             var story = await store.FindByClipIdAsync(idClip);
-            var re = new ObjectResult(story != null ? new Asset(story) : null);
-            return re;
+            return new ObjectResult(story != null ? new Asset(story) : null);
         }
 
         [HttpGet("[action]")]
@@ -244,8 +242,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     story.ClipSyncId = infortape.SyncId;
                 }
             }
-            var re = new ObjectResult(story != null ? new Asset(story) : null);
-            return re;
+            return new ObjectResult(story != null ? new Asset(story) : null);
         }
 
 
@@ -280,15 +277,15 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     }
                     else
                     {
-                        var rs = await _fileStore.AddAsync(new InfortapeFile
+                        var added = await _fileStore.AddAsync(new InfortapeFile
                         {
                             FileName = model.FileName,
                             FileType = model.FileType,
                             IdClip = tape.IdClip,
                             NasId = model.NasId
                         });
-                        rs.Item1.ThrowIfNotSuccess();
-                        file = rs.Item2;
+                        added.Item1.ThrowIfNotSuccess();
+                        file = added.Item2;
                     }
 
                     string message = null;
@@ -313,12 +310,12 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                             message = tapeState.ToString();
                         }
                     }
-                    var ok = new OperationResult
+                    var result = new OperationResult
                     {
                         Data = new Asset(file, HDStation2.Models.SyncFileType.UnKnown),
                         Message = message
                     }.OperationSucceeded();
-                    return new ObjectResult(ok);
+                    return new ObjectResult(result);
                 }
                 catch (Exception ex)
                 {
@@ -354,15 +351,15 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     var previewFile = await _fileStore.FindAsync(f => f.IdClip == tape.IdClip && f.FileType == _options.PreviewFileType);
                     if(previewFile == null)
                     {
-                        var rs = await _fileStore.AddAsync(new InfortapeFile
+                        var added = await _fileStore.AddAsync(new InfortapeFile
                         {
                             FileName = model.PreviewFileName,
                             FileType = _options.PreviewFileType,
                             IdClip = tape.IdClip,
                             NasId = model.PreviewNasId
                         });
-                        rs.Item1.ThrowIfNotSuccess();
-                        previewFile = rs.Item2;
+                        added.Item1.ThrowIfNotSuccess();
+                        previewFile = added.Item2;
                     }
                     else
                     {
@@ -375,15 +372,15 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     var xmlFile = await _fileStore.FindAsync(f => f.IdClip == tape.IdClip && f.FileType == _options.XmlFileType);
                     if (xmlFile == null)
                     {
-                        var rs = await _fileStore.AddAsync(new InfortapeFile
+                        var added = await _fileStore.AddAsync(new InfortapeFile
                         {
                             FileName = model.XmlFileName,
                             FileType = _options.XmlFileType,
                             IdClip = tape.IdClip,
                             NasId = model.XmlNasId
                         });
-                        rs.Item1.ThrowIfNotSuccess();
-                        xmlFile = rs.Item2;
+                        added.Item1.ThrowIfNotSuccess();
+                        xmlFile = added.Item2;
                     }
                     else
                     {
@@ -427,11 +424,11 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                         }
                     }
                     
-                    var ok = new OperationResult
+                    var result = new OperationResult
                     {
                         Message = message
                     }.OperationSucceeded();
-                    return new ObjectResult(ok);
+                    return new ObjectResult(result);
                 }
                 catch (Exception ex)
                 {

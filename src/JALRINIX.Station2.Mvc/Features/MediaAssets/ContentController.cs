@@ -51,9 +51,9 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
             try
             {
                 var fps = new Rational(25, 1);
-                var q = _store.Query().Where(i => string.IsNullOrEmpty(filterText) || i.Code.Contains(filterText) || i.Name.Contains(filterText));
+                var query = _store.Query().Where(i => string.IsNullOrEmpty(filterText) || i.Code.Contains(filterText) || i.Name.Contains(filterText));
 
-                var cq = q.Select(tape => new ContentViewModel
+                var contents = query.Select(tape => new ContentViewModel
                 {
                     Id = tape.SyncId,
                     ExternalId = tape.IdClip,
@@ -84,7 +84,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     TcOut = tape.TcOut,
                     Station2WorkFlowId = tape.WorkflowId != null ? tape.WorkflowId.Value : 0,
                 });
-                var result = await cq.ToDataSourceResultAsync(request);
+                var result = await contents.ToDataSourceResultAsync(request);
                 return Json(result);
             }
             catch (Exception ex)
@@ -222,14 +222,14 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                         existing.Code = model.Code;
                         existing.Name = model.Name;
                         existing.Description = model.Description;
-                        var stateupdate = await _store.UpdateAsync(existing);
-                        if (stateupdate.Succeeded)
+                        var updated = await _store.UpdateAsync(existing);
+                        if (updated.Succeeded)
                         {
                             return Json(new OperationResult() { Data = new ContentViewModel(existing, _options.UnknownProgrammeId(existing.Section), null) }.OperationSucceeded());
                         }
                         else
                         {
-                            return Json(stateupdate.ToJsonSafetyResult());
+                            return Json(updated.ToJsonSafetyResult());
                         }
                     }
                 }
@@ -300,9 +300,9 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     return Json(OperationResult.Failed(message: $"Clip {id} not found"));
                 }
 
-                var nwcs = await _nodeWorkCheckStore.FindAllAsync(n => n.PostId == id && names.Contains(n.NodeWork.NodeKey));
-                var rs = GetCensoredInfos(nwcs);                
-                return Json(new OperationResult(){ Data = rs }.OperationSucceeded());
+                var nodeWorkChecks = await _nodeWorkCheckStore.FindAllAsync(n => n.PostId == id && names.Contains(n.NodeWork.NodeKey));
+                var censoredInfos = GetCensoredInfos(nodeWorkChecks);                
+                return Json(new OperationResult(){ Data = censoredInfos }.OperationSucceeded());
             }
             catch (Exception ex)
             {
@@ -322,9 +322,9 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     return Json(OperationResult.Failed(message: $"Clip {id} not found"));
                 }
 
-                var nwcs =await _nodeWorkCheckStore.FindAllAsync(n => n.PostId == id);
-                var rs = GetCensoredNodeKeyInfos(nwcs);
-                return Json(new OperationResult() { Data = rs }.OperationSucceeded());
+                var nodeWorkChecks =await _nodeWorkCheckStore.FindAllAsync(n => n.PostId == id);
+                var censoredInfos = GetCensoredNodeKeyInfos(nodeWorkChecks);
+                return Json(new OperationResult() { Data = censoredInfos }.OperationSucceeded());
             }
             catch (Exception ex)
             {
@@ -340,8 +340,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
 
                     var queryString = @"select top 1 '{" + string.Join(",", options.Value.ExtendedColumns.Select(c => $"\"{c}\":\"'+convert(nvarchar(500),isnull({c},'')) + '\"")) + "}' from INFORTAPE where ID_CLIP = @id";
                     var extendedString = await _store.GetExtendedPropertiesAsSerialized(id, queryString);
-                    var str = extendedString;
-                    return new OperationResult { Data = str }.OperationSucceeded();
+                    return new OperationResult { Data = extendedString }.OperationSucceeded();
                 }
 
                 return OperationResult.Success;
@@ -361,30 +360,30 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
 
         IEnumerable<CensoredInfo> GetCensoredInfos(Infortape infortape, string[] names)
         {
-            var rs = new List<CensoredInfo>();
+            var censoredInfos = new List<CensoredInfo>();
             foreach (var name in names)
             {
                 switch (name)
                 {
                     case "sx":
-                        rs.Add(infortape.GetSx(IntToState));
+                        censoredInfos.Add(infortape.GetSx(IntToState));
                         break;
                     case "vtv":
-                        rs.Add(infortape.GetVtv(IntToState));
+                        censoredInfos.Add(infortape.GetVtv(IntToState));
                         break;
                     case "vstv":
-                        rs.Add(infortape.GetVstv(IntToState));
+                        censoredInfos.Add(infortape.GetVstv(IntToState));
                         break;
                     default:
                         break;
                 }
             }
-            return rs;
+            return censoredInfos;
         }
 
-        IEnumerable<CensoredInfo> GetCensoredInfos(IEnumerable<NodeWorkCheck> nwcs)
+        IEnumerable<CensoredInfo> GetCensoredInfos(IEnumerable<NodeWorkCheck> nodeWorkChecks)
         {
-            return nwcs.Select(n => new CensoredInfo
+            return nodeWorkChecks.Select(n => new CensoredInfo
             {
                 Name = n.NodeWork?.NodeWorkName,
                 Note = n.Comment,
@@ -395,9 +394,9 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
             });
         }
 
-        IEnumerable<CensoredNodeKeyInfo> GetCensoredNodeKeyInfos(IEnumerable<NodeWorkCheck> nwcs)
+        IEnumerable<CensoredNodeKeyInfo> GetCensoredNodeKeyInfos(IEnumerable<NodeWorkCheck> nodeWorkChecks)
         {
-            return nwcs.Select(n => new CensoredNodeKeyInfo
+            return nodeWorkChecks.Select(n => new CensoredNodeKeyInfo
             {
                 Name = n.NodeWork?.NodeWorkName,
                 Key = n.NodeWork?.NodeKey,
@@ -409,23 +408,23 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
             });
         }
 
-        ActivityState IntToState(int? intval)
+        ActivityState IntToState(int? stateValue)
         {
-            if (intval == null) return ActivityState.Unknown;
-            if(intval == _options.ApproveDoing) return ActivityState.Doing;
-            if (intval == _options.ApproveDone) return ActivityState.Done;
-            if (intval == _options.ApproveError) return ActivityState.Error;
-            if (intval == _options.ApproveWaiting) return ActivityState.Waiting;
+            if (stateValue == null) return ActivityState.Unknown;
+            if(stateValue == _options.ApproveDoing) return ActivityState.Doing;
+            if (stateValue == _options.ApproveDone) return ActivityState.Done;
+            if (stateValue == _options.ApproveError) return ActivityState.Error;
+            if (stateValue == _options.ApproveWaiting) return ActivityState.Waiting;
             return ActivityState.Unknown;
         }
 
-        ActivityState GetState(int? intval, HDStation2.NodeWork nodeWork)
+        ActivityState GetState(int? stateValue, HDStation2.NodeWork nodeWork)
         {
-            if (intval == null) return ActivityState.Unknown;
-            if (intval == nodeWork.ConditionsDoing) return ActivityState.Doing;
-            if (intval == nodeWork.ConditionsDone) return ActivityState.Done;
-            if (intval == nodeWork.ConditionsError) return ActivityState.Error;
-            if (intval == nodeWork.ConditionsWait) return ActivityState.Waiting;
+            if (stateValue == null) return ActivityState.Unknown;
+            if (stateValue == nodeWork.ConditionsDoing) return ActivityState.Doing;
+            if (stateValue == nodeWork.ConditionsDone) return ActivityState.Done;
+            if (stateValue == nodeWork.ConditionsError) return ActivityState.Error;
+            if (stateValue == nodeWork.ConditionsWait) return ActivityState.Waiting;
             return ActivityState.Unknown;
         }
     }
