@@ -175,10 +175,10 @@ namespace JALRINIX.Workflow
                 await StateChangedAsync();
                 return;
             }
-            var InStartOfRun = this.GetOption<System.Boolean>("StartOfRun", false);
+            var inStartOfRun = this.GetOption<System.Boolean>("StartOfRun", false);
 
             var state = this.GetOption<TaskState>("state", StartupState);
-            if (!InStartOfRun && ((State == TaskState.Succeeded && state != TaskState.Failed) || state == State))
+            if (!inStartOfRun && ((State == TaskState.Succeeded && state != TaskState.Failed) || state == State))
             {
                 await StateChangedAsync();
             }
@@ -260,7 +260,7 @@ namespace JALRINIX.Workflow
                     Message = message,
                     State = state
                 });
-                childLog.TaskState = (int)state != 0 ? state : childLog.TaskState;
+                childLog.TaskState = state != TaskState.Empty ? state : childLog.TaskState;
             }
             
 
@@ -340,29 +340,29 @@ namespace JALRINIX.Workflow
                 var mapped = new List<string>();
                 // 從Result會來的值、mapKeyPattern來組每一個Tasks，需會過來的值已這個選項來做mapping
                 var mapKeyPattern = this.GetOption<string>("mapKeyPattern", @"^\[(?<param>[\S]+)\]$");
-                var retMapping = GetOptions(mapKeyPattern, false);
+                var mappings = GetOptions(mapKeyPattern, false);
 
 
-                if (retMapping.Count > 0)
+                if (mappings.Count > 0)
                 {
-                    foreach (var ele in retMapping)
+                    foreach (var mapping in mappings)
                     {
-                        Match m = Regex.Match(ele.Key, mapKeyPattern);
-                        if (m.Success)
+                        Match match = Regex.Match(mapping.Key, mapKeyPattern);
+                        if (match.Success)
                         {
-                            var key = m.Groups["param"].ToString();
+                            var key = match.Groups["param"].ToString();
 
-                            mapped.Add(ele.Key);
+                            mapped.Add(mapping.Key);
                             // 若在表達示內用符號表示，要進行轉換
-                            var retValue = ele.Value?.ToString();
-                            if (!string.IsNullOrEmpty(retValue))
+                            var targetKey = mapping.Value?.ToString();
+                            if (!string.IsNullOrEmpty(targetKey))
                             {
-                                Logging($"Mapping " + retValue + " = " + SubMessage(Results.GetValueOrDefault(key)?.ToString()), LogLevel.Debug);
-                                Invoker.InvokeContext.Options[retValue] = Results.GetValueOrDefault(key);
+                                Logging($"Mapping " + targetKey + " = " + SubMessage(Results.GetValueOrDefault(key)?.ToString()), LogLevel.Debug);
+                                Invoker.InvokeContext.Options[targetKey] = Results.GetValueOrDefault(key);
                             }
                             else
                             {
-                                Logging("Not map " + ele.Key, LogLevel.Debug);
+                                Logging("Not map " + mapping.Key, LogLevel.Debug);
                             }
 
                         }
@@ -370,18 +370,18 @@ namespace JALRINIX.Workflow
                 }
 
 
-                var retMapping2 = GetParameterDefinitionInternal().Where(p => !mapped.Contains(p.Name)).ToList();
+                var unmapped = GetParameterDefinitionInternal().Where(p => !mapped.Contains(p.Name)).ToList();
                 // 個別輸出任務執行結果
-                foreach (var ele in retMapping2)
+                foreach (var parameter in unmapped)
                 {
-                    Match m = Regex.Match(ele.Name, mapKeyPattern);
-                    if (m.Success)
+                    Match match = Regex.Match(parameter.Name, mapKeyPattern);
+                    if (match.Success)
                     {
-                        var key = m.Groups["param"].ToString();
+                        var key = match.Groups["param"].ToString();
 
                         var val = Results.GetValueOrDefault(key);
 
-                        var newKey = ele.DefaultValue.ToString();
+                        var newKey = parameter.DefaultValue.ToString();
 
                         Logging($"Mapping " + newKey + " = " + SubMessage(val?.ToString()), LogLevel.Debug);
                         Invoker.InvokeContext.Options[newKey] = val;

@@ -20,10 +20,10 @@ namespace JALRINIX.Workflow
         private IEnumerable<Type> TypesFactory(ICacheEntry entry)
         {
             List<Type> types = new List<Type>();
-            var assms = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.FullName.StartsWith("JALRINIX."));
-            foreach (var assm in assms)
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.FullName.StartsWith("JALRINIX."));
+            foreach (var assembly in assemblies)
             {
-                types.AddRange(assm.GetTypes().Where(t => typeof(ITask).IsAssignableFrom(t)));
+                types.AddRange(assembly.GetTypes().Where(t => typeof(ITask).IsAssignableFrom(t)));
             }
             return types;
         }
@@ -32,8 +32,7 @@ namespace JALRINIX.Workflow
         {
             var type = _cache.GetOrCreate<IEnumerable<Type>>($"{typeof(TaskFactory).FullName}.Types",
                 TypesFactory).FirstOrDefault(t => t.FullName == fullName);
-            var t1 = (type != null ? GetTask(type) : null) ?? _serviceProvider.GetServices<ITask>().FirstOrDefault(t => t.GetType().FullName == fullName);
-            return t1;
+            return (type != null ? GetTask(type) : null) ?? _serviceProvider.GetServices<ITask>().FirstOrDefault(t => t.GetType().FullName == fullName);
         }
         public ITask GetTask(Type type)
         {

@@ -31,14 +31,14 @@ namespace JALRINIX.Workflow
             if (newValue.IsReplaceable(replacementParamPattern))
             {
                 var matches = Regex.Matches(newValue, replacementParamPattern);
-                foreach (Match m in matches)
+                foreach (Match match in matches)
                 {
-                    string name = m.Groups["name"].ToString();
+                    string name = match.Groups["name"].ToString();
                     string targetValue = referencedOptions.GetOptionAsString(name, @"\$\((?<name>[\$\w\[\]\'\""]+)\)");
                     if (targetValue != default)
                     {
-                        newValue = newValue.Replace(m.Value, targetValue);
-                        task.Logging($"Replace input, origin value= {m.Value}, new value= {targetValue}");
+                        newValue = newValue.Replace(match.Value, targetValue);
+                        task.Logging($"Replace input, origin value= {match.Value}, new value= {targetValue}");
                     }
                 }
             }

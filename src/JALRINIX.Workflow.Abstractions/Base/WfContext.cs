@@ -35,17 +35,17 @@ namespace JALRINIX.Workflow
                 return Tasks[0];
             }
 
-            List<Guid> srcs = Links.Select(l => l.TaskId).ToList();
-            List<Guid> descs = Links.Select(l => l.NextTaskId).ToList();
-            var starts = Tasks.Where(t => srcs.Contains(t.Id) && !descs.Contains(t.Id));
-            List<ITask> startIds = starts.ToList();
-            if (startIds.Count == 0)
+            List<Guid> sourceIds = Links.Select(l => l.TaskId).ToList();
+            List<Guid> targetIds = Links.Select(l => l.NextTaskId).ToList();
+            var starts = Tasks.Where(t => sourceIds.Contains(t.Id) && !targetIds.Contains(t.Id));
+            List<ITask> startTasks = starts.ToList();
+            if (startTasks.Count == 0)
             {
                 return null;
             }
-            if (startIds.Count == 1)
+            if (startTasks.Count == 1)
             {
-                return Tasks.Where(t => t.Id == startIds[0].Id).FirstOrDefault();
+                return Tasks.Where(t => t.Id == startTasks[0].Id).FirstOrDefault();
             }
             return null;
         }
@@ -53,12 +53,12 @@ namespace JALRINIX.Workflow
         public virtual async Task<List<ITask>> GetNextTasksAsync(ITask sender)
         {
             await Task.Yield();
-            var link = Links.Where(l => l.TaskId == sender.Id && l.State == sender.State)
+            var nextTasks = Links.Where(l => l.TaskId == sender.Id && l.State == sender.State)
                 .Select(l =>
                 {
                     return Tasks.Where(t => t.Id == l.NextTaskId).FirstOrDefault();
                 }).ToList();
-            return link;
+            return nextTasks;
         }
 
         public virtual async Task<IDictionary<Guid, TaskState>> GetTargetTaskIdsAsync(Guid current)
@@ -89,12 +89,12 @@ namespace JALRINIX.Workflow
                 var startTask = Tasks.FirstOrDefault(t => t.Id == link.Key);
                 var repeats = link
                     .GroupBy(l => l.NextTaskId)
-                    .Where(g1 => g1.Count() > 1);
+                    .Where(group => group.Count() > 1);
 
-                foreach (var link1 in repeats)
+                foreach (var repeat in repeats)
                 {
-                    var endTask = Tasks.FirstOrDefault(t => t.Id == link1.Key);
-                    loops.Add($"From {startTask?.Description ?? link.Key.ToString()} to {endTask?.Description ?? link1.Key.ToString()}");
+                    var endTask = Tasks.FirstOrDefault(t => t.Id == repeat.Key);
+                    loops.Add($"From {startTask?.Description ?? link.Key.ToString()} to {endTask?.Description ?? repeat.Key.ToString()}");
                 }
             }
             return OperationResult.Success;

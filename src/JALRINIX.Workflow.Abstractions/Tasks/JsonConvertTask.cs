@@ -35,9 +35,9 @@ namespace JALRINIX.Workflow.Tasks
 
                 if (command == JsonConvertCommand.Serialize)
                 {
-                    var orginObj = this.GetMandatoryOption<object>("input");
+                    var original = this.GetMandatoryOption<object>("input");
                     // 解析選項的值
-                    var value= JsonConvert.SerializeObject(orginObj);
+                    var value= JsonConvert.SerializeObject(original);
 
                     this.Result("result", value);
                 }
@@ -48,19 +48,19 @@ namespace JALRINIX.Workflow.Tasks
 
                     // 溶解 $() 變數
                     var paramMatches = Regex.Matches(msg, paramPattern);
-                    foreach (Match m in paramMatches)
+                    foreach (Match match in paramMatches)
                     {
                         // 本次使用到的變數與對應值
-                        var name = m.Groups["name"].ToString();
+                        var name = match.Groups["name"].ToString();
                         var val = this.GetOption<string>(name);
-                        msg = msg.Replace(m.Value, this.EscapeStringValue( val));
-                        Logging($"Replace input, origin value= {m.Value}, new value= {this.EscapeStringValue(val)}");
+                        msg = msg.Replace(match.Value, this.EscapeStringValue( val));
+                        Logging($"Replace input, origin value= {match.Value}, new value= {this.EscapeStringValue(val)}");
                     }
                     var mapKeyPattern = this.GetOption("mapKeyPattern", @"^\[(?<param>[\S]+)\]$");
 
-                    OptionCollection orginObj = JsonConvert.DeserializeObject<OptionCollection>(msg);
+                    OptionCollection original = JsonConvert.DeserializeObject<OptionCollection>(msg);
                     var newObj = new OptionCollection();
-                    foreach (var item in orginObj)
+                    foreach (var item in original)
                     {
                         // 溶解  $變數
                         if (item.Value != null && item.Value.ToString().StartsWith("$"))
@@ -80,16 +80,16 @@ namespace JALRINIX.Workflow.Tasks
 
 
                     // 轉到其他選項，目前只支援一次
-                    var retMapping2 = this.GetOptions(mapKeyPattern, false).Where(o => !GetParameterDefinitionInternal().Select(p => p.Name).Contains(o.Key)).ToList();
+                    var mappings = this.GetOptions(mapKeyPattern, false).Where(o => !GetParameterDefinitionInternal().Select(p => p.Name).Contains(o.Key)).ToList();
 
-                    if (retMapping2.Count > 0)
+                    if (mappings.Count > 0)
                     {
-                        foreach (var ele in retMapping2)
+                        foreach (var mapping in mappings)
                         {
-                            Match m = Regex.Match(ele.Key, mapKeyPattern);
-                            if (m.Success)
+                            Match match = Regex.Match(mapping.Key, mapKeyPattern);
+                            if (match.Success)
                             {
-                                var key = m.Groups["param"].ToString();
+                                var key = match.Groups["param"].ToString();
 
                                 var val = newObj.GetOption<object>(key);
 
@@ -113,7 +113,6 @@ namespace JALRINIX.Workflow.Tasks
                 State = TaskState.Failed;
                 Exception = ex;
                 Message = ex.Message;
-                ;
             }
             finally
             {
