@@ -33,7 +33,7 @@ namespace JALRINIX.Station
             this IBackgroundServiceLoggerBuilder builder,
             IConfiguration Configs = null)
         {
-            builder.Services.AddTransient<ILogWriter, JALRINIX.BackgroundService.ConsoleLogger>();
+            builder.Services.AddTransient<ILogWriter, ConsoleLogger>();
 
             return builder;
         }
