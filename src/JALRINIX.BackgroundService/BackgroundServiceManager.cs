@@ -27,6 +27,7 @@ namespace JALRINIX.BackgroundService
         private readonly CancellationTokenSource _lifetime = new CancellationTokenSource();
         private List<IBackgroundService> _services;
         private Task _heartbeat;
+        private Task _lastReport = Task.CompletedTask;
         private ServiceState _state;
 
         public BackgroundServiceManager(IServiceProvider serviceProvider, IOptionsMonitor<BackgroundServiceOptions> options,
@@ -58,7 +59,7 @@ namespace JALRINIX.BackgroundService
                 {
                     _state = value;
                     OnChanged?.Invoke(this, EventArgs.Empty);
-                    _ = ReportAsync(new ServiceEventArgsModel { EventName = value.ToString(), ServiceName = Description, Message = $"Server {value}" });
+                    _lastReport = ReportAsync(new ServiceEventArgsModel { EventName = value.ToString(), ServiceName = Description, Message = $"Server {value}" });
                 }
             }
         }
@@ -96,6 +97,7 @@ namespace JALRINIX.BackgroundService
             State = ServiceState.Stopping;
             await StopServicesAsync(cancellationToken, Services.Select(s => s.Id).ToArray());
             State = ServiceState.Stopped;
+            await _lastReport;
         }
 
         public async Task RestartAsync(CancellationToken cancellationToken = default)
