@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using JALRINIX.BackgroundService;
 using JALRINIX.Station.Jobs;
@@ -95,7 +96,9 @@ public class HostTests : IClassFixture<HostFactory>
         Assert.True((bool)(await _client.PostJsonAsync($"/BgService/Api/MoveJobTo?id={ids[2]}&index=1&typeId={_factory.TemplateId}"))["succeeded"]);
         Assert.Equal(new[] { ids[0], ids[2], ids[1] }, Queued());
         var low = Guid.NewGuid();
-        Assert.True((bool)(await _client.PostJsonAsync($"/BgService/Api/{low}/PutJob?templateId={_factory.TemplateId}&name=low&priority=Default"))["succeeded"]);
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["name"] = "low", ["description"] = "from the form" });
+        Assert.Contains("Job queued", await (await _client.PostAsync($"/bgservice/api/{_factory.ServerId}/{low}/putjob?templateId={_factory.TemplateId}&priority=Default", form)).Content.ReadAsStringAsync());
+        Assert.Equal(("low", "from the form"), queue.GetJobs().Where(j => j.Id == low).Select(j => (j.Name, j.Description)).Single());
         Assert.True((bool)(await _client.PostJsonAsync($"/BgService/Api/MoveJobTo?id={ids[0]}&index=3&typeId={_factory.TemplateId}"))["succeeded"]);
         Assert.Equal(new[] { ids[2], ids[1], low, ids[0] }, Queued());
         Assert.False((bool)(await _client.PostJsonAsync($"/BgService/Api/MoveJobUp?id={Guid.NewGuid()}&typeId={_factory.TemplateId}"))["succeeded"]);
@@ -123,6 +126,11 @@ public class HostTests : IClassFixture<HostFactory>
         var first = await queue.DequeueAsync(default);
         Assert.Equal(1, queue.Count);
         Assert.NotNull(first);
+
+        var events = new JobEventQueue<Job>();
+        for (var i = 0; i < events.Size; i++) events.Queue(new Job { Id = Guid.NewGuid() });
+        Assert.True(events.IsFull);
+        Assert.Contains("Queue is full", Assert.Throws<Exception>(() => events.Queue(new Job { Id = Guid.NewGuid() })).Message);
     }
 
     [Fact]
@@ -171,7 +179,11 @@ public class HostTests : IClassFixture<HostFactory>
         {
             Console.SetOut(before);
         }
+        var (culture, dotted) = (CultureInfo.CurrentCulture, (CultureInfo)CultureInfo.InvariantCulture.Clone());
+        dotted.DateTimeFormat.DateSeparator = ".";
+        CultureInfo.CurrentCulture = dotted;
         await _factory.Services.GetRequiredService<FileLogger>().FlushAsync();
+        CultureInfo.CurrentCulture = culture;
         var file = Path.Combine(_factory.Folder, "logs", "Back end", DateTime.Now.ToString("yyyy_MM"), DateTime.Now.ToString("yyyy_MM_dd"), "log.txt");
         await Http.WaitForAsync(() => Task.FromResult(File.Exists(file) && File.ReadAllText(file).Contains("[Warning] a line for the files")));
 

@@ -42,7 +42,7 @@ public class JobsFeatureTests : IClassFixture<QuietFactory>
     [Fact]
     public async Task Job_lifecycle_pending_registered_logged_and_the_parent_completes_with_its_children()
     {
-        var parent = new Job { Id = Guid.NewGuid(), Name = "parent", Parameters = "{}" };
+        var parent = new Job { Id = Guid.NewGuid(), Name = "parent", Parameters = "not json" };
         var children = new[] { new Job { Id = Guid.NewGuid(), Name = "a", ParentId = parent.Id, Parameters = "{}" }, new Job { Id = Guid.NewGuid(), Name = "b", ParentId = parent.Id, Parameters = "{\"x\":1}" } };
         using (var adding = _factory.Scope())
         {
@@ -70,6 +70,7 @@ public class JobsFeatureTests : IClassFixture<QuietFactory>
         Assert.Contains("\"Reason\":\"Job dispatching\"", view.StatesLog);
         Assert.True(view.IsProcessed);
 
+        Assert.False((await jobs.UpdateParametersAsync(parent.Id, new Dictionary<string, object> { ["x"] = 1 })).Succeeded);
         (await jobs.UpdateParametersAsync(children[1].Id, new Dictionary<string, object> { ["x"] = 2, ["target"] = new { path = "/a" }, ["tags"] = new[] { "a", "b" } })).ThrowIfNotSuccess();
         var parameters = Newtonsoft.Json.Linq.JObject.Parse((await Get<IJobStore>(scope).ReadByIdAsync(children[1].Id)).Parameters);
         Assert.Equal(2, (int)parameters["x"]);
@@ -206,6 +207,7 @@ public class JobsFeatureTests : IClassFixture<QuietFactory>
         (await store.UpdateEventDataAsync(events[0].Id, "data of a")).ThrowIfNotSuccess();
         Assert.Equal(new[] { "data of a", null }, await store.QueryEvents(id).OrderBy(e => e.EventName).Select(e => e.Data).ToArrayAsync());
         Assert.False((await services.ReportOnlineAsync(Guid.NewGuid())).Succeeded);
+        Assert.Equal("Service not found", (await services.UpdateAsync(new Service { Id = Guid.NewGuid(), Name = "none" })).Message);
 
         var other = await AddTemplateAsync(scope.ServiceProvider, "other");
         (await services.SaveJobTemplatesAsync(id, new[] { new ServiceJobTemplate { ServiceId = id, JobTemplateId = other.Id, Options = "{}" } })).ThrowIfNotSuccess();

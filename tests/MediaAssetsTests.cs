@@ -90,7 +90,7 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         var read = await _client.GetJsonAsync($"/MediaAssets/Programme/ReadBySyncId/{created["id"]}");
         Assert.Equal($"EVE_NEWS_{created["masterClipId"]}", (string)read["code"]);
         var first = await _client.GetJsonAsync($"/MediaAssets/Programme/ReadById?id={clip.MasterClipId}");
-        Assert.Equal($"EVE NEWS_{clip.MasterClipId}", (string)first["code"]);
+        Assert.Equal($"EVE_NEWS_{clip.MasterClipId}", (string)first["code"]);
         Assert.Equal("Evening news", (string)(await _client.GetJsonAsync("/MediaAssets/Programme/ReadByCode?code=EVE"))["name"]);
 
         await _client.PostJsonAsync("/MediaAssets/Programme/UpdateOrCreate", new { Id = (Guid)created["id"], Code = "L-N/1", Name = "Late news" });
@@ -154,6 +154,7 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         Assert.Equal(4, lowres["locationEndPoints"].Count());
         Assert.Equal("http://nas1/media/th", (string)assets.Single(a => (int)a["fileType"] == 6)["locationEndPoints"][0]["path"]);
         Assert.False((bool)(await _client.GetJsonAsync($"/MediaAssets/Asset/GetAssetsBySyncId?id={Guid.NewGuid()}"))["succeeded"]);
+        Assert.Empty((await _client.GetJsonAsync($"/MediaAssets/Asset/GetAssetsBySyncId?id={clip.SyncId}&types=5"))["data"]);
 
         Assert.Equal(new[] { "http://nas2/media/low", "//nas2/media/low" }, (await _client.GetJsonAsync("/MediaAssets/Asset/GetEndpoints?id=2&assetType=Lowres"))["data"].Select(e => (string)e["path"]));
         Assert.Equal("//nas1/media/xml", (string)(await _client.GetJsonAsync("/MediaAssets/Asset/GetEndpointsV2?id=1&assetTypeId=5"))["data"][1]["path"]);
@@ -222,6 +223,7 @@ public class MediaAssetsTests : IClassFixture<MediaFactory>
         await using var factory = new BackendFactory();
         factory.Settings["JALRINIX:Station2:ApiOptions:Readonly"] = "true";
         var client = factory.Client();
+        Assert.Equal(JTokenType.Null, (await client.GetJsonAsync("/Station2/Infortape/Test"))["file"].Type);
         foreach (var url in new[] { "/MediaAssets/Channel", "/MediaAssets/ProgrammeGroup", "/MediaAssets/Programme", "/MediaAssets/Content", "/MediaAssets/Asset", "/Station2/MasterClip", "/Station2/Sector", "/Station2/Infortape" }
             .Select(c => c + "/UpdateOrCreate").Append("/MediaAssets/Asset/UpdateEvidence").Append("/Station2/Infortape/UpdateFiles"))
         {

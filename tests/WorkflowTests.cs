@@ -98,6 +98,13 @@ public class WorkflowTests : IClassFixture<QuietFactory>
         Assert.Equal(3L, ((OptionCollection)context.Options["$JsonConvertResult"])["count"]);
         Assert.Equal((TaskState.Succeeded, TaskState.Empty), (done.State, failed.State));
         Assert.Equal(new[] { failed }, await context.GetNextTasksAsync(new PendingTask { Id = deserialize.Id, State = TaskState.Failed }));
+        context.Links.Add(new(deserialize, done) { State = TaskState.Failed });
+        Assert.Equal(new[] { done.Id, failed.Id }, (await context.GetTargetTaskIdsAsync(deserialize.Id)).Keys);
+        Assert.Equal(TaskState.Succeeded, (await context.GetSourceTaskIdsAsync(done.Id))[deserialize.Id]);
+
+        var unset = new JsonConvertTask { Options = new Dictionary<string, object> { ["command"] = "Deserialize", ["input"] = "{\"name\":\"$($Unset)\"}" } };
+        await new TestInvoker().RunAsync(new WfContext { Tasks = new List<ITask> { unset }, Options = new Dictionary<string, object>() });
+        Assert.Equal(TaskState.Succeeded, unset.State);
 
         var broken = new JsonConvertTask { Options = new Dictionary<string, object> { ["command"] = "Deserialize", ["input"] = "not json" } };
         var handler = new ProcessingTask { Description = "handler" };
@@ -177,12 +184,14 @@ public class WorkflowTests : IClassFixture<QuietFactory>
     [Fact]
     public async Task Options_resolve_names_and_replacements_against_the_context_and_outputs_merge_into_lists()
     {
-        var task = new SuccessTask { Options = new Dictionary<string, object> { ["path"] = "/in/$(Folder)/$($File)", ["folder"] = "$Folder", ["size"] = "$Size" } };
+        var task = new SuccessTask { Options = new Dictionary<string, object> { ["path"] = "/in/$(Folder)/$($File)", ["folder"] = "$Folder", ["size"] = "$Size", ["off"] = false } };
         var invoker = new TestInvoker { InvokeContext = new WfContext { Options = new Dictionary<string, object> { ["$Folder"] = "a", ["$File"] = "b.mxf", ["$Size"] = "12" } } };
         task.Invoker = invoker;
         Assert.Equal("/in/a/b.mxf", task.GetOptionAsString("path"));
         Assert.Equal("a", task.GetOption<string>("folder"));
         Assert.Equal(12, task.GetOption<int>("size"));
+        Assert.False(task.GetOption("off", true));
+        Assert.True(task.GetOption("missing", true));
         Assert.Equal("b.mxf", task.GetOption<string>("$File"));
         Assert.Throws<KeyNotFoundException>(() => task.GetMandatoryOptionAsString("missing"));
 
@@ -190,8 +199,9 @@ public class WorkflowTests : IClassFixture<QuietFactory>
         var second = new MergingTask { Options = new Dictionary<string, object> { ["item"] = "two", ["(items)"] = "All" } };
         var context = Context(first, second);
         context.Links = new List<WfLink> { new(first, second) };
+        context.Options = new Dictionary<string, object> { ["All"] = "zero" };
         await new TestInvoker().RunAsync(context);
-        Assert.Equal(new object[] { "one", "two" }, (IEnumerable<object>)context.Options["All"]);
+        Assert.Equal(new object[] { "zero", "one", "two" }, (IEnumerable<object>)context.Options["All"]);
 
         var reset = new SuccessTask();
         await reset.StartAsync(null);

@@ -115,7 +115,7 @@ namespace JALRINIX.BackgroundService
 			// 表示取消權杖未受到 cancel 要求
 			while (!_ct.IsCancellationRequested)
 			{
-				ProcessingQueue();
+				lock (Queue) ProcessingQueue();
 				await Task.Delay(TimeSpan.FromSeconds(5), _ct);
 			}
         }
@@ -146,7 +146,7 @@ namespace JALRINIX.BackgroundService
 							var fileName = (string.IsNullOrEmpty(channelGroup.Key)) ? "log.txt" : channelGroup.Key + ".txt";
 
 							var now = DateTime.Now;
-							var folderName = now.ToString("yyyy_MM/yyyy_MM_dd");
+							var folderName = now.ToString("yyyy_MM/yyyy_MM_dd", System.Globalization.CultureInfo.InvariantCulture);
 							var filePath = Path.Combine(dir, folderName, fileName).ToStandardPath();
 
 							//建立目錄
@@ -207,7 +207,7 @@ namespace JALRINIX.BackgroundService
 
 		public void Flush()
 		{
-			ProcessingQueue();
+			lock (Queue) ProcessingQueue();
 		}
 	}
 }

@@ -24,6 +24,7 @@ namespace JALRINIX.Workflow
             State = GetOption("state", StartupState);
             if(this.State== TaskState.Processing )
             {
+                _cts?.Dispose();
                 _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 // Store the task we're executing
                 var wait = GetOption<bool>("wait");

@@ -90,7 +90,7 @@ namespace JALRINIX.Workflow
             else
             {
                 // 如果存在，获取现有的消息列表
-                var existingList = Invoker.InvokeContext.Options[key] as IEnumerable<object>;
+                var existingList = Invoker.InvokeContext.Options[key] as IEnumerable<object> ?? new List<object> { Invoker.InvokeContext.Options[key] };
                 if (existingList != null)
                 {
                     var mergedList = existingList.ToList(); // 创建现有消息列表的副本

@@ -25,13 +25,13 @@ namespace JALRINIX.BackgroundService
         private static ConcurrentDictionary<Guid, string> _bridgeNames = new ConcurrentDictionary<Guid, string>();
 
 
-        public Task LoggingAsync(Guid senderId, string message, LogLevel level, LogContextual contextual, string channel)
+        public async Task LoggingAsync(Guid senderId, string message, LogLevel level, LogContextual contextual, string channel)
         {
             try
             {
                 if (string.IsNullOrEmpty(message))
                 {
-                    return Task.CompletedTask;
+                    return;
                 }
 
                 if (message.Length > 5000)
@@ -39,12 +39,11 @@ namespace JALRINIX.BackgroundService
                     message = message.Substring(0, 5000) + "...";
                 }
 
-                Clients.Others.LoggingAsync(senderId, message, level, contextual, channel);
-                return Task.CompletedTask;
+                await Clients.Others.LoggingAsync(senderId, message, level, contextual, channel);
             }
             catch (Exception e)
             {
-                return ServiceClientExtensions.LoggingAsync(Clients.Others, senderId, e.Message, LogLevel.Warning);
+                await ServiceClientExtensions.LoggingAsync(Clients.Others, senderId, e.Message, LogLevel.Warning);
             }
         }
 
@@ -171,7 +170,7 @@ namespace JALRINIX.BackgroundService
                 await Groups.RemoveFromGroupAsync(Context.ConnectionId, group);
             }
 
-            _clientGroups[Context.ConnectionId] = new List<string>();
+            _clientGroups.TryRemove(Context.ConnectionId, out _);
         }
 
         private async Task TryLoggingToClientGroupsAsync(string message, LogLevel level = LogLevel.Information)
@@ -232,6 +231,7 @@ namespace JALRINIX.BackgroundService
             }
 
             await TryRemoveAllGroupAsync();
+            _clientNames.TryRemove(Context.ConnectionId, out _);
 
             await base.OnDisconnectedAsync(exception);
         }

@@ -110,7 +110,7 @@ namespace JALRINIX.BackgroundService
             {
                 try
                 {
-                    await _connection.StartAsync(_stopping.Token);
+                    if (_connection.State == HubConnectionState.Disconnected) await _connection.StartAsync(_stopping.Token);
                     await ConnectedAsync();
                     return;
                 }

@@ -121,8 +121,9 @@ namespace JALRINIX.BackgroundService
                                 Options = templateOptions
                             };
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            this._logger.LogError($"[BackgroundServiceDBStore][Reg] Options of template {s.JobTemplateId} could not be read. " + ex.Message);
                             return null;
                         }
                     })?.Where(s => s != null) : _storeOptions.Services;

@@ -155,7 +155,7 @@ namespace JALRINIX.BackgroundService
             return Task.CompletedTask;
         }
 
-        public Task RequestRestartServicesAsync(CancellationToken cancellationToken, params Guid[] serviceIds)
+        public async Task RequestRestartServicesAsync(CancellationToken cancellationToken, params Guid[] serviceIds)
         {
             foreach (var service in Chosen(serviceIds))
             {
@@ -165,11 +165,10 @@ namespace JALRINIX.BackgroundService
                 }
                 else
                 {
-                    service.StartAsync(cancellationToken);
+                    await service.StartAsync(cancellationToken);
                 }
             }
             UpdateServerState();
-            return Task.CompletedTask;
         }
 
         public ServerInfo GetServerInfo()

@@ -21,7 +21,7 @@ namespace JALRINIX.BackgroundService
         /// 队列大小 
         /// </summary>
         public int Size => _size;
-        public bool IsFull => false;
+        public bool IsFull => _jobs.Count >= Size;
 
         public int Count => _jobs.Count;
 
@@ -61,6 +61,10 @@ namespace JALRINIX.BackgroundService
                 _jobs.Enqueue(job);
 
                 _signal.Release();
+            }
+            else
+            {
+                throw new System.Exception($"Queue is full. Size: {Size}");
             }
         }
 

@@ -148,12 +148,13 @@ namespace JALRINIX.BackgroundService
                     if (State == ServiceState.RestartPending)
                     {
                         State = ServiceState.Restarting;
+                        _requested.Dispose();
                         _requested = CancellationTokenSource.CreateLinkedTokenSource(token);
                         Status = ServiceStatus.Waiting;
                         NextProcessing = DateTimeOffset.Now;
                         State = ServiceState.Running;
                     }
-                    if (DateTimeOffset.Now < NextProcessing)
+                    if (DateTimeOffset.Now < NextProcessing && !RequestProcessingSoon)
                     {
                         await Task.Delay(TimeSpan.FromMilliseconds(200), token);
                         continue;

@@ -165,6 +165,7 @@ namespace JALRINIX.Workflow
             Invoker = invoker;
 
             Results = new Dictionary<string, object>();
+            _cts?.Dispose();
             _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             _runCount++;
             if (_runCount > 3)
@@ -293,7 +294,7 @@ namespace JALRINIX.Workflow
                 return defaultValue;
             }
             var result = Options.GetOption<T>(option, null, Invoker?.InvokeContext?.Options);
-            return result != null && !result.Equals(default(T)) ? result : defaultValue;
+            return result != null && (!result.Equals(default(T)) || Options.GetOption<object>(option, null, Invoker?.InvokeContext?.Options) != null) ? result : defaultValue;
             
         }
         /// <summary>

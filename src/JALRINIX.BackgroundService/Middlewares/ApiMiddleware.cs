@@ -456,6 +456,9 @@ namespace JALRINIX.BackgroundService.Middlewares
             if (context.Request.Query.ContainsKey(name) && context.Request.Query[name].Count == 1)
                 return context.Request.Query[name][0];
 
+            else if (context.Request.HasFormContentType && context.Request.Form.ContainsKey(name) && context.Request.Form[name].Count == 1)
+                return context.Request.Form[name][0];
+
             return null;
         }
     }

@@ -30,7 +30,7 @@ namespace JALRINIX.Station.ComponentModel.DataAnnotations
                 var fieldValue = (bool)property.GetValue(instance);
                 if (this.Value == fieldValue)
                     if (value == null || value.ToString() == "")
-                        return new ValidationResult(this.FormatErrorMessage(validationContext.DisplayName, null));
+                        return new ValidationResult(this.FormatErrorMessage(validationContext.DisplayName, _localizer));
                 return null;
             }
             else

@@ -302,7 +302,7 @@ namespace JALRINIX.Station.Jobs.Stores
                 var exists = DbContext.Set<Job>().Any(j => j.Id == id);
                 if (exists)
                 {
-                    var transaction = DbContext.Database.BeginTransaction();
+                    using var transaction = DbContext.Database.BeginTransaction();
                     foreach (var item in parameters)
                     {
                         string newValue = null;

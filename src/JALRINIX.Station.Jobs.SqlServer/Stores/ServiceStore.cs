@@ -214,7 +214,7 @@ namespace JALRINIX.Station.Jobs.Stores
                     DbContext.Update(service);
                     await DbContext.SaveChangesAsync(CancellationToken);
                 }
-                return OperationResult.Success;
+                return service != null ? OperationResult.Success : OperationResult.Failed(null, "Service not found");
             }
             catch (Exception ex)
             {

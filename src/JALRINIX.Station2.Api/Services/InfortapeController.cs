@@ -48,7 +48,7 @@ namespace HDStation2.Services.Api
         {
             Infortape infortape = _infortapeStore.Query().Where(t => t.NasId > 0).OrderByDescending(t => t.IdClip).FirstOrDefault();
             InfortapeFile file = _fileStore.Query().FirstOrDefault(f => infortape == null || f.IdClip == infortape.IdClip);
-            var nass = await _nasStore.FindAllAsync(n => (n.NasId & file.NasId) > 0);
+            var nass = file != null ? await _nasStore.FindAllAsync(n => (n.NasId & file.NasId) > 0) : null;
 
             return new ObjectResult(new
             {

@@ -66,7 +66,7 @@ namespace JALRINIX.Workflow
             await Task.Yield();
             var dict = Links.Where(l => l.TaskId == current)
                 .Select(l => new KeyValuePair<Guid, TaskState>(l.NextTaskId, l.State))
-                .ToDictionary(l => l.Key, l => l.Value);
+                .DistinctBy(l => l.Key).ToDictionary(l => l.Key, l => l.Value);
             return dict;
         }
 
@@ -76,7 +76,7 @@ namespace JALRINIX.Workflow
             await Task.Yield();
             var dict = Links.Where(l => l.NextTaskId == current)
                 .Select(l => new KeyValuePair<Guid, TaskState>(l.TaskId, l.State))
-                .ToDictionary(l => l.Key, l => l.Value);
+                .DistinctBy(l => l.Key).ToDictionary(l => l.Key, l => l.Value);
             return dict;
         }
 

@@ -124,8 +124,8 @@ namespace JALRINIX.Workflow.Tasks
 
         private string EscapeStringValue(string value)
         {
-            value = value.Replace(@"\", @"\\");
-            value = value.Replace(@"""", @"\""");
+            value = value?.Replace(@"\", @"\\");
+            value = value?.Replace(@"""", @"\""");
             return value;
         }
 

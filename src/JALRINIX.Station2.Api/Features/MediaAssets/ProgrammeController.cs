@@ -110,6 +110,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
                             ? content.Channel?.Code.Trim() + "_" + content.MasterClipId.ToString()
                             : Regex.Replace(content.Channel?.Name ?? "", @"[\s]+", "_") + "_" + content.MasterClipId.ToString();
                     }
+                    content.Code = ReplaceSpecialChars(content.Code);
                 }
                     return Json(content);
             }

@@ -35,7 +35,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
       }
       catch (Exception ex)
       {
-        return Json( new { ex.Message } );
+        return StatusCode( 500, OperationResult.Failed( ex ).ToJsonSafetyResult() );
       }
     }
 
@@ -50,7 +50,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
       }
       catch (Exception ex)
       {
-        return Json( new { ex.Message } );
+        return StatusCode( 500, OperationResult.Failed( ex ).ToJsonSafetyResult() );
       }
     }
 
@@ -65,7 +65,7 @@ namespace JALRINIX.Station2.Features.MediaAssets
       }
       catch (Exception ex)
       {
-        return Json( new { ex.Message } );
+        return StatusCode( 500, OperationResult.Failed( ex ).ToJsonSafetyResult() );
       }
     }
 

@@ -130,7 +130,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     }
                 }
 
-                if (!files.Any() || (!files.Any(f => f.FileType == 1) && !files.Any(f => f.FileType == 7) && types?.Contains(1) == true))
+                if ((!files.Any() && (types == null || types.Length == 0)) || (!files.Any(f => f.FileType == 1) && !files.Any(f => f.FileType == 7) && types?.Contains(1) == true))
                 {
                     if (infortape.NasId > 0 && !string.IsNullOrEmpty(infortape.FileName))
                     {
@@ -147,7 +147,7 @@ namespace JALRINIX.Station2.Mvc.Features.MediaAssets
                     }
                 }
 
-                if (!files.Any() || (!files.Any(f => f.FileType == 3) && types?.Contains(3) == true))
+                if ((!files.Any() && (types == null || types.Length == 0)) || (!files.Any(f => f.FileType == 3) && types?.Contains(3) == true))
                 {
                     if (infortape.NasIdPreview > 0 && !string.IsNullOrEmpty(infortape.HdClip))
                     {
